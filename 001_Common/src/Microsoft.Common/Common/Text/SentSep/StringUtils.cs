@@ -58,6 +58,10 @@ namespace Common.Text.SentSep
         /// <summary>CH_NB_SPACE nonbreaking space</summary>
         public const char chNonBreakSpace = (char)0x00A0;
 
+        /// <summary>The characters the Lexer names in the style of the C headers.</summary>
+        public const char UC_NULL = (char)0x0000, UC_LF = chLinefeed, UC_VERTICAL_TAB = chVTab, UC_CR = chReturn,
+            UC_LPAREN = '(', UC_RPAREN = ')';
+
         /// <summary>CH_UNI_HYPHEN soft hyphen</summary>
         public const char chHyphenSoft = (char)0x00AD;
 
