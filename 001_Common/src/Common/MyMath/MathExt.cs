@@ -7,7 +7,7 @@ namespace Common.Numeric
     /// <summary>
     /// Summary description for MathExt.
     /// </summary>
-    public class MathExt
+    public static class MathExt
     {
         public class PrimeNumberGenerator
         {
@@ -120,7 +120,7 @@ namespace Common.Numeric
         const double LOG_TOLERANCE = 50.0;
 
         #region digamma(f)
-        public static bool IsFinite(double d)
+        public static bool IsFinite(this double d)
         {
             return !double.IsInfinity(d) && !double.IsNaN(d);
         }
@@ -164,7 +164,7 @@ namespace Common.Numeric
         }
         #endregion
         #region LnGamma(f)
-        protected static double[] GammaConsts = { 
+        private static double[] GammaConsts = { 
             // these are supposed to f(x+1), or (x) in the formula,
             // yet if we pass the right value, it doesn't work. So for now
             // I pretend these take x as input.

@@ -5,7 +5,7 @@ using System.Diagnostics;
 
 namespace Common.Numeric
 {   // a statick class implementing various mathematic functions
-    public class MyMath
+    public static class MyMath
     {
         const double LOG_TOLERANCE = 50.0;
 
@@ -20,7 +20,7 @@ namespace Common.Numeric
             return max_a;
         }
 
-        public static void Fill(double[] vec, double c)
+        public static void Fill(this double[] vec, double c)
         {
             for (int i = 0; i < vec.Length; i++)
                 vec[i] = c;
@@ -150,7 +150,7 @@ namespace Common.Numeric
             }
         }
 
-        public static double DotProduct(double[] a, double[] b)
+        public static double DotProduct(this double[] a, double[] b)
         {
             double sum = 0.0;
             for (int i = 0; i < a.Length; i++)
@@ -211,7 +211,7 @@ namespace Common.Numeric
             }
             return a;
         }
-        public static double[] ScaleBy(double[] a, double b)
+        public static double[] ScaleBy(this double[] a, double b)
         {
             for (int i = 0; i < a.Length; i++)
             {
@@ -221,7 +221,7 @@ namespace Common.Numeric
         }
 
         /// returns vector c = a + l*b = a vector + length*b
-        public static double[] AffineTransform(double[] a, double[] b, double l, double[] c)
+        public static double[] AffineTransform(this double[] a, double[] b, double l, double[] c)
         {
             for (int i = 0; i < a.Length; i++)
             {

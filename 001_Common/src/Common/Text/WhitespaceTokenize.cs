@@ -8,7 +8,7 @@ namespace Common.Text
     /// </summary>
     public static class WhitespaceTokenize
     {
-        public static IEnumerable<string> Tokens(string s)
+        public static IEnumerable<string> Tokens(this string s)
         {
             int i = 0;
             while (true)
