@@ -51,7 +51,7 @@ namespace Common.Text
 			return scripts;
 		}
 
-		public static bool IsThisScript(string phrase, HashSet<Script> slist, bool fAllowIfAllUniversal = true)
+		public static bool IsThisScript(this string phrase, HashSet<Script> slist, bool fAllowIfAllUniversal = true)
 		{
 			for (int i = 0; i < phrase.Length; i++)
 			{
@@ -420,6 +420,7 @@ namespace Common.Text
 			Latin,
 			Thai,
 			Unknown,
+			UnknownChars = Unknown,
 			DynamicValueStart
 		}
 	}
