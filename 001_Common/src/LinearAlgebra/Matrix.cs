@@ -37,7 +37,7 @@ namespace Common.LinearAlgebra
 		{
 			for (int i = 0; i < t.MaxLen; ++i) {
 				for (int j = 0; j < t.MaxLen; ++j) {
-                    this[i, j] = (i<j ? t[i, j - 1] : tBelowDiag);
+                    this[i, j] = (i<j ? t[i, j - i] : tBelowDiag);
 				}
 			}
 		}

@@ -19,6 +19,7 @@ namespace Common.Numeric
 
         public DetailedOneVarStats(IEnumerable<double> ed)
         {
+            ed = new List<double>(ed); // enumerated twice below
             this.Sum = 0;
             this.Count = 0;
             Min = Max = 0;
@@ -42,7 +43,7 @@ namespace Common.Numeric
             foreach (double d in ed)
             {
 
-                double v = this.Mean - d;
+                double v = d - this.Mean;
                 double v2 = v * v;
                 this.SecondCentralMoment += v2;
                 v2 *= v;

@@ -12,7 +12,7 @@ namespace Common.Numeric {
         public static double BinomialLogLikelihood(double p, double n, double k) {
             // deal with special cases
             if (p == 1 && n == k) return 0;
-            if (p == 0 && k == 0) return 1;
+            if (p == 0 && k == 0) return 0;
             if (p == 0 || p == 1) return 0;
             return k * Math.Log(p) + (n - k) * Math.Log(1 - p);
         }

@@ -781,7 +781,7 @@ namespace LanguageMapper
             m1 = null;
             foreach (var m in query)
             {
-                if (!m.Culture.IsNeutralCulture)
+                if (m.Culture != null && !m.Culture.IsNeutralCulture)
                 {
                     if (m.IsDefault)
                     {

@@ -14,7 +14,7 @@ namespace Common.Optimization
 
         public MSFDownhillSimplex() {
             try {
-                System.Reflection.Assembly a = System.Reflection.Assembly.Load(OptimaDllName);
+                System.Reflection.Assembly a = System.Reflection.Assembly.Load(System.IO.Path.GetFileNameWithoutExtension(OptimaDllName));
                 Console.WriteLine("Loaded: {0}", a.GetName());
 
                 Type tNelder = a.GetType("Microsoft.SolverFoundation.Solvers.NelderMeadSolver");

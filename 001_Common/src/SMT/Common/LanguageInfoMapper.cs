@@ -90,7 +90,7 @@ namespace MachineTranslation.Training
 				CultureInfo ci;
 				try
 				{
-					ci = new CultureInfo( strLangCodeToLookFor );
+					ci = CultureInfo.GetCultureInfo( strLangCodeToLookFor, true );
 					return new LanguageInfo( ci, m_abbrevDict[ ci.ThreeLetterWindowsLanguageName ] );
 				}
 				catch( ArgumentException )

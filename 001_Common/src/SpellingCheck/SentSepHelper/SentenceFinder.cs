@@ -1555,6 +1555,8 @@ namespace Common.Text.SentSep
 				prevPrevToken = new Token(bm.PrevPrevToken);
 				groupTracker = new GroupTracker(bm.GroupTracker);
 				quoteTracker = new QuoteTracker(bm.QuoteTracker);
+				tokenType = token.GetTokenType();
+				prevTokenType = prevToken.GetTokenType();
 			}
 		}
 

@@ -39,7 +39,7 @@
                 else
                 {
                     // Sort out new sections
-                    Match m = Regex.Match(strLine, @"^\[\s*(.*)\s*\]$");
+                    Match m = Regex.Match(strLine, @"^\[\s*(.*?)\s*\]$");
                     if (m.Success)
                     {
                         // Handle the last section
@@ -50,7 +50,7 @@
                     }
                     else
                     {
-                        m = Regex.Match(strLine, @"\s*(.*)\s*=\s*(.*)\s*");
+                        m = Regex.Match(strLine, @"^\s*(.*?)\s*=\s*(.*?)\s*$");
                         {
                             if (m.Success)
                             {
