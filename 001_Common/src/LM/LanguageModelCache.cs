@@ -299,7 +299,7 @@ namespace Common.LanguageModeling
 
             if (m_prefetchThread != null && !m_prefetchThread.Join(200))
             {
-                m_prefetchThread.Abort();
+                // Thread.Abort throws on .NET: the background thread ends by itself at its next m_bShutDown check.
             }
 
             if (m_lmWrapped != null)

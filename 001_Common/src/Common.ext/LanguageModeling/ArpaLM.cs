@@ -383,7 +383,7 @@ namespace Common.LanguageModeling {
                             return logprob;
                         }
                     }
-                    if (stackTop != m_ht.Root) {
+                    if (stackTop != m_ht.Root && stackTop < m_BackoffCount) {
                         if (m_vq == null) {
                             logprob += m_rgfBackoffs[stackTop];
                         } else {
@@ -441,7 +441,7 @@ namespace Common.LanguageModeling {
                         logprob += fff;
                         return logprob;
                     }
-                    if (stackTop != m_ht.Root) {
+                    if (stackTop != m_ht.Root && stackTop < m_BackoffCount) {
                         logprob += m_vq == null ? m_rgfBackoffs[stackTop] : m_vq.CODEBOOK[m_iBackoffs[stackTop]];
                     }
                 }

@@ -5,8 +5,8 @@ namespace Common.FiniteStateAutomata
 {
 	public class SimpleAlphabet : IAlphabet
 	{
-		Dictionary<string, LabelId> m_dict = new Dictionary<string, LabelId>();
-		List<string> m_list = new List<string>();
+		Dictionary<string, LabelId> m_dict = new Dictionary<string, LabelId> { { "eps", LabelId.Epsilon }, { "<other>", LabelId.Other } };
+		List<string> m_list = new List<string> { "eps", "<other>" };
 
 		public IEnumerable<LabelId> Labels
 		{

@@ -55,6 +55,25 @@ namespace Common.FiniteStateAutomata
 						Output = aRight.Output,
 						Target = FindOrCreateStateId(aLeft.Target, aRight.Target), 
 						Weight = m_semiring.Mul(aLeft.Weight, aRight.Weight)});
+				// an Other label matches each label of the other side that its own state has no arc for
+				var leftOut = new HashSet<int>(sLeft.Arcs.Select(a => a.Output.ID));
+				var rightIn = new HashSet<int>(sRight.Arcs.Select(a => a.Input.ID));
+				s._arcs.AddRange(
+					from aLeft in sLeft.Arcs where aLeft.Output.ID == LabelId.Other.ID
+					from aRight in sRight.Arcs where aRight.Input.ID != LabelId.Epsilon.ID && !leftOut.Contains(aRight.Input.ID)
+					select new Arc() {
+						Input = aLeft.Input.ID == LabelId.Other.ID ? InputAlphabet.Reencode(aRight.Input, m_right.InputAlphabet) : aLeft.Input,
+						Output = aRight.Output,
+						Target = FindOrCreateStateId(aLeft.Target, aRight.Target),
+						Weight = m_semiring.Mul(aLeft.Weight, aRight.Weight)});
+				s._arcs.AddRange(
+					from aRight in sRight.Arcs where aRight.Input.ID == LabelId.Other.ID
+					from aLeft in sLeft.Arcs where aLeft.Output.ID != LabelId.Epsilon.ID && !rightIn.Contains(aLeft.Output.ID)
+					select new Arc() {
+						Input = aLeft.Input,
+						Output = aRight.Output.ID == LabelId.Other.ID ? OutputAlphabet.Reencode(aLeft.Output, m_right.InputAlphabet) : aRight.Output,
+						Target = FindOrCreateStateId(aLeft.Target, aRight.Target),
+						Weight = m_semiring.Mul(aLeft.Weight, aRight.Weight)});
 			}
 			return s;
 		}

@@ -47,7 +47,8 @@ namespace Common.FiniteStateAutomata
                     s._weight = oldStates.Where(s2 => s2.Final).First().FinalWeight;
                 }
 
-                var oldArcs = oldStates.SelectMany(s2 => s2.Arcs)
+                var inputs = new HashSet<int>(oldStates.SelectMany(s2 => s2.Arcs).Select(a => a.Input.ID).Where(i => i != LabelId.Epsilon.ID && i != LabelId.Other.ID));
+                var oldArcs = oldStates.SelectMany(s2 => ExpandOther(s2.Arcs, inputs))
                     .Where(arc => arc.Input.ID != LabelId.Epsilon.ID && arc.Output.ID != LabelId.Epsilon.ID)
                     .GroupBy(arc => new Pair<int, int>(arc.Input.ID, arc.Output.ID));
 
@@ -68,6 +69,23 @@ namespace Common.FiniteStateAutomata
                 }
             }
             return s;
+        }
+
+        // An Other arc stands for each input its state has no arc for: copy it for each such input of the set.
+        IEnumerable<Arc> ExpandOther(IEnumerable<Arc> arcs, HashSet<int> inputs)
+        {
+            var own = new HashSet<int>(arcs.Select(a => a.Input.ID));
+            foreach (var arc in arcs)
+            {
+                yield return arc;
+                if (arc.Input.ID != LabelId.Other.ID) continue;
+                foreach (int i in inputs.Where(i => !own.Contains(i)))
+                {
+                    var input = new LabelId(i);
+                    var output = arc.Output.ID == LabelId.Other.ID ? OutputAlphabet.Reencode(input, InputAlphabet) : arc.Output;
+                    yield return new Arc() { Input = input, Output = output, Weight = arc.Weight, Target = arc.Target };
+                }
+            }
         }
 
         StateIdSet EpsilonClosure(StateIdSet stateIdSet)

@@ -28,6 +28,7 @@ namespace Common.LanguageModeling
         public ArpaLMSampler(string sFilename, int iSeed)
         {
             m_vocab = new Vocab();
+            m_vocab.Encode(""); // Vocab ids start at 0, the root node's: give unigram node i the id i
             m_random = new Random(iSeed);
             using (StreamReader sr = new StreamReader(sFilename))
             {

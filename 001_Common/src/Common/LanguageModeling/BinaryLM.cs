@@ -166,6 +166,8 @@ namespace Common.LanguageModeling
         {
         }
 
+        public void FlushVocabMap() { }
+
         String m_ContextId = "BinaryLm_CId";
         public String ContextId { get { return m_ContextId; } set { m_ContextId = value; } }
 

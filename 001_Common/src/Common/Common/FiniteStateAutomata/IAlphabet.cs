@@ -1,6 +1,8 @@
+using System;
+
 namespace Common.FiniteStateAutomata
 {
-    public struct LabelId
+    public struct LabelId : IComparable<LabelId>
     {
         public static readonly LabelId Epsilon = new LabelId(0);
         public static readonly LabelId Other = new LabelId(1);
@@ -14,6 +16,12 @@ namespace Common.FiniteStateAutomata
         public int ID
         {
             get { return m_id; }
+            set { m_id = value; }
+        }
+
+        public int CompareTo(LabelId other)
+        {
+            return m_id.CompareTo(other.m_id);
         }
 
         public override string ToString()

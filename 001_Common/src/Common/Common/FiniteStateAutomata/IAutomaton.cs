@@ -11,7 +11,7 @@ namespace Common.FiniteStateAutomata
             m_id = theId;
         }
 
-        public int ID { get { return m_id; } }
+        public int ID { get { return m_id; } set { m_id = value; } }
 
         public override string ToString()
         {

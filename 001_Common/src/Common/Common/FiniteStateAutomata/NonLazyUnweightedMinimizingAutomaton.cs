@@ -61,10 +61,12 @@ namespace Common.FiniteStateAutomata
             m_states.Add(newstate);
             newstate._final = curstate.Final;
             newstate._weight = curstate.FinalWeight;
+            // an arc to a dead state stays where a live Other arc would otherwise take its label
+            bool liveOther = curstate.Arcs.Any(a => a.Input.ID == LabelId.Other.ID && reachesAccept[p.ClassId(a.Target)]);
             foreach (var arc in curstate.Arcs)
             {
                 // check if this state does not reach a dead state
-                if (reachesAccept[p.ClassId(arc.Target)])
+                if (reachesAccept[p.ClassId(arc.Target)] || liveOther)
                 {
                     var target = Capture(ta, arc.Target, p, statemapping, reachesAccept);
                     newstate._arcs.Add(new Arc() { Input = arc.Input, Output = arc.Output, Target = target, Weight = arc.Weight });
@@ -90,8 +92,8 @@ namespace Common.FiniteStateAutomata
                     nonfinalStates.Add(stateId);
                 }
             }
-            p.Classes.Add(nonfinalStates);
-            p.Classes.Add(finalStates);
+            if (nonfinalStates.Count > 0) p.Classes.Add(nonfinalStates);
+            if (finalStates.Count > 0) p.Classes.Add(finalStates);
             return p;
         }
 

@@ -7,6 +7,11 @@ namespace Common.FiniteStateAutomata
     {
         IAutomaton _orig;
 
+        public NormalizeOtherAutomaton(IAutomaton orig)
+        {
+            _orig = orig;
+        }
+
         public IAlphabet InputAlphabet
         {
             get { return _orig.InputAlphabet; }
