@@ -43,19 +43,19 @@ namespace Common.DependencyParsing
 			public DigestedToken() { }
 			public DigestedToken(Sentence.Token t)
 			{
-				Word = t.Word.GetHashCode();
-				PartOfSpeech = t.PartOfSpeech.GetHashCode();
+				Word = DependencyLabeling.PreppedSentence.Hash(t.Word);
+				PartOfSpeech = DependencyLabeling.PreppedSentence.Hash(t.PartOfSpeech);
 			}
 
-			internal void SetToPre() { Stem = PartOfSpeech = Word = "<S>".GetHashCode(); }
-			internal void SetToRoot() { Stem = PartOfSpeech = Word = "__ROOT__".GetHashCode(); }
-			internal void SetToPost() { Stem = PartOfSpeech = Word = "</S>".GetHashCode(); }
+			internal void SetToPre() { Stem = PartOfSpeech = Word = DependencyLabeling.PreppedSentence.Hash("<S>"); }
+			internal void SetToRoot() { Stem = PartOfSpeech = Word = DependencyLabeling.PreppedSentence.Hash("__ROOT__"); }
+			internal void SetToPost() { Stem = PartOfSpeech = Word = DependencyLabeling.PreppedSentence.Hash("</S>"); }
 
 			internal void SetToToken(Sentence.Token t)
 			{
-				Word = t.Word.GetHashCode();
-				Stem = (t.Word.Length > 5 ? t.Word.Substring(0, 5) : t.Word).ToLowerInvariant().GetHashCode();
-				PartOfSpeech = t.PartOfSpeech.GetHashCode();
+				Word = DependencyLabeling.PreppedSentence.Hash(t.Word);
+				Stem = DependencyLabeling.PreppedSentence.Hash((t.Word.Length > 5 ? t.Word.Substring(0, 5) : t.Word).ToLowerInvariant());
+				PartOfSpeech = DependencyLabeling.PreppedSentence.Hash(t.PartOfSpeech);
 			}
 		}
 

@@ -12,6 +12,7 @@ namespace Common.CoReference
     public enum Animate
     {
         unk = 0,
+        NA = unk,
         anim = 1,
         nonanim = 2
     }
@@ -19,6 +20,7 @@ namespace Common.CoReference
     public enum Gender
     {
         unk = 0,
+        NA = unk,
         m = 1,
         f = 2,
         n = 3
@@ -27,6 +29,7 @@ namespace Common.CoReference
     public enum Number 
     {
         unk = 0,
+        NA = unk,
         pl = 1,
         sg = 2
     }

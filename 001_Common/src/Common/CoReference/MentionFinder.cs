@@ -8,6 +8,7 @@ using Common.Parsing;
 namespace Common.CoReference
 {
     using Nonterminal = ParseTree.Nonterminal;
+    using Terminal = ParseTree.Terminal;
 
     public class MentionFinder
     {

@@ -51,7 +51,7 @@ namespace Common.DependencyParsing.DependencyLabeling
             }
         }
 
-        private int Hash(string s)
+        internal static int Hash(string s)
         {
             uint h = 0;
             for (int i = 0; i < s.Length; i++)

@@ -523,11 +523,11 @@ namespace Common.Parsing.SplitMerge
 				// Write Nonterminal Mass
 				foreach (KeyValuePair<string, double> kvp in allWords)
                 {
-                    writer(string.Format("{0}\t{1}", kvp.Key, kvp.Value));
+                    writer(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}\t{1}", kvp.Key, kvp.Value));
                 }
                 foreach (KeyValuePair<string, double> kvp in lowWords)
                 {
-                    writer(string.Format("{0}\t{1}", kvp.Key, kvp.Value));
+                    writer(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}\t{1}", kvp.Key, kvp.Value));
                 }
 
 				// Write Grammar
@@ -555,7 +555,7 @@ namespace Common.Parsing.SplitMerge
 						sb.Append(ar.Right);
 					}
 					sb.Append(" ");
-					sb.Append(ar.Weight);
+					sb.Append(ar.Weight.ToString(System.Globalization.CultureInfo.InvariantCulture));
 					writer(sb.ToString());
 				}
 			

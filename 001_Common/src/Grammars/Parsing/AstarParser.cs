@@ -378,7 +378,7 @@ namespace Common.Parsing
             {
                 // special case: there is no child node associated with this edge
                 ParseTree.Terminal t = new ParseTree.Terminal();
-                t.Lex = n.Label;
+                t.Label = n.Label;
                 t.Lex = m_grammar.Vocab[rgiTerminals[iStart]];
                 n.Children.Add(t);
 

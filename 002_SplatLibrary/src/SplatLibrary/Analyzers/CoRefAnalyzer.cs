@@ -50,7 +50,7 @@ namespace Microsoft.Research.Nlp.Analyzers
             }
 
             var toks2 = new List<List<string>>();
-            var mentions = m_mentionFinder.GetMentions(parse, ref toks2);
+            var mentions = m_mentionFinder.GetMentions(parse, out toks2);
 
             var chains = m_Resolver.GetRefChains(mentions);
             foreach (var rchain in chains)

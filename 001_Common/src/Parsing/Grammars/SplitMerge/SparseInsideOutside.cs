@@ -1,6 +1,7 @@
 using System;
 using Common.Collections;
 using Common.Numeric;
+using Common.Text;
 
 namespace Common.Parsing.SplitMerge
 {

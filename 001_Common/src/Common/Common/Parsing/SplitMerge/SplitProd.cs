@@ -171,7 +171,7 @@ namespace Common.Parsing.SplitMerge
 			else sb.Append( " " );
 
 			sb.Append( "\t" );
-			sb.Append( Weight );
+			sb.Append( Weight.ToString( System.Globalization.CultureInfo.InvariantCulture ) );
 
 			return sb.ToString();
 		}

@@ -98,7 +98,7 @@ namespace Microsoft.Research.Nlp.Analyzers
         {
             public System.Collections.Generic.IEnumerable<Tuple<string, AnalysisName>> Analyses
             {
-                get { yield return Tuple.Create("en", name); }
+                get { yield return Tuple.Create("en", name); yield return Tuple.Create("en", scoresName); }
             }
 
             public IAnalyzer CreateAnalyzer(string language, string modelDir)
