@@ -3,7 +3,6 @@ namespace Common.Contract { }
 namespace Common.Extensions { }
 namespace Common.Xml { }
 namespace Common.BRARATIA.Text { }
-namespace Common.MachineLearning.OptimizationTools { }
 namespace Common.MachineTranslation.ITGAlign { }
 namespace Common.MT.PhraseExtraction.Hierarchical { }
 namespace Common.Probability { }

@@ -6,6 +6,7 @@ namespace Common.NamedEntityRecognition
         ORG = 1,
         LOC = 2,
         MISC = 3,
-        NONE = 4
+        NONE = 4,
+        OTHER = NONE
     }
 }

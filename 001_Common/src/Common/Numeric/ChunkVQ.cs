@@ -678,6 +678,8 @@ namespace Common.Numeric {
                 }
                 var = mdata;
             }
+            if (iStart <= iEnd && m_data[iStart] == m_data[iEnd])
+                var = 0; // one value repeated (m_data is sorted): its mean's rounding must not make it splittable
 
             if ((currLevel == stopLevel) || (var < ZEROVAR)) {
                 if (maxc >= 0) {

@@ -370,7 +370,7 @@ namespace Common.MachineLearning.ConditionalMarkovModel
                         for (var outcomei = 0; outcomei < outcome_dist.Length; ++outcomei)
                         {
                             var outcome = outcome_dist[outcomei];
-                            pscore[outcomei] = outcome_dist_cache[outcomei] + _data.Params[c.MarkovFeature + outcome * _data.TotalFeatures];
+                            pscore[outcomei] = outcome_dist_cache[outcomei] + (_data.Order > 1 ? _data.Params[c.MarkovFeature + outcome * _data.TotalFeatures] : 0.0);
                         }
 
                         // Normalize
@@ -428,7 +428,7 @@ namespace Common.MachineLearning.ConditionalMarkovModel
                         for (var outcomei = 0; outcomei < outcome_dist.Length; ++outcomei)
                         {
                             var outcome = outcome_dist[outcomei];
-                            pscore[outcomei] = outcome_dist_cache[outcomei] + _data.Params[c_i.MarkovFeature + outcome * _data.TotalFeatures];
+                            pscore[outcomei] = outcome_dist_cache[outcomei] + (_data.Order > 1 ? _data.Params[c_i.MarkovFeature + outcome * _data.TotalFeatures] : 0.0);
                         }
 
                         // Uniquify scores to remove constant terms

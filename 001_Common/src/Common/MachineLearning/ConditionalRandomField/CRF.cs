@@ -386,8 +386,8 @@ namespace Common.MachineLearning.ConditionalRandomField
                         }
                     }
 
-                    double[,] nodePosteriors = Utils.MakeMatrix(os.Count, this.outer.StateSpace.NumStates, 0);
-                    double[,] edgePosteriors = Utils.MakeMatrix(os.Count, this.outer.NumTransitions, 0);
+                    double[,] nodePosteriors = Utils.MakeMatrix(os.Count, this.outer.StateSpace.NumStates, 0.0);
+                    double[,] edgePosteriors = Utils.MakeMatrix(os.Count, this.outer.NumTransitions, 0.0);
 
                     double logPartition = this.fb.DoSequence(os.Count, logPotentials, nodePosteriors, edgePosteriors);
 

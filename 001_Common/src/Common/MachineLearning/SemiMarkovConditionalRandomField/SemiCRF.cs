@@ -90,13 +90,13 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
                 writer.WriteLine(_boolFeatures.Count);
                 for (int i = 0; i < _boolFeatures.Count; i++)
                 {
-                    writer.WriteLine(_boolFeatures[i] + "\t" + _weights[i]);
+                    writer.WriteLine(_boolFeatures[i] + "\t" + _weights[i].ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 writer.WriteLine(_realFeatures.Count);
                 for (int i = 0; i < _realFeatures.Count; i++)
                 {
-                    writer.WriteLine(_realFeatures[i] + "\t" + _weights[i + _boolFeatures.Count]);
+                    writer.WriteLine(_realFeatures[i] + "\t" + _weights[i + _boolFeatures.Count].ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -111,7 +111,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
                 {
                     string[] splitted = reader.ReadLine().Split("\t".ToCharArray());
                     _boolFeatures.Add(splitted[0]);
-                    boolWeights.Add(double.Parse(splitted[1]));
+                    boolWeights.Add(double.Parse(splitted[1], System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 int realCount = int.Parse(reader.ReadLine());

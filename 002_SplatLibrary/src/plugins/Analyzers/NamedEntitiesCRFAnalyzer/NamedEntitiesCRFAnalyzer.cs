@@ -33,7 +33,7 @@ namespace Microsoft.Research.Nlp.Analyzers
 
         public NamedEntitiesCRFAnalyzer(string modelDir)
         {
-            m_tagger = Serialization.Deserialize<NamedEntityTagger>(
+            m_tagger = Common.Utils.Serialization.Deserialize<NamedEntityTagger>(
                 Path.Combine(modelDir, "NER.model"));
         }
 

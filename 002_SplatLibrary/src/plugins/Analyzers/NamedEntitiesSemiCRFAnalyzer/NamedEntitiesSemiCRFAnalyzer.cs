@@ -13,7 +13,25 @@ namespace Microsoft.Research.Nlp.Analyzers
     {
         private SemiCRFNER m_tagger;
 
-        AnalysisName name = new AnalysisName("Named_Entities_Wiki","Wiki", "SemiCRF");
+        private static readonly AnalysisName name = new AnalysisName("Named_Entities_Wiki","Wiki", "SemiCRF");
+
+        [Export(typeof(IAnalyzerFactory))]
+        private class Factory : IAnalyzerFactory
+        {
+            public System.Collections.Generic.IEnumerable<System.Tuple<string, AnalysisName>> Analyses
+            {
+                get
+                {
+                    yield return System.Tuple.Create<string, AnalysisName>("en", NamedEntitiesSemiCRFAnalyzer.name);
+                }
+            }
+
+            public IAnalyzer CreateAnalyzer(string language, string modelDir)
+            {
+                return new NamedEntitiesSemiCRFAnalyzer(Path.Combine(modelDir, "SemiCRFNER"));
+            }
+        }
+
         private string m_lang;
         public NamedEntitiesSemiCRFAnalyzer(string modelDir)
         {
@@ -46,6 +64,7 @@ namespace Microsoft.Research.Nlp.Analyzers
 
                 foreach (var chunk in m_tagger.ExtractNamedEntityChunks(tokens))
                 {
+                    if (chunk.Third == "O") continue;
                     current = new Tokenization.TokenInfo();
                     var tokenInfo = sentence.Tokens[chunk.First];
                     current.Offset = tokenInfo.Offset;
