@@ -35,7 +35,7 @@ namespace Common.MT.PhraseExtraction {
 				Target[i] = new Range<int>();
 			}
 			foreach (WordAlignedPair.Association assoc in wap.Associations) {
-				if (assoc.Type != WordAlignedPair.Association.AssociationType.Align)
+				if (assoc.Type != WordAlignedPair.Association.AscType.Align)
 					continue;
 				if (assoc.Source == -1 || assoc.Target == -1)
 					continue;

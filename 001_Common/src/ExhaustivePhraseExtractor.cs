@@ -20,7 +20,7 @@ namespace Common.MT.PhraseExtraction {
 							bool sourceAtStart = false, sourceAtEnd = false;
 							bool targetAtStart = false, targetAtEnd = false;
 							foreach (WordAlignedPair.Association assoc in a.Associations) {
-								if (assoc.Type != WordAlignedPair.Association.AssociationType.Align) {
+								if (assoc.Type != WordAlignedPair.Association.AscType.Align) {
 									continue;
 								}
 								if (assoc.Source == -1 || assoc.Target == -1) {

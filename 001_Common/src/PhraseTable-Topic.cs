@@ -182,7 +182,7 @@ namespace Common.MT.PhraseExtraction {
 		private string GetAlign(WordAlignedPair a, PhraseBound pb) {
 			List<Pair<int, int>> lAligns = new List<Pair<int, int>>();
 			foreach (WordAlignedPair.Association assoc in a.Associations) {
-				if (assoc.Type != WordAlignedPair.Association.AssociationType.Align) {
+				if (assoc.Type != WordAlignedPair.Association.AscType.Align) {
 					continue;
 				}
 				if (assoc.Source >= pb.Source.First &&

@@ -14,7 +14,7 @@ namespace Microsoft.MT
 
         public static TranslationErrorType GetErrorType(TranslationErrorCode errorCode)
         {
-            if (errorCode == TranslationErrorCode.Ok)
+            if (errorCode == TranslationErrorCode.TranslationOk)
             {
                 return TranslationErrorType.Ok;
             }

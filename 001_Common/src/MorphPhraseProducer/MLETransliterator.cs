@@ -205,7 +205,6 @@ namespace Common.Morph
             Logger.WriteLine("\tC={0}\tMax#Ops", m_iMaxNumOpsInComp);
             Logger.WriteLine("\tO={0}\tMinFreqForOps", m_iDiscardOpsLeq);
             Logger.WriteLine("\tL={0}\tMinFreqForEnuWords", m_iMinTargetLexFreq);
-            Logger.WriteLine("\tN={0}\tCharNGramOrder",m_iNgramLength);
             Logger.WriteLine();
 
             m_vocab = new Vocab();
@@ -214,6 +213,7 @@ namespace Common.Morph
             m_features = new MLE_Handler(w, m_vocab);
             m_features.MTFeats = true;
             m_iNgramLength = m_features.TgtGramSize;
+            Logger.WriteLine("\tN={0}\tCharNGramOrder",m_iNgramLength);
 
             m_ttable = m_features.GenerateTTable();
             m_decoder = new MonoDecoder(m_iMaxPhraseLen, m_ttable, m_features, m_iBeamSize, m_vocab);

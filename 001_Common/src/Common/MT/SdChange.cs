@@ -30,7 +30,7 @@ namespace Common.MT
       get
       {
         int start = 0;
-        if (Path.IsPathRooted(to_file)) start = to_file.IndexOf('\\', 2); // if it has a root, skip the drive
+        if (Path.IsPathRooted(to_file)) start = Math.Max(0, to_file.IndexOf('\\', 2)); // if it has a root, skip the drive
         return to_file.Substring(start);
       }
     }

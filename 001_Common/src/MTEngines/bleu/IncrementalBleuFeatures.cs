@@ -185,7 +185,7 @@ namespace Common.MT.BLEU
                 // Check to see if we have an l-gram occurrence matching the last l tokens
                 idNext = m_reftrie.Walk(idNext, m_cbiTokens[cTokens - l]);
 
-                if (idNext == m_reftrie.Nil) break;     // not found: not found for longer ones either!
+                if (idNext == m_reftrie.Nil) continue;  // not found: not found for longer ones either!
 
                 if (m_rgiCountsAvail[idNext] > 0)
                 {

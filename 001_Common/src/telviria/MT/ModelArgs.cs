@@ -93,6 +93,7 @@ namespace Common.MT
 					{
 						OtherModels.Add(rgs[1]);
 					}
+					m_input_lines[iInputLine] = line; // keep the key with the line, for ToArgs
 				}
             }
         }

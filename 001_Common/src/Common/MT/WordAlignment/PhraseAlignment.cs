@@ -39,7 +39,7 @@ namespace Common.MT.WordAlignment
             // use a union-find data structure to compute a phrasal clustering of the tokens.
             DisjointSetForest dsf = new DisjointSetForest(cSrc + cTgt);
             foreach (WordAlignedPair.Association assoc in wap.Associations) {
-                if (assoc.Type == WordAlignedPair.AssociationType.Sure &&
+                if (assoc.Type == WordAlignedPair.AssociationType.Bidi &&
                     assoc.Source != -1 && assoc.Target != -1) {
                     dsf.Union(assoc.Source, assoc.Target + cSrc);
                 }

@@ -64,7 +64,7 @@ namespace Common.MT.WordAlignment
             }
 
             int k = 0;
-            foreach (SentPair c in asd)
+            foreach (SentPair c in asd = asd.ToList())
             {
                 k++;
             }

@@ -279,7 +279,7 @@ namespace Common.MT.TreeletExtraction
             }
             public void AddToGroup(TreeletPair t, TreeletPruner pruner)
             {
-                if (t.Count2 != 0 && pruner.SingletonCheckKeep(t))
+                if (t.JointCount != 0 && pruner.SingletonCheckKeep(t))
                     listTreeletPairs.Add(t);
 
                 Count1 += t.JointCount;

@@ -230,7 +230,7 @@ namespace Common.MT.WordAlignment
             m_params = rp.Minimize(new LogGaussianPriorWrapper(ds, 1.0), .001, m_params);
 
             int cBins = ds.BinaryFeatures;
-            foreach (var g in FeaturizedTTable.Range(0, ds.BinaryFeatures).Select(i => new KeyValuePair<string, double>(m_binFeatVocab[i], m_params[i])).GroupBy(kvp => FeaturizedTTable.BeforeEqual(kvp.Key)))
+            foreach (var g in FeaturizedTTable.Range(0, ds.BinaryFeatures, 1).Select(i => new KeyValuePair<string, double>(m_binFeatVocab[i], m_params[i])).GroupBy(kvp => FeaturizedTTable.BeforeEqual(kvp.Key)))
             {
                 foreach (var kvp in g.OrderByDescending(kvp => Math.Abs(kvp.Value)).Take(20))
                     Console.WriteLine("{0:0.0000}\t{1}", kvp.Value, kvp.Key);

@@ -228,6 +228,14 @@ namespace Common.MT.WordAlignment
             Backward = 2
         }
 
+        /// <summary>
+        /// Point (link) types under the name DiscPhraseExtractor and DryadWordPair use: a point is a Bidi link
+        /// </summary>
+        public static class PointType
+        {
+            public const AssociationType point = AssociationType.Bidi;
+        }
+
 
         /// <summary>
         /// This inner class represents a single word association
@@ -235,6 +243,14 @@ namespace Common.MT.WordAlignment
         [Serializable]
         public class Association : System.IComparable<Association>, System.IComparable
         {
+            /// <summary>
+            /// Association types under the names the phrase extractors use: Align is a Bidi link
+            /// </summary>
+            public static class AscType
+            {
+                public const AssociationType Align = AssociationType.Bidi;
+            }
+
             private int m_iStorage;
             /// <summary>
             /// Position in the source sentence
