@@ -104,7 +104,7 @@ namespace Common.MT.PhraseExtraction {
 			foreach (Pair<string, int> entry in CountEnum<String>.E(FileEnum.GetLines(sPhrasePairSorted))) {
 				if (ppi == null) {
 					ppi = new WeightedPhrasePairInfo(entry.First, (int)entry.Second);
-				} else if (!ppi.UpdateThisPhrase(entry.First, entry.Second)) {
+				} else if (!ppi.UpdateThisPhrase(entry.First, new WeightedPhrasePairInfo(entry.First, entry.Second).Counts)) {
 					yield return ppi;
 					ppi = new WeightedPhrasePairInfo(entry.First, (int)entry.Second);
 				}
@@ -126,6 +126,9 @@ namespace Common.MT.PhraseExtraction {
 				SourceWords       = SourcePhrase.Split(' ');
 				TargetWords       = TargetPhrase.Split(' ');
 				Counts = getFloatVector(rgs[2]);
+				for (int i = 0; i < Counts.Length; i++) {
+					Counts[i] *= iCount;
+				}
 			}
 
 			public bool UpdateThisPhrase(string s, float[] iCounts) {

@@ -25,8 +25,8 @@ namespace Common.MT.PhraseExtraction {
 					}
 					foreach (string s2 in rgs[5].Split(' ')) {
 						string[] rgs2 = s2.Split(':');
-						int iMsd = int.Parse(rgs2[0]);
-						int iCount = int.Parse(rgs2[1], System.Globalization.CultureInfo.InvariantCulture);
+						int iMsd = int.Parse(rgs2[1]);
+						int iCount = int.Parse(rgs2[0], System.Globalization.CultureInfo.InvariantCulture);
 						mapStart[Text.WhitespaceTokenize.TokenCount(rgs[1])][iMsd] += iCount;
 					}
 				}

@@ -528,13 +528,14 @@ namespace ElnoRo
             for (int i = 0; i < gv.NumThread; i++)
             {
                 caller[i] = new ExtractRuleDelegate(AsyncDecode);
-                ar[i] = caller[i].BeginInvoke(i, srcFile, trgFile, aliFile, null, null);
+                int id = i;
+                ar[i] = System.Threading.Tasks.Task.Run(() => caller[id](id, srcFile, trgFile, aliFile));
             }
 
             for (int i = 0; i < gv.NumThread; i++)
             {
                 ar[i].AsyncWaitHandle.WaitOne();
-                caller[i].EndInvoke(ar[i]);
+                ((System.Threading.Tasks.Task)ar[i]).Wait();
             }
 
             //Collect all extracted rule files and merge and sort the all

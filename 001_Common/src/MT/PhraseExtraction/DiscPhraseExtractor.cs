@@ -364,7 +364,7 @@ namespace Common.MT.DiscPhrases
       {
         if (a.Type == WordAlignedPair.PointType.point &&
           a.Source >= ps.Src.Min() && a.Target >= ps.Tgt.Min() &&
-          a.Source < ps.Src.Max() && a.Target < ps.Tgt.Max())
+          a.Source <= ps.Src.Max() && a.Target <= ps.Tgt.Max())
         {
           plAlignments.Add(new Pair<int, int>(a.Source - ps.Src.Min(),
             a.Target - ps.Tgt.Min()));

@@ -112,6 +112,8 @@ namespace BelviNex
             for (int i = 0; i < srs.Length; i++)
             {
                 bufferContentStr = srs[i].ReadLine();
+                if (bufferContentStr == null)
+                    continue;
                 if (keyFileIdMapping.ContainsKey(bufferContentStr))
                 {
                     keyFileIdMapping[bufferContentStr].Add(i);

@@ -66,7 +66,9 @@ namespace Common.MT.PhraseExtraction
     public enum PhraseEdge
     {
         bottom = 0,
-        top = 1
+        top = 1,
+        Ending = bottom,
+        Starting = top
     }
 
     public enum equal_wt_pruning

@@ -154,7 +154,7 @@ namespace Common.MT.PhraseExtraction
 
             int IComparable<SimplePhraseEntry>.CompareTo(SimplePhraseEntry other)
             {
-                return -score.CompareTo(other.score);
+                return score.CompareTo(other.score);
             }
 
             #endregion

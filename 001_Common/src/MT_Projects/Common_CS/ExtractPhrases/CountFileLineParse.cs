@@ -40,7 +40,7 @@ namespace Common.MT.PhraseExtraction
 
             if (bDone)
             {
-                Logger.WriteLine("ContextID:{0}\tWARNING: Failed to parse: {1}", sPhrasePair);
+                Logger.WriteLine("WARNING: Failed to parse: {0}", sPhrasePair);
                 throw new Exception("Failed to parse: " + sPhrasePair);
             }
 

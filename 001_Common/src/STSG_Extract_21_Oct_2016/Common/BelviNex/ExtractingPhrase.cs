@@ -728,12 +728,13 @@ namespace BelviNex
             for (int i = 0; i < gv.NumThread; i++)
             {
                 extractPhr[i] = new ExtractPhrDelegate(AsyncDecode);
-                rphr[i] = extractPhr[i].BeginInvoke(i, null, null);
+                int id = i;
+                rphr[i] = System.Threading.Tasks.Task.Run(() => extractPhr[id](id));
             }
             for (int i = 0; i < gv.NumThread; i++)
             {
                 rphr[i].AsyncWaitHandle.WaitOne();
-                extractPhr[i].EndInvoke(rphr[i]);
+                ((System.Threading.Tasks.Task)rphr[i]).Wait();
             }
 
   
