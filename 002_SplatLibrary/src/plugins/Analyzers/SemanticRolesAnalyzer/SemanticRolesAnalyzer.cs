@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
+using Common;
 using Common.Utils;
 using Common.Text;
 using SemanticRoleLabeler;
