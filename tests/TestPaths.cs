@@ -8,12 +8,14 @@ using System.Runtime.CompilerServices;
 namespace Tests
 {
     /// <summary>
-    /// The repo's SPLAT model folder, and whether this run remakes the committed models from their training files
+    /// The repo's SPLAT model folder and stand-in folder, and whether this run remakes the committed models from their training files
     /// (SPLAT_REMAKE_MODELS=1; see the README).
     /// </summary>
     static class TestPaths
     {
         public static string ModelDir { get { return Path.GetFullPath(Path.Combine(TestsDir(), "..", "002_SplatLibrary", "models")); } }
+
+        public static string StubsDir { get { return Path.GetFullPath(Path.Combine(TestsDir(), "..", "stubs")); } }
 
         public static bool RemakeModels { get { return Environment.GetEnvironmentVariable("SPLAT_REMAKE_MODELS") == "1"; } }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using Common.MT;
 using Xunit;
 
@@ -102,7 +101,7 @@ namespace Tests.Foundation3
             // Modelserver moves to its exe folder while it starts the server: use the current one.
             string exedir = Directory.GetCurrentDirectory();
             string exe = Path.Combine(exedir, "modelserver.exe");
-            File.Copy(Path.Combine(StubsDir(), "modelserver.py"), exe, true);
+            File.Copy(Path.Combine(TestPaths.StubsDir, "modelserver.py"), exe, true);
             File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             string model = Touch(Path.Combine(m_dir, "deu.lm"), "model");
             try
@@ -123,9 +122,5 @@ namespace Tests.Foundation3
             }
         }
 
-        static string StubsDir([CallerFilePath] string here = null)
-        {
-            return Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs");
-        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Common.IO;
 using Common.MT.PhraseExtraction;
@@ -92,17 +91,13 @@ namespace Tests.PhraseExtraction
             return a.Select(x => Math.Round(x, 4)).ToArray();
         }
 
-        static string StubsDir([CallerFilePath] string here = null)
-        {
-            return Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs");
-        }
 
         [Fact]
         public void WeightedPhraseTableBuilderScoresEachTopicThroughTheSortStandIn()
         {
             // Shell.Run finds asort.exe in the current directory: the stand-in is installed there under that name
             string exe = Path.Combine(Directory.GetCurrentDirectory(), "asort.exe");
-            File.Copy(Path.Combine(StubsDir(), "asort.py"), exe, true);
+            File.Copy(Path.Combine(TestPaths.StubsDir, "asort.py"), exe, true);
             File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             string align = m_c.Write("corpus.align", PhraseCorpus.Corpus);
             // the second pair is half topic 0, half topic 1; the others are topic 0

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Common.Collections;
 using Common.Indexing;
@@ -101,7 +100,7 @@ namespace Tests.Text
         [Fact]
         public void ContentWordsAndBaseFormsComeFromTheHost()
         {
-            var host = HostFactory.CreateHost(ModelDir());
+            var host = HostFactory.CreateHost(TestPaths.ModelDir);
             var bag = host.CreateAnalysis("en", "The teacher quickly ran home. Zorblax saw the children's happiness!");
             var content = StringSerialization.Deserialize<List<List<string>>>(bag.Demand(new AnalysisName("ContentWords")));
             Assert.Equal(new[] { "teacher quickly ran home", "Zorblax saw children happiness" }, content.Select(s => string.Join(" ", s)));
@@ -109,9 +108,5 @@ namespace Tests.Text
             Assert.Equal(new[] { "0-the 1-teach 2-quick 3-run 4-home 5-.", "0-zorblax 1-see 1-saw 2-the 3-child 4-'s 5-happy 6-!" }, bases.Select(s => string.Join(" ", s)));
         }
 
-        static string ModelDir([CallerFilePath] string here = null)
-        {
-            return Path.Combine(Path.GetDirectoryName(here), "..", "..", "002_SplatLibrary", "models");
-        }
     }
 }
