@@ -121,6 +121,9 @@ namespace Tests.Automata
             Assert.Equal("cxyxy", Apply(g, "cabab"));
             Assert.Equal("axyb", Apply(g, "aabb"));
             Assert.Equal("ba", Apply(g, "ba"));
+            var shorter = Operations.GlobalReplace("ab", "x");
+            Assert.Equal("cxcx", Apply(shorter, "cabcab"));
+            Assert.Equal("x", Apply(shorter, "ab"));
             var g1 = Operations.GlobalReplace("a", "x");
             Assert.Equal("bxb", Apply(g1, "bab"));
             Assert.Null(Apply(g1.Compose(Str("bab")), "bab"));   // "a" is never copied

@@ -53,6 +53,11 @@ namespace Tests.Text
             const string spaced = "Don't  stop [now]!";
             var mapped = TreebankToker.AdjustTokenRangeWithBackMapping(spaced, new[] { "Do", "n't", "stop", "-LSB-", "now", "-RSB-", "!" });
             Assert.Equal(new[] { "Do", "n't", "stop", "[", "now", "]", "!" }, mapped.Select(t => Span(spaced, t.OriginalSpan)));
+
+            Assert.Equal("they 'll", TreebankToker.TokenizeWord("they'll", true));
+            var pointed = TreebankToker.TokenizeWithTokenPointers("I can't go.");
+            Assert.Equal(new[] { "I", "ca", "n't", "go", "." }, pointed.Select(t => t.LexicalItem));
+            Assert.Equal(new[] { 0, 1, 1, 2, 2 }, pointed.Select(t => t.OriginalToken));
         }
 
         [Fact]

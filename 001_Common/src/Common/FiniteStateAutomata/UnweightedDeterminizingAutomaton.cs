@@ -49,7 +49,7 @@ namespace Common.FiniteStateAutomata
 
                 var inputs = new HashSet<int>(oldStates.SelectMany(s2 => s2.Arcs).Select(a => a.Input.ID).Where(i => i != LabelId.Epsilon.ID && i != LabelId.Other.ID));
                 var oldArcs = oldStates.SelectMany(s2 => ExpandOther(s2.Arcs, inputs))
-                    .Where(arc => arc.Input.ID != LabelId.Epsilon.ID && arc.Output.ID != LabelId.Epsilon.ID)
+                    .Where(arc => arc.Input.ID != LabelId.Epsilon.ID || arc.Output.ID != LabelId.Epsilon.ID)
                     .GroupBy(arc => new Pair<int, int>(arc.Input.ID, arc.Output.ID));
 
                 foreach (var arcs in oldArcs)

@@ -128,7 +128,7 @@ namespace Common.Text
             sLine = rApos1.Replace(sLine, "$1 ' ");
             sLine = rApos2.Replace(sLine, " '$1 ");
             foreach (Regex re in rContr1)
-                sLine = re.Replace(sLine, "$1 ");
+                sLine = re.Replace(sLine, " $1 ");
             foreach(Regex re in rContr2)
                 sLine = re.Replace(sLine, " $1 $2 ");
             foreach (Regex re in rContr3)
