@@ -1,9 +1,11 @@
 /* Stand-in for NgramLMAPI.dll, the native n-gram language model library that Common.LanguageModeling.BinaryLM calls:
    NewLM(order), OpenLM(lm, file, vocab), GetProb(lm, ids, n), GetOrder(lm), DeleteLM(lm). The model file is a plain
    ARPA file (\data\, "ngram k=count" lines, \k-grams: sections of "log10p w1 .. wk [log10backoff]" lines, \end\).
-   BinaryLM passes no vocabulary file: a word's id is its place in the \1-grams: section (from 0), so the vocabulary
-   file BinaryLM reads (Vocab.Read: one word a line, the line number its id) lists the 1-grams in the ARPA file's
-   order. GetProb answers the back-off probability (not its log) of the last id given the ids before it. */
+   BinaryLM passes no vocabulary file and maps a word it doesn't know to id 0: id 0 is the unknown word (the file's
+   <unk> 1-gram where it has one, else it gets the floor, 1e-99, with no back-off), and the other words' ids are their
+   places in the \1-grams: section from 1. So the vocabulary file BinaryLM reads (Vocab.Read: one word a line, the
+   line number its id) holds <unk> first, then the other 1-grams in the ARPA file's order. GetProb answers the back-off
+   probability (not its log) of the last id given the ids before it. */
 #include <math.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -52,6 +54,16 @@ static int find_word(LM *lm, const char *w)
     return -1;
 }
 
+static int add_word(LM *lm, const char *w)
+{
+    unsigned h = hash_word(w) & (lm->size - 1);
+    while (lm->wordTable[h])
+        h = (h + 1) & (lm->size - 1);
+    lm->words[lm->nwords] = strdup(w);
+    lm->wordTable[h] = ++lm->nwords;
+    return lm->nwords - 1;
+}
+
 static NGram *find_gram(LM *lm, const int *ids, int n)
 {
     for (unsigned k = hash_ids(ids, n) & (lm->size - 1); lm->gramTable[k]; k = (k + 1) & (lm->size - 1))
@@ -88,6 +100,7 @@ void OpenLM(void *p, const char *lmName, const char *vocabName)
     lm->grams = calloc(total + 1, sizeof(NGram));
     lm->wordTable = calloc(lm->size, sizeof(int));
     lm->gramTable = calloc(lm->size, sizeof(int));
+    add_word(lm, "<unk>");
     n = 1;
     while (fgets(line, sizeof line, f) && strncmp(line, "\\end\\", 5) != 0)
     {
@@ -108,14 +121,7 @@ void OpenLM(void *p, const char *lmName, const char *vocabName)
         {
             int id = find_word(lm, field[i + 1]);
             if (id < 0 && n == 1)
-            {
-                unsigned h = hash_word(field[1]) & (lm->size - 1);
-                while (lm->wordTable[h])
-                    h = (h + 1) & (lm->size - 1);
-                lm->words[lm->nwords] = strdup(field[1]);
-                lm->wordTable[h] = ++lm->nwords;
-                id = lm->nwords - 1;
-            }
+                id = add_word(lm, field[1]);
             g->ids[i] = id;
         }
         unsigned h = hash_ids(g->ids, n) & (lm->size - 1);
@@ -132,7 +138,7 @@ static double logprob(LM *lm, const int *ids, int n)
     NGram *g = find_gram(lm, ids, n), *context;
     if (g)
         return g->logp;
-    if (n == 1)
+    if (n == 1 || (ids[n - 1] == 0 && !find_gram(lm, ids + n - 1, 1)))
         return -99;
     context = find_gram(lm, ids, n - 1);
     return (context ? context->backoff : 0) + logprob(lm, ids + 1, n - 1);

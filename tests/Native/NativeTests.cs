@@ -60,15 +60,15 @@ namespace Tests.Native
                 var trainer = new LanguageModel(new Vocab(), 3);
                 trainer.Train(new[] { "the dog ran", "the cat ran", "a dog sat", "the dog sat down" }.Select(s => s.Split(' ')));
                 trainer.ToArpa(arpaFile);
-                // the vocabulary: the 1-grams in the ARPA file's order
-                File.WriteAllLines(vocabFile, File.ReadLines(arpaFile).SkipWhile(l => l != "\\1-grams:").Skip(1)
-                    .TakeWhile(l => l.Trim() != "").Select(l => l.Split('\t')[1]));
+                // the vocabulary: the unknown word (id 0), then the 1-grams in the ARPA file's order
+                File.WriteAllLines(vocabFile, new[] { "<unk>" }.Concat(File.ReadLines(arpaFile).SkipWhile(l => l != "\\1-grams:").Skip(1)
+                    .TakeWhile(l => l.Trim() != "").Select(l => l.Split('\t')[1])));
                 var arpa = new ArpaLM(arpaFile);
                 using (var binary = new BinaryLM(arpaFile, 3, vocabFile))
                 {
                     Assert.Equal(3, binary.NGramOrder);
-                    // known trigram, backed-off trigram, unigram, a query longer than the order
-                    foreach (string q in new[] { "the dog ran", "a cat ran", "down", "<s> the dog sat" })
+                    // known trigram, backed-off trigram, unigram, a query longer than the order, an unknown word (the floor)
+                    foreach (string q in new[] { "the dog ran", "a cat ran", "down", "<s> the dog sat", "the zebra" })
                         Assert.Equal(arpa.NGramLogprob(VocabUtils.TokenizeToArray(q, arpa.Vocab)), binary.NGramLogprob(q.Split(' ')), 5);
                     Assert.Equal(binary.NGramLogprob(new[] { "the", "dog", "sat" }) + binary.NGramLogprob(new[] { "dog", "sat", "down" }),
                         binary.GetNGramLogprob(new[] { "the", "dog", "sat", "down" }), 9);
