@@ -33,7 +33,9 @@ namespace Microsoft.SolverFoundation.Solvers
                 int[] order = Enumerable.Range(0, n + 1).OrderBy(i => y[i]).ToArray();
                 p = order.Select(i => p[i]).ToArray();
                 y = order.Select(i => y[i]).ToArray();
-                if (Math.Abs(y[n] - y[0]) <= 1e-12 * (Math.Abs(y[0]) + 1e-12))
+                // converged: equal values, and the simplex has shrunk to a point
+                if (Math.Abs(y[n] - y[0]) <= 1e-12 * (Math.Abs(y[0]) + 1e-12)
+                    && p.All(q => q.Zip(p[0], (a, b) => Math.Abs(a - b)).Max() <= 1e-9 * (p[0].Max(Math.Abs) + 1)))
                 {
                     break;
                 }

@@ -81,6 +81,20 @@ namespace Tests.Foundation3
             Assert.Equal(3, pv.Point[0], 4);
             Assert.Equal(-1, pv.Point[1], 4);
             Assert.True(pv.Value < 1e-8);
+
+            // f(0.9) = f(1.1) on the way: equal values alone don't end the search
+            pv = new MSFDownhillSimplex().Minimize(new Point(new double[] { 0 }), 1.0, new Parabola());
+            Assert.Equal(1, pv.Point[0], 4);
+            Assert.Equal(5, pv.Value, 8);
+        }
+
+        // f(x) = (x0 - 1)^2 + 5
+        class Parabola : IFunction
+        {
+            public double Evaluate(List<double> x)
+            {
+                return (x[0] - 1) * (x[0] - 1) + 5;
+            }
         }
     }
 }
