@@ -88,6 +88,11 @@ namespace Tests.Foundation2
             Assert.Equal(3, d.Count);
             Write(F("bad.txt"), "one\t1\textra");
             Assert.Throws<Exception>(() => FileMisc.LoadDict(F("bad.txt")));
+
+            // the latest version, whatever the case of the names on disk
+            File.WriteAllText(F("ENG.DEU.lm.1.bin"), "");
+            File.WriteAllText(F("ENG.DEU.lm.4.bin"), "");
+            Assert.Equal(F("ENG.DEU.lm.4.bin"), FileMisc.FindLatestVersion(m_dir, "ENG.DEU.lm.1.bin", "deu"));
         }
 
         [Fact]

@@ -62,8 +62,8 @@ namespace Tests.Foundation3
         [Fact]
         public void ModelFileListsTheSystemsAndIniFilesOfTheShare()
         {
-            // The share's UNC name is an ordinary folder name here, under the current directory.
-            string version = Path.Combine(ModelFile.pkgSGpath, "v1");
+            // The share's UNC name is an ordinary folder name here, under the current directory; names keep their case.
+            string version = Path.Combine(ModelFile.pkgSGpath, "V1");
             try
             {
                 string eng = Path.Combine(version, "eng_deu_general", "2015_01_02_03h_04m_05s");
@@ -73,11 +73,11 @@ namespace Tests.Foundation3
                 Touch(Path.Combine(eng, "train.log"), @"from \\build-data.example\Builds\Builds\torvetor\main\official\1234.5\retail\amd64" + "\n");
                 string fra = Path.Combine(version, "fra_deu_general", "2016_01_02_03h_04m_05s");
                 Touch(Path.Combine(fra, "configs", "fra-deu-general.projectconfig"));
-                Touch(Path.Combine(fra, "final", "fra.deu.general.noninteractive.cmn"));
+                Touch(Path.Combine(fra, "final", "FRA.DEU.General.noninteractive.cmn"));
                 Touch(Path.Combine(fra, "final", "fra.deu.mapping.bin"));
                 Directory.CreateDirectory(Path.Combine(version, "eng_deu_legal", "2015_01_02_03h_04m_05s"));
 
-                List<SystemId> systems = ModelFile.FindAllSystems(true, "v1", ModelFile.pkgSGpath).OrderBy(s => s.Source).ToList();
+                List<SystemId> systems = ModelFile.FindAllSystems(true, "V1", ModelFile.pkgSGpath).OrderBy(s => s.Source).ToList();
                 Assert.Equal(new[] { "eng", "fra" }, systems.Select(s => s.Source));
                 Assert.Equal("main", systems[0].Branch);
                 Assert.Equal("1234.5", systems[0].Build);
@@ -87,7 +87,7 @@ namespace Tests.Foundation3
                 Assert.Equal(AModel.EngineType.phrasal, inis[0].Item1);
                 Assert.Equal("eng.deu.general.decoder.config", inis[0].Item2.Basename);
                 Assert.Equal(AModel.EngineType.treelet, inis[1].Item1);
-                Assert.Equal("fra.deu.general.noninteractive.cmn", inis[1].Item2.Basename);
+                Assert.Equal("FRA.DEU.General.noninteractive.cmn", inis[1].Item2.Basename);
             }
             finally
             {

@@ -80,7 +80,7 @@ namespace Tests.MT
             Assert.Equal("2012_02_24", id.Date);
             Assert.Equal("enu_deu_general", id.x_y_domain);
 
-            string local = m_c.F("local"), sg = m_c.F("sg");
+            string local = m_c.F("Models"), sg = m_c.F("Share");
             Directory.CreateDirectory(local);
             Directory.CreateDirectory(Path.Combine(sg, "mappingtables"));
             Directory.CreateDirectory(Path.Combine(sg, "enu_deu"));

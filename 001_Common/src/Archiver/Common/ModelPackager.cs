@@ -34,36 +34,36 @@ namespace Common.MT
         {
             get
             {
-                return Path.Combine(sgLocation, Basename);
+                return Path.Combine(sgLocation, Basename.ToLower());
             }
         }
         public ModelFile(SystemId id, string fullname)
         {
             SysId = id;
-            fullname = fullname.ToLower();
             Basename = Path.GetFileName(fullname);
+            string name = Basename.ToLower();
             InFolder = Path.GetDirectoryName(fullname);
             Filesize = new FileInfo(fullname).Length;
             string inif = string.Format("{0}.{1}.{2}.decoder.config", id.Source, id.Target, id.Domain);
             string nif = string.Format("{0}.{1}.{2}.noninteractive.cmn", id.Source, id.Target, id.Domain);
-            IsIni = (Basename == inif || Basename == nif);
+            IsIni = (name == inif || name == nif);
             if (IsIni)
             {
                 bIncluded = true;
             }
 
             sgLocation = id.x_y;
-            if (Basename.Contains("mapping") || Basename.Contains("phrases"))
+            if (name.Contains("mapping") || name.Contains("phrases"))
             {
                 sgLocation = id.mapping;
                 bIncluded = true;
             }
-            else if (Path.GetExtension(Basename) == ".mmtcm64")
+            else if (Path.GetExtension(name) == ".mmtcm64")
             {
                 sgLocation = id.truecase;
                 bIncluded = true;
             }
-            else if (Basename.Contains(".target"))
+            else if (name.Contains(".target"))
             {
                 sgLocation = id.y;
                 bIncluded = true;
@@ -73,7 +73,7 @@ namespace Common.MT
             {
                 for (int i = 0; i < suffix.Length; i++)
                 {
-                    if (Basename.EndsWith(suffix[i]))
+                    if (name.EndsWith(suffix[i]))
                     {
                         bIncluded = true;
                         break;
@@ -84,7 +84,7 @@ namespace Common.MT
             {
                 for (int i = 0; i < substring.Length; i++)
                 {
-                    if (Basename.Contains(substring[i]))
+                    if (name.Contains(substring[i]))
                     {
                         bIncluded = true;
                         break;
@@ -95,10 +95,10 @@ namespace Common.MT
 
         public bool FileIdentical(ModelFile other)
         {
-            if (Basename.EndsWith(".filters") && other.Basename.EndsWith(".filters"))
+            if (Basename.ToLower().EndsWith(".filters") && other.Basename.ToLower().EndsWith(".filters"))
                 return true;
 
-            if (Basename.EndsWith(".lambdas.cmn") && other.Basename.EndsWith(".lambdas.cmn"))
+            if (Basename.ToLower().EndsWith(".lambdas.cmn") && other.Basename.ToLower().EndsWith(".lambdas.cmn"))
             {
                 List<string> first = new List<string>();
                 foreach (string line in File.ReadAllLines(Path.Combine(InFolder, Basename)))
@@ -159,9 +159,9 @@ namespace Common.MT
                 {
                     if (mfile.IsIni)
                         iniFile = mfile;
-                    if (mfile.Basename.Contains("mapping"))
+                    if (mfile.Basename.ToLower().Contains("mapping"))
                         engine = AModel.EngineType.treelet;
-                    else if (mfile.Basename.Contains("rules"))
+                    else if (mfile.Basename.ToLower().Contains("rules"))
                         engine = AModel.EngineType.hiero;
                 }
                 Tuple<AModel.EngineType, ModelFile> engineurma = new Tuple<AModel.EngineType, ModelFile>(engine, iniFile);
@@ -171,7 +171,7 @@ namespace Common.MT
         }
         private static List<ModelFile> FindModelFiles(SystemId sysId)
         {
-            var allModelFiles = new Dictionary<string, ModelFile>();
+            var allModelFiles = new Dictionary<string, ModelFile>(StringComparer.OrdinalIgnoreCase);
             string projectconfig = Path.Combine(Path.Combine(sysId.ArchiveDateFolder, "configs"),
                 String.Format("{0}-{1}-{2}.projectconfig", sysId.Source, sysId.Target, sysId.Domain));
             if (!(File.Exists(projectconfig)))

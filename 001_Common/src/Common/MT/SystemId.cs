@@ -34,8 +34,8 @@ namespace Common.MT
       get { return archive_date_folder; }
       set 
       { 
-        archive_date_folder = value.ToLower();
-        Date = Path.GetFileName(archive_date_folder);
+        archive_date_folder = value;
+        Date = Path.GetFileName(archive_date_folder).ToLower();
       }
     }
 

@@ -68,7 +68,7 @@
 
       strPrefix = strPrefix.ToLowerInvariant() + ".";
       strPostfix = strPostfix.ToLowerInvariant();
-      string[] files = Directory.GetFiles(path, string.Format("{0}*{1}", strPrefix, strPostfix));
+      string[] files = Directory.GetFiles(path, string.Format("{0}*{1}", strPrefix, strPostfix), new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive });
 
       foreach (var onefile in files)
       {
