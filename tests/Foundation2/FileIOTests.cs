@@ -61,6 +61,10 @@ namespace Tests.Foundation2
             Assert.True(GZHelper.IsValidGZ(F("t.gz")));
             File.WriteAllBytes(F("cut.gz"), gz.Take(gz.Length - 8).ToArray());   // a half-written file lacks its trailer
             Assert.False(GZHelper.IsValidGZ(F("cut.gz")));
+            byte[] bad = (byte[])gz.Clone();
+            bad[bad.Length - 8] ^= 1;   // one byte of the stored CRC
+            File.WriteAllBytes(F("bad.gz"), bad);
+            Assert.False(GZHelper.IsValidGZ(F("bad.gz")));
             File.WriteAllText(F("tiny.gz"), "x");
             Assert.Throws<InvalidDataException>(() => GZHelper.IsValidGZ(F("tiny.gz")));  // shorter than a gzip trailer
 

@@ -162,9 +162,16 @@
 
                     int i = 0;
 
-                    while ((i = br.Read(b, 0, kBufferSize)) > 0)
+                    try
                     {
-                        crc = ZlibGZipStream.crc32(crc, buff, i);
+                        while ((i = br.Read(b, 0, kBufferSize)) > 0)
+                        {
+                            crc = ZlibGZipStream.crc32(crc, buff, i);
+                        }
+                    }
+                    catch (InvalidDataException)
+                    {
+                        return false; // the stream checks the CRC itself and refuses damaged data
                     }
 
                     return (crc == l);
