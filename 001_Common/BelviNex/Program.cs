@@ -26,10 +26,10 @@ namespace BelviNex
                     new ExtractingPhrase(gv).ParallelExtractPhraseTable();
                     new WordTransProbEstimate(gv).ComputeWordProb();
                     new PhrRuleProbEstimate(gv).ComputePhraseProb();
-                    new FilterController(gv).ToProcessTable(gv.PhraseC2EFile + ".Score", gv.finalPhraseTable);
+                    new FilterController(gv).ToProcessTable(Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".Score", gv.finalPhraseTable);
                     if (!gv.isKeepTmpFiles)
                     {
-                        File.Delete(gv.PhraseC2EFile + ".Score");
+                        File.Delete(Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".Score");
                         File.Delete(gv.SysPath + gv.wordTransTableC2E);
                         File.Delete(gv.SysPath + gv.wordTransTableE2C);
                     }
