@@ -254,6 +254,8 @@ namespace Common.MT
                     if (directories.Length != 1)
                     {
                         Logger.WriteLine(String.Format("There should be only one folder under {0}", rootToModels));
+                        if (directories.Length == 0)
+                            continue;
                         List<string> folderdates_desc = new List<string>(directories);
                         folderdates_desc.Sort();
                         directories[0] = folderdates_desc[folderdates_desc.Count - 1];
