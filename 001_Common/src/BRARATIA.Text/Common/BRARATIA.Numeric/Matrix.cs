@@ -617,6 +617,8 @@ namespace Common.BRARATIA.Numeric
             // in parallel, to this matrix which starts as the identity.
 
             Matrix copyThis = new Matrix(this);
+            WritableVector[] origCols = (WritableVector[])cols.Clone();
+            int origCount = count;
 
             // holds the single index of a unit vector.
             int[] exampleV = new int[1];
@@ -667,6 +669,13 @@ namespace Common.BRARATIA.Numeric
                     int tmpPerm = refRows[j];
                     refRows[j] = refRows[pivotRow];
                     refRows[pivotRow] = tmpPerm;
+                }
+
+                if (valAtPivotCR == 0)
+                {
+                    cols = origCols;
+                    count = origCount;
+                    throw new InvalidOperationException("Matrix is singular and cannot be inverted.");
                 }
 
                 // row-reduce by multiplier so that the pivot = 1
