@@ -163,8 +163,8 @@ namespace Common.MachineLearning.ConditionalMarkovModel
             sw.WriteLine("ConditionalMarkovModel_WithOutcomes");
             sw.WriteLine("SkipOutcomeCache=" + SkipOutcomeCache);
             sw.WriteLine(Order);
-            sw.WriteLine(TargetVocab.Count);
-            for (int i = 0; i < TargetVocab.Count; i++)
+            sw.WriteLine(Outcomes);
+            for (int i = 0; i < Outcomes; i++)
                 sw.WriteLine(TargetVocab[i]);
 
             sw.WriteLine(FeatureVocab.Count);
