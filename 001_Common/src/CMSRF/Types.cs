@@ -64,8 +64,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
             Segment<L> ns = obj as Segment<L>;
             if (ns.label.Equals(label))
             {
-                if ((ns.startPos >= startPos && ns.startPos <= endPos) 
-                    || (ns.endPos >= startPos && ns.endPos <= endPos))
+                if (ns.startPos <= endPos && ns.endPos >= startPos)
                 {
                     return 0.5;
                 }
