@@ -67,7 +67,7 @@ namespace Common.MachineLearning
 			{
 				d += d2;
 			}
-			if (d != 1)
+			if (Math.Abs(d - 1) > 1e-9)
 				throw new Exception("Initial prob occupation vector is not normalized.");
 
 			if (TransitionProbs.Rows != HiddenStates
@@ -81,7 +81,7 @@ namespace Common.MachineLearning
 				{
 					d += this.TransitionProbs[i, j];
 				}
-				if (d != 1)
+				if (Math.Abs(d - 1) > 1e-9)
 					throw new Exception("Transition probability matrix is not normalized.");
 			}
 
@@ -93,7 +93,7 @@ namespace Common.MachineLearning
 			{
 				d += d2;
 			}
-			if (d != 1)
+			if (Math.Abs(d - 1) > 1e-9)
 				throw new Exception("Final prob occupation vector is not normalized.");
 
 			if (EmissionProbs.Rows != HiddenStates || EmissionProbs.Cols != VisibleStates)
@@ -106,7 +106,7 @@ namespace Common.MachineLearning
 				{
 					d += EmissionProbs[h, v];
 				}
-				if (d != 1)
+				if (Math.Abs(d - 1) > 1e-9)
 					throw new Exception("Emission probability matrix is not normalized.");
 			}
 		}
@@ -220,25 +220,35 @@ namespace Common.MachineLearning
 				for (int h = 0; h < HiddenStates; h++)
 				{
 					// sum over previous stage
-					Double temp = 0;
+					Double temp = Double.NegativeInfinity;
 					for (int j = 0; j < HiddenStates; j++)
 					{
-						temp += Math.Exp(dAlpha[v - 1, j] + Math.Log(TransitionProbs[j, h]));
+						temp = LogAdd(temp, dAlpha[v - 1, j] + Math.Log(TransitionProbs[j, h]));
 					}
 
 					// set value for this stage
-					dAlpha[v, h] = Math.Log(temp) + Math.Log(EmissionProbs[h, liVisible[v]]);
+					dAlpha[v, h] = temp + Math.Log(EmissionProbs[h, liVisible[v]]);
 				}
 			}
 
 			// go to last stage
-			Double dLastMax = 0;
+			Double dLastMax = Double.NegativeInfinity;
 			for (int h = 0; h < HiddenStates; h++)
 			{
-				dLastMax += Math.Exp(dAlpha[liVisible.Count - 1, h] + Math.Log(FinalProbs[h]));
+				dLastMax = LogAdd(dLastMax, dAlpha[liVisible.Count - 1, h] + Math.Log(FinalProbs[h]));
 			}
 
-			return Math.Log(dLastMax);
+			return dLastMax;
+		}
+
+		private static double LogAdd(double a, double b)
+		{
+			if (Double.IsNegativeInfinity(a))
+				return b;
+			if (Double.IsNegativeInfinity(b))
+				return a;
+			double m = Math.Max(a, b);
+			return m + Math.Log(Math.Exp(a - m) + Math.Exp(b - m));
 		}
 
 		public double JointDataSeqLogprob(List<int> liVisible, List<int> liHidden)
