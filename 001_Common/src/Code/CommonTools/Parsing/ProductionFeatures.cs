@@ -49,6 +49,8 @@ namespace Common.Parsing
             IExtractor ea = new ExtAllProductions(g.Vocab, baseLd);
             IExtractor ep = new ExtPreTerms(g.Vocab, wcLD);
             m_selectedFeatures = "_prods_ _wordcl_";
+            m_extractors = new List<IExtractor> { ea, ep };
+            m_contextExtractors = new List<IExtractor>();
             m_symbolCodes = g.Vocab;//needed to reference rules by int indices
             m_featureCodes = new Vocab();
             m_featureWeights = new List<double>();
