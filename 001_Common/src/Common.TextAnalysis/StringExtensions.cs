@@ -12,9 +12,9 @@ namespace Common.Text
 
         public static IEnumerable<string> SubstringsLimitLength(this string source, int minMax, int maxMax, int index, int length)
         {
-            if (source.Length <= minMax)
+            if (length <= minMax)
             {
-                yield return source;
+                yield return source.Substring(index, length);
                 yield break;
             }
 
@@ -27,7 +27,7 @@ namespace Common.Text
                     continue;
                 }
 
-                int maxPossibleCount = Math.Min(maxMax, source.Length - ich);
+                int maxPossibleCount = Math.Min(maxMax, index + length - ich);
                 int cch = Math.Min(minMax, maxPossibleCount);
                 // Extend substring to the first word boundary
                 if (cch < maxPossibleCount && !Char.IsWhiteSpace(source[ich + cch]))
