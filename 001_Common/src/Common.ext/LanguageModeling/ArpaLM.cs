@@ -329,7 +329,7 @@ namespace Common.LanguageModeling {
                         break; // i
                     }//if
                 }//for-k
-                if (j != m_ht.Nil && j <= m_rgfBackoffs.Count) {
+                if (j != m_ht.Nil && j <= m_BackoffCount) {
                     // found.
                     return iLen - i;
                 }
@@ -861,11 +861,11 @@ namespace Common.LanguageModeling {
                     double dProb = (m_vq == null) ? m_rgfLogprobs[i] : m_vq.CODEBOOK[m_iLogprobs[i]];
                     dProb /= MultLog10ToLn;
                     if (i >= m_BackoffCount) { // all the arrays share the same indices as the "state address"
-                        sw.WriteLine("{0}\t{1}", dProb, sb.ToString());
+                        sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}\t{1}", dProb, sb.ToString()));
                     } else {
                         double dBo = m_vq == null ? m_rgfBackoffs[i] : m_vq.CODEBOOK[m_iBackoffs[i]];
                         dBo /= MultLog10ToLn;
-                        sw.WriteLine("{0}\t{1}\t{2}", dProb, sb.ToString(), dBo);
+                        sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}\t{1}\t{2}", dProb, sb.ToString(), dBo));
                     }
                 }
             }
