@@ -333,7 +333,7 @@ namespace Common.CoReference
                         np.Anim = Animate.anim;
                     break;
                 case "NNPS":
-                    np.Nbr = Number.sg;
+                    np.Nbr = Number.pl;
                     break;
 
                 default:
@@ -455,7 +455,7 @@ namespace Common.CoReference
                 case "themselves":
                     np.Anim = Animate.anim;
                     np.Nbr = Number.pl;
-                    np.Gdr = Gender.m;
+                    np.Gdr = Gender.unk;
                     break;
 
                 case "yourself":
