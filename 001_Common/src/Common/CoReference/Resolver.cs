@@ -76,6 +76,17 @@ namespace Common.CoReference
                 var cur = NPs[i];
                 if (cur.PrednomTo < 0)
                     continue;
+                if (NP2MentionSet.ContainsKey(cur.id))
+                {
+                    if (!NP2MentionSet[cur.id].Contains(id2NP[cur.PrednomTo]))
+                        Merge(assigned, NP2MentionSet, id2NP[cur.PrednomTo], cur);
+                    continue;
+                }
+                if (NP2MentionSet.ContainsKey(cur.PrednomTo))
+                {
+                    Merge(assigned, NP2MentionSet, cur, id2NP[cur.PrednomTo]);
+                    continue;
+                }
                 var curset = new List<NP>();
                 curset.Add(cur);
                 curset.Add(id2NP[cur.PrednomTo]);
@@ -178,7 +189,8 @@ namespace Common.CoReference
 
 
                 subjCheckedForAntecedent=FindSubjAntecedent(NPs, assigned, MentionSets, NP2MentionSet, id2NP, subjCheckedForAntecedent, i, curPron, curSent);
-                FindAnyPronAntecedent(NPs, assigned, MentionSets, NP2MentionSet, id2NP, subjCheckedForAntecedent, i, curPron);   
+                if (!assigned.Contains(curPron.id))
+                    FindAnyPronAntecedent(NPs, assigned, MentionSets, NP2MentionSet, id2NP, subjCheckedForAntecedent, i, curPron);   
             }
         }
 
