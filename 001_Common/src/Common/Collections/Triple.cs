@@ -20,11 +20,11 @@ namespace Common.Collections
       if (!(obj is Triple<T, U, V>))
         return false;
       var that = (Triple<T, U, V>)obj;
-      return First.Equals(that.First) && Second.Equals(that.Second) && Third.Equals(that.Third);
+      return EqualityComparer<T>.Default.Equals(First, that.First) && EqualityComparer<U>.Default.Equals(Second, that.Second) && EqualityComparer<V>.Default.Equals(Third, that.Third);
     }
     public override int GetHashCode()
     {
-      return (First.GetHashCode() * 37 + Second.GetHashCode()) * 37 + Third.GetHashCode();
+      return (EqualityComparer<T>.Default.GetHashCode(First) * 37 + EqualityComparer<U>.Default.GetHashCode(Second)) * 37 + EqualityComparer<V>.Default.GetHashCode(Third);
     }
     public override string ToString()
     {
