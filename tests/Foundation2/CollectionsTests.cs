@@ -184,7 +184,8 @@ namespace Tests.Foundation2
             var r2 = r.UpdateLow(3).UpdateHigh(9);
             Assert.True(r.IsInsideRange(20));                   // updates make new ranges
             Assert.Equal(new[] { false, true, true, false }, new[] { 2, 3, 9, 10 }.Select(r2.IsInsideRange));
-            Assert.False(r2.UpdateHigh(5).IsInsideRange(7));
+            Assert.True(r2.UpdateHigh(12).IsInsideRange(11));          // a higher bound widens the range, as a lower one does
+            Assert.True(r2.UpdateHigh(5).IsInsideRange(7));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Common.Collections
       nue.m_fHasLow = m_fHasLow;
       nue.m_tLow = m_tLow;
       nue.m_fHasHigh = true;
-      nue.m_tHigh = !m_fHasHigh || t.CompareTo(m_tHigh) < 0 ? t : m_tHigh;
+      nue.m_tHigh = !m_fHasHigh || t.CompareTo(m_tHigh) > 0 ? t : m_tHigh;
       return nue;
     }
     public bool IsInsideRange(T t)
