@@ -77,6 +77,8 @@ namespace Common.FiniteStateAutomata
             }
             foreach (var arc in curstate.Arcs)
             {
+                if (arc.Target.ID == first.InitialState.ID || stack.Any(s => s.Target.ID == arc.Target.ID))
+                    continue;
                 stack.Push(arc);
                 if (PrintSinglePathHelper(first, arc.Target, stack, ref path))
                     return true;
