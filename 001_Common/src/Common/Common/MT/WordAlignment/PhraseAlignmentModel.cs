@@ -621,7 +621,8 @@ namespace Common.MT.WordAlignment
 									double fTgtSeg = m_itgTargetCounts[i, j + 1, a, b + 1, 0] / m_tfSourceCounts[i, j - i + 1];
 									fSum += fTgtSeg;
 									
-									InternalIncrement(m_liXSrc, m_liXTgt, new Pair<int, int>(i, j), new Pair<int, int>(a, b), fTgtSeg);
+									if (fTgtSeg != 0)
+										InternalIncrement(m_liXSrc, m_liXTgt, new Pair<int, int>(i, j), new Pair<int, int>(a, b), fTgtSeg);
 									if (m_iSentence <= 0)
 										Utils.Logger.WriteLine("   {0} --> {1} // {2:0.000}", 
 											Common.Text.VocabUtils.UntokenizeSublist(m_liXSrc, i, j - i + 1, this.SourceVocab),
