@@ -158,7 +158,7 @@ namespace Common.Morph
             string[] bunches = fields[1].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context h = new Context(iTgtOrder, iEOS);
             foreach (string bunch in bunches) {
-                string[] fields2 = bunch.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] fields2 = bunch.Split(new char[] { '|' }, StringSplitOptions.None);
                 string[] range = fields2[0].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 int i = int.Parse(range[0]);
                 int j = int.Parse(range[1]);
