@@ -296,10 +296,10 @@ namespace Common.Parsing.SplitMerge
 			int iRight = iLeft + 1;
 
 			// Split weights
-			double dSumSplit = rdSplitFreqs[iLeft] + rdSplitFreqs[iRight];
+			double dSumSplit = rdSplitFreqs[iIndex * 2] + rdSplitFreqs[iIndex * 2 + 1];
 			double dLogSumSplit = Math.Log( dSumSplit );
-			double dLeftRatio = Math.Log( rdSplitFreqs[iLeft] ) - dLogSumSplit;
-			double dRightRatio = Math.Log( rdSplitFreqs[iRight] ) - dLogSumSplit;
+			double dLeftRatio = Math.Log( rdSplitFreqs[iIndex * 2] ) - dLogSumSplit;
+			double dRightRatio = Math.Log( rdSplitFreqs[iIndex * 2 + 1] ) - dLogSumSplit;
 
 			for ( int prodID = 0; prodID < m_productions.Count; prodID++ )
 			{
