@@ -379,7 +379,7 @@ namespace Common.MachineLearning
                 // new value of addend.  Loop until CompareExchange returns currentValue, implying currentValue is
                 // actuall the value (before the add operation) of addend, implying that addend was successfully
                 // updated.                
-            } while (currentValue != Interlocked.CompareExchange(ref addend, newValue, currentValue));
+            } while (BitConverter.DoubleToInt64Bits(currentValue) != BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref addend, newValue, currentValue)));
         }
 
         public class LogLikelihoodHelper
