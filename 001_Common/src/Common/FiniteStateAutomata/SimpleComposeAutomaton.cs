@@ -71,7 +71,7 @@ namespace Common.FiniteStateAutomata
 					from aLeft in sLeft.Arcs where aLeft.Output.ID != LabelId.Epsilon.ID && !rightIn.Contains(aLeft.Output.ID)
 					select new Arc() {
 						Input = aLeft.Input,
-						Output = aRight.Output.ID == LabelId.Other.ID ? OutputAlphabet.Reencode(aLeft.Output, m_right.InputAlphabet) : aRight.Output,
+						Output = aRight.Output.ID == LabelId.Other.ID ? OutputAlphabet.Reencode(aLeft.Output, m_left.OutputAlphabet) : aRight.Output,
 						Target = FindOrCreateStateId(aLeft.Target, aRight.Target),
 						Weight = m_semiring.Mul(aLeft.Weight, aRight.Weight)});
 			}
