@@ -56,6 +56,13 @@ namespace Tests.Foundation3
             Assert.Equal(36, h.m_liRefcount.Sum());  // 12 triangles
             Assert.Equal(0, h.m_liRefcount[8]);
             Assert.All(h.m_liRefcount.Take(8), c => Assert.True(c > 0));
+
+            // the first three points lie on one line: the hull starts from its two ends once a point lies off it
+            ConvexHull3D line = new ConvexHull3D();
+            foreach (Point3D p in new[] { new Point3D(0, 0, 0), new Point3D(1, 0, 0), new Point3D(2, 0, 0), new Point3D(0, 1, 0), new Point3D(0, 0, 1), new Point3D(1, 1, 1), new Point3D(0.6f, 0.4f, 0.4f) })
+                line.AddPoint(p);
+            Assert.Equal(18, line.m_liRefcount.Sum());  // 6 triangles
+            Assert.Equal(new[] { 1, 6 }, Enumerable.Range(0, 7).Where(i => line.m_liRefcount[i] == 0));
         }
     }
 }

@@ -49,14 +49,25 @@ namespace Common.Geometry
 			{
 				return;
 			}
-			else if (m_lp.Count == 3)
+			else if (m_lt.Count == 0)
 			{
+				// The points so far lie on one line: start from its two ends and the first point off it.
+				int a = 0, b = 1, k = m_lp.Count - 1;
+				for (int i = 2; i < k; i++)
+				{
+					if (Dist2(a, i) > Dist2(a, b) && Dist2(a, i) >= Dist2(b, i))
+						b = i;
+					else if (Dist2(b, i) > Dist2(a, b))
+						a = i;
+				}
+				while (m_liRefcount.Count < m_lp.Count)
+					m_liRefcount.Add(0);
+				if (Point3D.Normal(m_lp[a], m_lp[b], p).L2Norm == 0)
+					return;
 				// Get normal of 2 -> 1
-				m_lt.Add(new Triangle(m_lp, 0, 1, 2));
-				m_lt.Add(new Triangle(m_lp, 0, 2, 1));
-				m_liRefcount.Add(2);
-				m_liRefcount.Add(2);
-				m_liRefcount.Add(2);
+				m_lt.Add(new Triangle(m_lp, a, b, k));
+				m_lt.Add(new Triangle(m_lp, a, k, b));
+				m_liRefcount[a] = m_liRefcount[b] = m_liRefcount[k] = 2;
 				return;
 			}
 
@@ -127,6 +138,12 @@ namespace Common.Geometry
                 m_liRefcount[t.t.Second]++;
                 m_liRefcount[t.t.Third]++;
             }
+		}
+
+		private float Dist2(int i, int j)
+		{
+			float x = m_lp[i].X - m_lp[j].X, y = m_lp[i].Y - m_lp[j].Y, z = m_lp[i].Z - m_lp[j].Z;
+			return x * x + y * y + z * z;
 		}
 
 		private IEnumerable<Pair<int, int>> VisiblePairs(Triangle t)
