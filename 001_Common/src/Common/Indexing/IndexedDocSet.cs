@@ -144,7 +144,8 @@ namespace Common.Indexing
 				{
 					for (TermInfo ti = m_lti[iTerm]; ti != null; ti = ti.Next)
 					{
-						ti.Score /= rgfDocLen[ti.Tag];
+						if (rgfDocLen[ti.Tag] > 0)
+							ti.Score /= rgfDocLen[ti.Tag];
 					}
 				}
 			}
