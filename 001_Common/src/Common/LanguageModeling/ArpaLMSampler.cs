@@ -164,6 +164,8 @@ namespace Common.LanguageModeling
                     AddNgram(iN + 1, xls);
                 }
             }
+            for (int iNode = m_rgiFirstChild.Length - 1; iNode > 0 && m_rgiFirstChild[iNode] == -1; iNode--)
+                m_rgiFirstChild[iNode] = m_rgiLabels.Length;
             if (ReadLine(sr) != "\\end\\")
                 throw new Exception("Expecting \\end\\");
         }
@@ -216,6 +218,8 @@ namespace Common.LanguageModeling
                 m_rgfBackoffs[iThisNode] = float.Parse(xls[iN + 1]) * MultLog10ToLn;
                 m_rgiFirstChild[iThisNode] = -1;
             }
+            else if (iN < m_liCounts.Count)
+                m_rgiFirstChild[iThisNode] = -1;
         }
 
         private int FindParent(int iN, XList<string> xls)
