@@ -143,7 +143,7 @@ namespace Common.LanguageModeling
             int[] rgi = new int[ngram.Count];
             int iOffset = 0;
             foreach (string s in ngram)
-                rgi[iOffset++] = m_LMVocab.Lookup(s);
+                rgi[iOffset++] = m_Vocab.IsInVocab(s) ? m_Vocab[s] : -1;
          
             return NGramLogprob(rgi);
         }
@@ -199,6 +199,7 @@ namespace Common.LanguageModeling
             m_pLM = LoadLM(sLMFileName, nOrder);
             m_LMVocab = new Common.Text.Vocab();
             m_LMVocab.Read(sVocab);
+            m_Vocab = m_LMVocab;
             m_Voc2LMVoc = new List<int>();
             for (int i = 0; i < m_LMVocab.Count; i++)
             {
