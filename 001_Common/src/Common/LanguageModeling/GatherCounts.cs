@@ -196,7 +196,7 @@ namespace Common.LanguageModeling
                 s.WriteByte((byte)((1 << 7) | (u >> 8)));
                 s.WriteByte((byte)((u) & 0xFF));
             }
-            else if (u < (7 << 21))
+            else if (u < (62 << 16))
             {
                 s.WriteByte((byte)((1 << 7) | (1 << 6) | (u >> 16)));
                 s.WriteByte((byte)((u >> 8) & 0xFF));
