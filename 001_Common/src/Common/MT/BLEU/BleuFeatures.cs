@@ -100,19 +100,19 @@ namespace Common.MT.BLEU
         }
 
         public BleuFeatures(int iLen, String sLine, String sRef, ReferenceLength rl)
-            : this(iLen)
+            : this(iLen, rl)
         {
             ComputeFeats(sLine, new String[] {sRef}, rl, true);
         }
 
         public BleuFeatures(int iLen, String sLine, String[] rgsRefs, ReferenceLength rl)
-            : this(iLen)
+            : this(iLen, rl)
         {
             ComputeFeats(sLine, rgsRefs, rl, true);
         }
 
         public BleuFeatures(int iLen, String sLine, String[] rgsRefs, ReferenceLength rl, bool fLowercase, bool fIgnorePunctuation=false)
-            : this(iLen)
+            : this(iLen, rl)
         {
             ComputeFeats (sLine, rgsRefs, rl, fLowercase, fIgnorePunctuation);
         }
@@ -365,7 +365,7 @@ namespace Common.MT.BLEU
         {
             get
             {
-                if (OutLen == 0.0) return 0.0;
+                if (OutLen == 0.0) return (RefLen > 0.0) ? Double.NegativeInfinity : 0.0;
                 return Math.Min(1.0 - RefLen / (double)OutLen, 0.0);
             }
         }
