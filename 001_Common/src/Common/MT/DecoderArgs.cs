@@ -235,6 +235,7 @@ namespace Common.MT
         if (ParseWeights(pd_lambdas, "ChannelModel", spl, ref lsChannelWeights)) continue;
         if (ParseWeights(pd_lambdas, "ConfusionNetwork", spl, ref lsConfusionNetworks)) continue;
         if (ParseWeights(pd_lambdas, "LanguageModel", spl, ref lsLanguageModelWeights)) continue;
+        if (ParseWeights(pd_lambdas, "LanguageModelOOVCount", spl, ref lsLanguageModelOOVCountWeights)) continue;
 
         string first = spl[2];
         string last = spl[3];
