@@ -98,6 +98,8 @@ namespace Common.MT.DiscPhrases
 
             if (!tgt.MoveNext()) throw new Exception("empty tgt sides!");
 
+            using (pass1)
+            using (tgt)
             using (StreamWriter sw = new StreamWriter(sPass2, false, m_enc))
             {
                 while (pass1.MoveNext())
@@ -286,6 +288,8 @@ namespace Common.MT.DiscPhrases
 
             if (!src.MoveNext()) throw new Exception("empty src sides!");
 
+            using (pass2)
+            using (src)
             using (StreamWriter sw = new StreamWriter(sPhrasePairFile, false, m_enc))
             {
                 while (pass2.MoveNext())
