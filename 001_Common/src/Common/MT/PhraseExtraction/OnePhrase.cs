@@ -217,8 +217,8 @@ namespace Common.MT.PhraseExtraction
                 {
                     throw new Exception("With trans-length feature, #features should >= 6");
                 }
-                this.SrcTransLenProb = float.Parse(probs[4]);
-                this.TgtTransLenProb = float.Parse(probs[5]);
+                this.SrcTransLenProb = float.Parse(probs[4], CultureInfo.InvariantCulture);
+                this.TgtTransLenProb = float.Parse(probs[5], CultureInfo.InvariantCulture);
                 i = 6;
             }
 
@@ -227,7 +227,7 @@ namespace Common.MT.PhraseExtraction
                 this.AdditionalProbs = new float[probs.Length - i];
                 for (int j = i; j < probs.Length; j++)
                 {
-                    this.AdditionalProbs[j - i] = float.Parse(probs[j]);
+                    this.AdditionalProbs[j - i] = float.Parse(probs[j], CultureInfo.InvariantCulture);
                 }
             }
 
