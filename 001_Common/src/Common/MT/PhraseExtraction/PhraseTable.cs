@@ -1140,7 +1140,7 @@ namespace Common.MT.PhraseExtraction {
 						int    iCount = int.Parse(toks[1], CultureInfo.InvariantCulture);
 						double dMean  = double.Parse(toks[2], CultureInfo.InvariantCulture);
 						double dVar   = double.Parse(toks[3], CultureInfo.InvariantCulture);
-						dVar = Math.Min(dVar, minVar);
+						dVar = Math.Max(dVar, minVar);
 						if (dVar < 0.0) {
 							dVar = 0.0;
 						}
@@ -1298,10 +1298,10 @@ namespace Common.MT.PhraseExtraction {
 			} else if (pb.Source.Second <= ar.Target[iTgt].Min) {
 				if (pb.Source.Second == ar.Target[iTgt].Min)
 					return Orientation.BackwardAdjacent;
-				for (int i = ar.Target[iTgt].Min - 1; i > pb.Source.First; i--)
+				for (int i = ar.Target[iTgt].Min - 1; i >= pb.Source.Second; i--)
 					if (!ar.Source[i].Empty && ar.Source[i].Max >= pb.Target.Second)
 						return Orientation.BackwardJumpWillBeAligned;
-				for (int i = ar.Target[iTgt].Min - 1; i > pb.Source.First; i--)
+				for (int i = ar.Target[iTgt].Min - 1; i >= pb.Source.Second; i--)
 					if (!ar.Source[i].Empty)
 						return Orientation.BackwardJumpAligned;
 				return Orientation.BackwardAdjacent;
