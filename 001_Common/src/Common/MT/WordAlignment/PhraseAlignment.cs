@@ -196,7 +196,7 @@ namespace Common.MT.WordAlignment
             for (int b0 = 0; b0 < m_lb.Count; b0++) {
                 Bracket a0 = m_lb[b0];
                 Bracket bx = paOther.m_lb[bCmp];
-                while (bx.SourceEnd <= a0.SourceBegin) {
+                while (bx.SourceEnd <= a0.SourceBegin && bx.CompareTo(a0) < 0) {
                     bx = paOther.m_lb[++bCmp];
                 }
 
