@@ -407,8 +407,8 @@ namespace Common.MachineLearning.ConditionalRandomField
                 for (int i = 0; i < weights.Length; i++)
                 {
                     double xi = weights[i];
-                    logProb += xi * xi * this.outer.SigmaSquared / 2;
-                    gradient[i] += xi * this.outer.SigmaSquared;
+                    logProb += xi * xi / this.outer.SigmaSquared / 2;
+                    gradient[i] += xi / this.outer.SigmaSquared;
                 }
                 return logProb;
             }
