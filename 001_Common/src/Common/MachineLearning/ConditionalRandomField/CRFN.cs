@@ -460,7 +460,8 @@ namespace Common.MachineLearning.ConditionalRandomField
                         foreach (Predicate p in nodePreds[i])
                         {
                             int index = outer.GetNodeFeatureIndex(trans.Target, p);
-                            gradient[index] += 1;
+                            if (index != -1)
+                                gradient[index] += 1;
                         }
 
                         foreach (Predicate p in edgePreds[i])
@@ -498,8 +499,8 @@ namespace Common.MachineLearning.ConditionalRandomField
                 for (int i = 0; i < weights.Length; i++)
                 {
                     double val = weights[i];
-                    thisValue += (val * val * outer.SigmaSquared) / 2.0;
-                    gradient[i] += (val * outer.SigmaSquared);
+                    thisValue += (val * val / outer.SigmaSquared) / 2.0;
+                    gradient[i] += (val / outer.SigmaSquared);
                 }
 
                 return thisValue;
