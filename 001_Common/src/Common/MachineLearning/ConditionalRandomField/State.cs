@@ -30,7 +30,7 @@ namespace Common.MachineLearning.ConditionalRandomField
             if (obj == null) return false;
             if (!(obj is Transition)) return false;
             var other = obj as Transition;
-            return this.Index == other.Index || this.Source == other.Source || this.Target == other.Target;
+            return this.Index == other.Index && this.Source == other.Source && this.Target == other.Target;
         }
         public override int GetHashCode()
         {
