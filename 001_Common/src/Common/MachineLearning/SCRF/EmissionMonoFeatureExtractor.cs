@@ -276,8 +276,9 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
         {
             if (m_minFeatures)
                 yield break;
-            var standalone = instance.context.otherContext.GetTargetEntityByIndex(instance.startPosition, instance.length).GetProb(instance.currentLabel);
-            yield return new RealFeature("global-prob",standalone);
+            var targetEntity = instance.context.otherContext.GetTargetEntityByIndex(instance.startPosition, instance.length);
+            if (targetEntity != null)
+                yield return new RealFeature("global-prob", targetEntity.GetProb(instance.currentLabel));
             yield return new RealFeature("Len", (float)instance.length);
         }
     }
