@@ -153,7 +153,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
 
 
             int testExampleNum = 0;
-            using (StreamWriter taggedwriter = new StreamWriter(File.OpenWrite(outtaggedfile)))
+            using (StreamWriter taggedwriter = new StreamWriter(File.Create(outtaggedfile)))
             {
                 foreach (Pair<List<Segment<L>>, SemiCRFGlobalContext<O,C>> example in testData)
                 {
@@ -492,13 +492,16 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
             ComputeForwardBackwardWithConstraints();
             CheckOkWC();
             for (int i = 0; i < _constraintBounds.Length; i++) cfeatgradients[i] = -_constraintBounds[i];
-            foreach (var allExamples in m_allConstraintExamples)
+            for (int p = 0; p < m_allConstraintExamples.Count; p++)
             {
-                foreach (Pair<int, List<FeaturizedExample>> entities in allExamples)
+                var allExamples = m_allConstraintExamples[p];
+                for (int k = 0; k < allExamples.Count; k++)
                 {
-                    foreach (FeaturizedExample ex in entities.Second)
+                    Pair<int, List<FeaturizedExample>> entities = allExamples[k];
+                    for (int n = 0; n < entities.Second.Count; n++)
                     {
-                        double beta = Math.Exp(logAlphasTransWC[ex.startPosition][ex.labelId] + ex.Score
+                        FeaturizedExample ex = entities.Second[n];
+                        double beta = Math.Exp(logAlphasTransWC[ex.startPosition][ex.labelId] + m_allExamples[p][k].Second[n].Score + ex.Score
                             + logBetasTransWC[ex.endPosition + 1][ex.labelId] - currentLogZWC);
                         for (int i = 0; i < ex.realFeatureIndices.Count; i++)
                         {
