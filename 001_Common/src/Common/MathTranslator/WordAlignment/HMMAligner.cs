@@ -271,6 +271,7 @@ namespace Common.MT.WordAlignment
 
             m_iNullToken=sb.ReadInt();
             m_iwtm = new BinarySearchTTableStorage(sb);
+            m_imos = (ITTableStorage)m_iwtm;
 
             Logger.WriteLine("T-table           : {0}", sb.Position - lPos);
             lPos = sb.Position;
@@ -523,11 +524,15 @@ namespace Common.MT.WordAlignment
 
                 int msecStart = Environment.TickCount;
                 // align the pair and update our fractional counts
-                AlignAndUpdate(
+                WordAlignedPair wa = AlignAndUpdate(
                     liObsrv, liState, dSmoothingValue,
                     fThreshold, fStillNeedToWrite,
                     dm.Init, dm.Steady, dm.Final,
                     out dLogprob);
+                if (fAlign)
+                {
+                    wa.WriteAlignment(swOutput);
+                }
 
                 dTotalLogprob += dLogprob;
                 msecInAlignerSAU += Environment.TickCount - msecStart;
@@ -999,7 +1004,8 @@ namespace Common.MT.WordAlignment
 
                     AddFracCountsFromStateSequence(
                         liObsrv, liState,
-                        liStates, 1.0);
+                        liStates, 1.0,
+                        dmInit, dmSteady, dmFinal);
 
                     mPost = null;
                     break;
@@ -1037,7 +1043,8 @@ namespace Common.MT.WordAlignment
                         {
                             AddFracCountsFromStateSequence(
                                 liObsrv, liState,
-                                liStates, 1.0);
+                                liStates, 1.0,
+                                dmInit, dmSteady, dmFinal);
                             for (int j = 0; j < liStates.Count; ++j)
                             {
                                 ++mGibbs[j, liStates[j]];
@@ -1055,7 +1062,8 @@ namespace Common.MT.WordAlignment
                     liStates = DualDecompositionAlignment(liObsrv, liState, mT, mInitJump, mJump, mFinalJump, out dLogprob);
                     AddFracCountsFromStateSequence(
                         liObsrv, liState,
-                        liStates, 1.0);
+                        liStates, 1.0,
+                        dmInit, dmSteady, dmFinal);
                     mPost = null;
                     break;
                 default: 
@@ -1243,7 +1251,7 @@ namespace Common.MT.WordAlignment
                     ppp *= m_fm.FertilityProb(liState[i], counts[i] + 1);
                 }
 
-                rgdProbs[i] = mJump[liStates[j - 1], i] * mT[j, Math.Min(i, iSta)] * mFinalJump[0, i];
+                rgdProbs[i] = mJump[liStates[j - 1], i] * ppp * mT[j, Math.Min(i, iSta)] * mFinalJump[0, i];
             }
 
             liStates[j] = SampleFromDistribution(rgdProbs);
@@ -1472,9 +1480,13 @@ namespace Common.MT.WordAlignment
         {
             for (int j = 0; j < liViterbi.Count; ++j)
             {
-                if (liViterbi[j] == nullPos && lliFertBest[j].Count != 0)
+                if (liViterbi[j] >= nullPos)
                 {
-                    return false;
+                    if (lliFertBest[j].Count != 0)
+                    {
+                        return false;
+                    }
+                    continue;
                 }
                 if (lliFertBest[j].Count != 1)
                 {
@@ -1732,6 +1744,19 @@ namespace Common.MT.WordAlignment
             List<int> liStateSequence,
             double dFrac)
         {
+            AddFracCountsFromStateSequence(
+                liObsrv, liState, liStateSequence, dFrac,
+                m_idmInit, m_idm, m_idmFinal);
+        }
+
+        private void AddFracCountsFromStateSequence(
+            List<int> liObsrv, List<int> liState,
+            List<int> liStateSequence,
+            double dFrac,
+            SimpleDistortionModel dmInit,
+            SimpleDistortionModel dmSteady,
+            SimpleDistortionModel dmFinal)
+        {
             int iObservedLength = liObsrv.Count;
             int iStateLength = liState.Count;
             float fFrac = (float)dFrac;
@@ -1746,7 +1771,7 @@ namespace Common.MT.WordAlignment
             int j = 0;
             {
                 int s = liStateSequence[j];
-                m_idmInit.AddToFractionalCount(0, s % iStateLength, fFrac);
+                dmInit.AddToFractionalCount(0, s % iStateLength, fFrac);
                 m_imos.AddToC(liObsrv[j], s < iStateLength ? liState[s] : m_iNullToken, fFrac);
                 sPrev = s;
                 {
@@ -1761,7 +1786,7 @@ namespace Common.MT.WordAlignment
             for (int j1 = 1; j1 < liStateSequence.Count; ++j1)
             {
                 int s1 = liStateSequence[j1];
-                m_idm.AddToFractionalCount(sPrev % iStateLength, s1 % iStateLength, fFrac);
+                dmSteady.AddToFractionalCount(sPrev % iStateLength, s1 % iStateLength, fFrac);
                 m_imos.AddToC(liObsrv[j1], s1 < iStateLength ? liState[s1] : m_iNullToken, fFrac);
 
                 {
@@ -1774,7 +1799,7 @@ namespace Common.MT.WordAlignment
                 sPrev = s1;
             }
 
-            m_idmFinal.AddToFractionalCount(
+            dmFinal.AddToFractionalCount(
                 iStateLength - 1,
                 sPrev % iStateLength,
                 fFrac);
@@ -2386,7 +2411,7 @@ namespace Common.MT.WordAlignment
                             OrigScore = mInitJump[0, j] + mT[i, j],
                             OrigViterbiScore = d,
                         });
-                    d = mInitJump[0, j] + mT[i, iStaC] + mBeta[i, iStaC + j];
+                    d = mInitJump[0, iStaC + j] + mT[i, iStaC] + mBeta[i, iStaC + j];
                     if (d >= bestViterbiAllowed)
                         arcs.Add(new Arc
                         {
