@@ -569,7 +569,7 @@ namespace Common.Morph {
       IList<int> li = Mask(tOp.SourceSent);
       if (altSeq != null) { li = altSeq; }
       List<Feature> liResp;
-      if (m_srcContextCache != null && altSeq != null) {
+      if (m_srcContextCache != null && altSeq == null) {
         if (li.Count != m_srcContextCache.GetLength(0)) { throw new Exception("Cache and provided source don't match"); }
         if (m_srcContextCache[iLeft, iRight] != null) {
           return m_srcContextCache[iLeft, iRight];
