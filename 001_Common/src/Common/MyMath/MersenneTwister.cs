@@ -43,7 +43,7 @@ namespace Common.Numeric
                 // each further state follows from the previous one by a linear congruential step
                 u = m_rguMTState[i] = 69069u * u + 1u;
             }
-            m_iIndex = 0;
+            m_iIndex = 624;
         }
 
         /// <summary>
