@@ -90,7 +90,7 @@ namespace Common.Numeric
             if (tp + fp > 0) p = tp / (double)(tp + fp);
             double r = 1;
             if (tp + fn > 0) r = tp / (double)(tp + fn);
-            if (p == 0 && r == 0) return 1;
+            if (p == 0 && r == 0) return 0;
             return (2 * p * r) / (p + r);
         }
 
