@@ -39,7 +39,7 @@ namespace Common.Numeric
             {
                 if (Mean == x)
                     return double.MaxValue;
-                return double.MinValue;
+                return 0;
             }
 
             return Math.Exp(-((x - Mean) * (x - Mean)) / (2 * Var)) /
@@ -184,8 +184,9 @@ namespace Common.Numeric
             m_dTotal = stat1.Total + stat2.Total;
             m_dMean = newMean;
             m_dS = newS;
-            m_dMin = wasEmpty ? stat2.Min : Math.Min(stat1.Min, stat2.Min);
-            m_dMax = wasEmpty ? stat2.Max : Math.Max(stat1.Max, stat2.Max);
+            m_dMin = wasEmpty ? stat2.m_dMin : Math.Min(stat1.m_dMin, stat2.m_dMin);
+            m_dMax = wasEmpty ? stat2.m_dMax : Math.Max(stat1.m_dMax, stat2.m_dMax);
+            m_everRemoved |= stat2.m_everRemoved;
         }
 
         public void Clear()
