@@ -153,7 +153,7 @@ namespace Common.Numeric {
                 if (curSum >= iSentEach) {
                     if (Enumerable.Count(m_clus) >= vqSizeRequested)
                         break;
-                    if (toggle) {
+                    if (toggle || k == prevSum) {
                         Split(prevSum, k, 0, 0, -1);
                         prevSum = k + 1;
                         curWeights = 0;
@@ -305,6 +305,8 @@ namespace Common.Numeric {
             if (m_codebook == null)
                 return false;
 
+            if (m_clus == null || m_clus.Count < m_VQSize)
+                fVerbose = false;
             StreamWriter wtr = new StreamWriter(filename);
             if (fVerbose) {
                 wtr.WriteLine("VQSize {0}", m_VQSize);
