@@ -158,7 +158,7 @@ namespace Common.Numeric
 
         public static double NextGammaDouble(IRandom r, double dShape, double dScale)
         {
-            return NextGammaDouble(r, dShape) / dScale;
+            return NextGammaDouble(r, dShape) * dScale;
         }
 
 
