@@ -182,6 +182,7 @@ namespace Common.Numeric
             double[] bestC = null;
             TreeNode bestRoot = null;
             string bestVer = null;
+            int bestSize = 0;
 
             foreach (string v in m_InitialCodebookVersion.Keys)
             {
@@ -193,6 +194,7 @@ namespace Common.Numeric
                     bestCodebooks = m_codebooks;
                     bestC = m_cb;
                     bestRoot = m_root;
+                    bestSize = m_VQSize;
                 }
             }
 
@@ -202,6 +204,7 @@ namespace Common.Numeric
             m_codebooks = bestCodebooks;
             m_root = bestRoot;
             m_cb = bestC;
+            m_VQSize = bestSize;
             return score;
         }
 
