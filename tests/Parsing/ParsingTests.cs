@@ -82,7 +82,10 @@ namespace Tests.Parsing
             Assert.Equal(text, tree.ToString());
             tree = new ParseTree(text);
             tree.LeftBinarize();
-            Assert.StartsWith("(G_TOP (G_S (G_S^ (G_NP (G_NP^ (G_DT (DT A)) (G_JJ (JJ tall))) (G_NN (NN man)))", tree.ToString());
+            Assert.StartsWith("(G_TOP (G_S (G_S^ (G_NP (G_NP^ (G_DT (G_DT A)) (G_JJ (G_JJ tall))) (G_NN (G_NN man)))", tree.ToString());
+            tree.UnLeftBinarize();
+            tree.CollapsePreTerminals();
+            Assert.Equal(text, tree.ToString());
 
             tree = new ParseTree(text);
             new CollinsHeads().IdentifyHeads(tree);

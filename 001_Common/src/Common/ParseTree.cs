@@ -248,7 +248,10 @@ namespace Common.Parsing
             if (n is Terminal)
                 return n;
             if (IsPreterminal(n))
+            {
+                ((Nonterminal)n).Children[0].Label = "G_" + ((Nonterminal)n).Children[0].Label;
                 return n;
+            }
             Nonterminal nt = (Nonterminal)n;
             List<Node> lstChildren = new List<Node>(nt.Children.Count);
             foreach (Node child in nt.Children)
