@@ -141,6 +141,7 @@ namespace Common.Parsing
 				if (iChildTerminal >= m_llPreterms.Count || m_llPreterms[iChildTerminal].Count == 0) {		//if we have no preterminals for this word, 
 					Utils.Logger.WriteLine("Warning: {0} out of vocabulary", m_vocab[iChildTerminal]);
 					List<Production> ret = new List<Production>();
+					if (iClass != -1)  //if this class exists
 					foreach (var prod in m_llPreterms[iClass]) {
 						Production newProd = new Production(m_lProds.Count, prod.ParentLabel, iChildTerminal, -1, prod.Weight, true);   //create a new production with the features of the word class for this OOV, but for THIS OOV word only
 						AddProduction(newProd);			   //add this OOV production to the grammar
