@@ -214,8 +214,18 @@ namespace Common.Parsing
 						writer.Write(voc[kvp.Key]);
 						writer.Write(kvp.Value);
 					}
-					writer.Write(rules.Count);
+					writer.Write(rules.Count(r => r.nts.Count == 2)); // number of unary rules
 					for (int i = 0; i < rules.Count; i++) {
+						if (rules[i].nts.Count != 2)
+							continue;
+						writer.Write(rules[i].nts[0]);
+						writer.Write(rules[i].nts[1]);
+						writer.Write(rules[i].weight);
+					}
+					writer.Write(rules.Count(r => r.nts.Count == 3)); // number of binary rules
+					for (int i = 0; i < rules.Count; i++) {
+						if (rules[i].nts.Count != 3)
+							continue;
 						writer.Write(rules[i].nts[0]);
 						writer.Write(rules[i].nts[1]);
 						writer.Write(rules[i].nts[2]);
