@@ -190,8 +190,10 @@ namespace Common.PerceptronUtil
             if (trunc)
             {
                 m_featureWeights[f] = 0.0;
-                m_totalFeatWeights[f] = 0.0;
-                m_lastUpdated[f] = 0;
+                if (f < m_totalFeatWeights.Count)
+                    m_totalFeatWeights[f] = 0.0;
+                if (f < m_lastUpdated.Count)
+                    m_lastUpdated[f] = 0;
             }
 
             return trunc;
