@@ -77,19 +77,22 @@ namespace Common.Text {
                 bool alignmentValid = true;
 
                 if (_Regex != null) {
-                    Match m = _Regex.Match(input);
-                    if (m.Success) {
-                        if (!DoSpaceLocationsMatch(m.Value, Replace)) {
+                    MatchEvaluator evaluator = match => {
+                        string result = match.Result(Replace);
+                        if (!DoSpaceLocationsMatch(match.Value, result)) {
                             alignmentValid = false;
                         }
-
-                        input = _Regex.Replace(input, Replace);
+                        return result;
+                    };
+                    Match m = _Regex.Match(input);
+                    if (m.Success) {
+                        input = _Regex.Replace(input, evaluator);
 
                         string lastValue;
                         while (_Regex.IsMatch(input)) {
                             lastValue = input;
 
-                            input = _Regex.Replace(input, Replace);
+                            input = _Regex.Replace(input, evaluator);
 
                             // if nothing changed in this iteration, drop out.
                             if (input == lastValue) {
