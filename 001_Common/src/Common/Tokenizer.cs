@@ -254,6 +254,7 @@ namespace Microsoft.MT.Common.Tokenization
                     deps.Add(columns[i]);
                 }
                 retWBInfo = new WBInfo(cInfo, internalLangName, tokType, deps, isDefault);
+                retWBInfo.m_iFallbackName = fallbackName.ToUpper();
             }
             catch (Exception E)
             {
