@@ -201,7 +201,7 @@ namespace Common.MT.WordAlignment
 
         public void ClearProbs()
         {
-            m_rgfProb.Initialize();
+            Array.Clear(m_rgfProb, 0, m_rgfProb.Length);
         }
 
         public void SetProb(Pair<int, int> p, float dVal)
