@@ -33,6 +33,10 @@ namespace Common.DependencyParsing
                 string t = e.Current;
                 if (string.IsNullOrEmpty(t))
                 {
+                    if (ls == null)
+                    {
+                        continue;
+                    }
                     break;
                 }
 
