@@ -48,6 +48,7 @@ namespace Common.DependencyParsing
                 DatasetLikelihood dl = new DatasetLikelihood();
                 dl.m_data = e;
                 dl.m_f = featurizer;
+                dl.m_ff = ff;
                 dl.m_featureMap = featureMap;
 
                 IDifferentiableFunction train = dl;
@@ -165,6 +166,7 @@ namespace Common.DependencyParsing
         internal class DatasetLikelihood : IDifferentiableFunction
         {
             internal IFeaturizer m_f;
+            internal Func<IFeaturizer> m_ff;
             internal CompactRangeMap m_featureMap;
             internal IEnumerable<Tuple<Sentence, int[], string[]>> m_data;
 
@@ -199,7 +201,7 @@ namespace Common.DependencyParsing
                 Matrix<double> posteriorEdgeProbs = null;
 
                 FeatureCompactor fc = new FeatureCompactor(m_featureMap);
-                McDonaldFeatures f = new McDonaldFeatures();
+                IFeaturizer f = m_ff();
                 int lastTick = Environment.TickCount;
                 int sentenceTick;
                 double feat = 0;
