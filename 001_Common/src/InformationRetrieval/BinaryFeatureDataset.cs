@@ -142,7 +142,7 @@ namespace Common.MachineLearning {
 				else
 					iLow = iMid + 1;
 			}
-			return iLow;
+			return iLow - 1;
 		}
 
 		public int TargetFromIndex(int iIndex) {
