@@ -682,7 +682,7 @@ namespace LanguageMapper
                         var LM = ProcessLanguageEntry(line);
 
                         // An entry from the override file takes precedence over the built-in one.
-                        var LM2 = OverrideLanguageSet.Find(delegate(LanguageMap lm) { return lm.ExternalName == LM.ExternalName; });
+                        var LM2 = OverrideLanguageSet.Find(delegate(LanguageMap lm) { return lm.ExternalName.ToLowerInvariant() == LM.ExternalName.ToLowerInvariant(); });
                         
                         if (LM2 != null)
                         {
