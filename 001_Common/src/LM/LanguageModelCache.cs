@@ -461,6 +461,7 @@ namespace Common.LanguageModeling
             double lp = 0;
 
             int numPrefetchEventsEncountered = 0; // Keep track of the number of prefetch events signalled while waiting
+            int remainingPrefetchWait = this.TotalPrefetchMaxWait;
             while (Double.PositiveInfinity == (lp = m_ldLogprobs[id]))
             {
                 if (numPrefetchEventsEncountered > 3)
@@ -476,8 +477,8 @@ namespace Common.LanguageModeling
                 else // Timed out
                 {
                     
-                    this.TotalPrefetchMaxWait -= LanguageModelCache.MAX_PREFETCH_WAIT_TIME;
-                    if (this.TotalPrefetchMaxWait <= 0)
+                    remainingPrefetchWait -= LanguageModelCache.MAX_PREFETCH_WAIT_TIME;
+                    if (remainingPrefetchWait <= 0)
                     {
                         throw new TimeoutException(
                             string.Format("NGramLookup Timeout after {0} PrefetchDone events. Prefetch ThreadId: {1}",
@@ -628,7 +629,8 @@ namespace Common.LanguageModeling
                 }
 
                 int[] cloned;
-                int iNodeID = GetNodeID(iiToks, 0, iiToks.Length, out cloned);
+                int iNodeID = m_bUsePackedID ? GetPackedIdNodeID(iiToks, 0, iiToks.Length, out cloned)
+                    : GetNodeID(iiToks, 0, iiToks.Length, out cloned);
                 rgIndexes[i++] = iNodeID;
 
                 if (this.m_ldLogprobs[iNodeID] == double.NegativeInfinity)
@@ -719,13 +721,6 @@ namespace Common.LanguageModeling
 
             m_iPrefetchGeneration = this.m_iCacheGeneration;
 
-            if (!processingCompleteOnTime)
-            {
-                string sMsg = "Timeout while waiting for m_BulkLoadEndEvent event to be set by the prefetch thread.";
-                Logger.WriteLine(sMsg);
-                throw new TimeoutException(sMsg);
-            }
-            
             if (this.m_bUsePackedID)
             {
                 m_NGramCache.Clear();
@@ -733,6 +728,13 @@ namespace Common.LanguageModeling
             else
             {
                 m_ht.Clear();
+            }
+
+            if (!processingCompleteOnTime)
+            {
+                string sMsg = "Timeout while waiting for m_BulkLoadEndEvent event to be set by the prefetch thread.";
+                Logger.WriteLine(sMsg);
+                throw new TimeoutException(sMsg);
             }
         }
 
