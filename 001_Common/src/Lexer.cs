@@ -89,6 +89,7 @@ namespace Common.Text.SentSep
         /// </summary>
         public bool IsNotEndWord(string str, int len)
         {
+            str = str.Substring(0, len);
             for (int i = 1; i < len; i++)
             {
                 if (StringUtils.IsHyphenButNotSoft(str[i]))
