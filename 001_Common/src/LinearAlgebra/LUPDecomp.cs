@@ -59,7 +59,7 @@ namespace Common.LinearAlgebra
 
 			for (int i = 0; i < n; ++i) {
 				// pivot the rows...
-				double dMax = -1;
+				double dMax = 0;
 				int iMax = -1;
 				for (int j = i; j < n; ++j) {
 					if (Math.Abs(A[j,i]) > dMax) {
