@@ -140,6 +140,10 @@ namespace Common.MT.PhraseExtraction
 
                 if (m_param.DiscountType == PhraseDiscountingType.GTDiscount)
                 {
+                    if (count >= m_param.DiscountLimit)
+                    {
+                        return count;
+                    }
                     return (count + 1) * ((double)NextCountOfCount / (double)CountofCount);
                 }
                 else
