@@ -552,7 +552,7 @@ namespace Common.MT.PhrasalDecoder {
                 string srcPunct = "";
                 if (vSrcSeg.Length == 1 && vTgtSeg.Length == 1 && vSrcSeg[0] == vTgtSeg[0])
                     continue;
-                if ((srcFirstToken == "que") && ((WordToPosType(m_tgt_xml, vTgtSeg[0]) == POSTYPE.MD) || (WordToPosType(m_tgt_xml, vTgtSeg[0]) == POSTYPE.VBD)))
+                if ((srcFirstToken == "que") && (m_tgt_xml != null) && ((WordToPosType(m_tgt_xml, vTgtSeg[0]) == POSTYPE.MD) || (WordToPosType(m_tgt_xml, vTgtSeg[0]) == POSTYPE.VBD)))
                 {
                     pair.fPruned = true;
                     continue;
