@@ -55,7 +55,7 @@ namespace Common.MT.DiscPhrases
     public override string ToString()
     {
       return string.Format("{0} ||| {1} ||| {2}+{3}", VocabUtils.Untokenize(SourceWords, s_vocab),
-      VocabUtils.Untokenize(TargetWords, s_vocab));
+      VocabUtils.Untokenize(TargetWords, s_vocab), ExactScore, EstimatedScore);
     }    
   }
 }
