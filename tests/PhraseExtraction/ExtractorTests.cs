@@ -86,7 +86,8 @@ namespace Tests.PhraseExtraction
             Assert.Contains("il X pas ||| he X not ||| 1:0-0,1-2,3-2 ||| 1 2 1", counts);
             Assert.Contains("il ne X pas ||| he X not ||| 1:0-0,1-2,3-2 ||| 1 2 1", counts);
             Assert.Contains("ne mange pas ||| not eat ||| 1:0-0,1-1,2-0 ||| 1 2 1", counts);
-            Assert.Equal(16, counts.Length);
+            Assert.Contains("il X mange pas ||| he X not eat ||| 1:0-0,1-2,2-3,3-2 ||| 1 1 1", counts);   // one gap, then two words
+            Assert.Equal(17, counts.Length);
         }
 
         [Fact]

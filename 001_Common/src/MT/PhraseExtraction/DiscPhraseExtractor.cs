@@ -392,10 +392,11 @@ namespace Common.MT.DiscPhrases
       int LastSrc = -1;
       int BreakCounter = 0;
       foreach (int SrcIndex in phrase)
+      {
         if (SrcIndex > LastSrc + 1 && LastSrc != -1)
           BreakCounter++;
-        else
-          LastSrc = SrcIndex;
+        LastSrc = SrcIndex;
+      }
 
       //False check if there is no gaps (only for subphrases)
       if (((BreakCounter == 0) && !sub) || BreakCounter > m_MaxGaps)
