@@ -12,8 +12,8 @@ namespace Common.MT.BLEU {
         {
             for (int i = bf1.MatchedNGrams.Length - 1; i >= 0; i--)
             {
-                double r1 = bf1.MatchedNGrams[i] / (double)bf1.NGrams[i];
-                double r2 = bf2.MatchedNGrams[i] / (double)bf2.NGrams[i];
+                double r1 = bf1.NGrams[i] == 0 ? 0 : bf1.MatchedNGrams[i] / (double)bf1.NGrams[i];
+                double r2 = bf2.NGrams[i] == 0 ? 0 : bf2.MatchedNGrams[i] / (double)bf2.NGrams[i];
 
                 if (r1 != r2)
                     return r1 < r2 ? 1 : -1;
@@ -32,8 +32,8 @@ namespace Common.MT.BLEU {
         {
             for (int i = 0; i < bf1.MatchedNGrams.Length; i ++)
             {
-                double r1 = bf1.MatchedNGrams[i] / (double)bf1.NGrams[i];
-                double r2 = bf2.MatchedNGrams[i] / (double)bf2.NGrams[i];
+                double r1 = bf1.NGrams[i] == 0 ? 0 : bf1.MatchedNGrams[i] / (double)bf1.NGrams[i];
+                double r2 = bf2.NGrams[i] == 0 ? 0 : bf2.MatchedNGrams[i] / (double)bf2.NGrams[i];
 
                 if (r1 != r2)
                     return r1 < r2 ? 1 : -1;
