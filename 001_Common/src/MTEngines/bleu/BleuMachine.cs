@@ -88,7 +88,7 @@ namespace Common.MT.BLEU
                         {
                             slast.Backoff = GetState(
                                 l == N
-                                    ? idx[N - 3, st]
+                                    ? (N == 2 ? trie.Root : idx[N - 3, st])
                                     : (l == 1 ? trie.Root : idx[l - 2, st]));
                             ArcActions aa = new ArcActions();
                             aa.NGrams = new int [l];      // Create NGrams array
