@@ -133,7 +133,9 @@ namespace Common.MT.WordAlignment
 
         public FeaturizedFertilityModel(SerializationBuffer sb)
         {
-            System.Diagnostics.Debugger.Break();
+            m_fInit = true;
+            if (System.Diagnostics.Debugger.IsAttached)
+                System.Diagnostics.Debugger.Break();
             m_dPoissonMean = sb.ReadDouble();
             m_rgdPoissonProb = sb.ReadDoubleArray();
             int cLine = sb.ReadInt();
