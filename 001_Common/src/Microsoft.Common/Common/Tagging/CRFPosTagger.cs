@@ -30,6 +30,8 @@ namespace Common.Tagging
         public string TagSentence(string sIn, string sSeparator)
         {
             string[] rgTokensIn = WhitespaceTokenize.TokenizeToArray(sIn);
+            if (rgTokensIn.Length == 0)
+                return string.Empty;
             string[] rgTagsOut = TagSequence(rgTokensIn);
 
             if (rgTokensIn.Length != rgTagsOut.Length)
