@@ -55,14 +55,14 @@ namespace Common.Collections
             ls.Sort(iFirst, iLast - iFirst, new SortByDist(n.sHead));
 
             // find the maximum distance
-            int MAX_DIST = Dist(n.sHead, ls[iLast - 1]);
+            int MAX_DIST = Math.Max(Dist(n.sHead, ls[iLast - 1]), 1);
 
             n.lnChildren = new List<Node>(MAX_DIST - 1);
             int iLowIndex = iFirst;
             int iHighIndex = iFirst;
             for (int i = 1; i <= MAX_DIST; i++)
             {
-                while (iHighIndex < iLast && Dist(n.sHead, ls[iHighIndex]) == i)
+                while (iHighIndex < iLast && Dist(n.sHead, ls[iHighIndex]) <= i)
                 {
                     iHighIndex++;
                 }
