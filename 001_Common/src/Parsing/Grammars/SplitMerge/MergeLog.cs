@@ -120,6 +120,8 @@ namespace Common.Parsing.SplitMerge
                     }
                 }
             } 
+            if (bStartedMerge)
+                mr.Freeze(m_cycles[m_cycles.Count-2]);
         }
 
         public MergeRecord GetRecord(int p)
