@@ -297,6 +297,7 @@ namespace Common.Parsing.SplitMerge
             foreach (HyperGraph.Edge e in h.Edges)
             {
                 double weight = Double.NegativeInfinity;
+                double dEdgeWeight = e.Weight;
                 e.Weight = weight;
                 SparseVector<double> map;
 
@@ -326,7 +327,7 @@ namespace Common.Parsing.SplitMerge
                             foreach (Pair<int, double> pMapLeft in mapLeft.KeyValuePairs)
                             {
                                 weight = Accumulate(weight, 
-                                    pMap.Second + pMapLeft.Second - dNonHatsP);
+                                    pMap.Second + dEdgeWeight + pMapLeft.Second - dNonHatsP);
                                     
                             }
                         }
@@ -343,7 +344,7 @@ namespace Common.Parsing.SplitMerge
                                 foreach (Pair<int, double> pMapRight in mapRight.KeyValuePairs)
                                 {
                                     weight = Accumulate(weight,
-                                        pMap.Second + pMapLeft.Second + pMapRight.Second - dNonHatsP);
+                                        pMap.Second + dEdgeWeight + pMapLeft.Second + pMapRight.Second - dNonHatsP);
                                    
                                 }
                             }
