@@ -831,13 +831,13 @@ namespace BelviNex
 
                     if (gv.WithPOS)
                     {
-                        ce_bestPOS = items[5];
+                        ce_bestPOS = items[gv.To_Append_AlignInfo ? 5 : 4];
 
-                        if (gv.WithFreq) ce_bestFreq = items[6];
+                        if (gv.WithFreq) ce_bestFreq = items[gv.To_Append_AlignInfo ? 6 : 5];
                     }
                     else
                     {
-                        if (gv.WithFreq) ce_bestFreq = items[5];
+                        if (gv.WithFreq) ce_bestFreq = items[gv.To_Append_AlignInfo ? 5 : 4];
                     }
 
                     if (gv.To_Append_AlignInfo)
@@ -1098,7 +1098,7 @@ namespace BelviNex
 
             for (int i = 0; i < sPuncs.Count; i++)
             {
-                if (sPuncs[i].Equals(ePuncs[i])) return true;
+                if (!sPuncs[i].Equals(ePuncs[i])) return true;
             }
 
             return false;
