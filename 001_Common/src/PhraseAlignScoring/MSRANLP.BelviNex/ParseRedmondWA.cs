@@ -24,9 +24,9 @@ namespace BelviNex
         {
             while (!sr.EndOfStream)
             {
-                string comments = sr.ReadLine().Trim();
-                string srcStr = sr.ReadLine().Trim();
-                string tgtStr = sr.ReadLine().Trim();
+                string comments = (sr.ReadLine() ?? "").Trim();
+                string srcStr = (sr.ReadLine() ?? "").Trim();
+                string tgtStr = (sr.ReadLine() ?? "").Trim();
 
                 // parse .WA format into output format of BELTATEC
                 string toWriteKey = ParseRedmondWordAlignFormat(comments, srcStr, tgtStr);
