@@ -37,6 +37,8 @@ namespace Common.Optimization
         }
 
         protected PointValue Minimize(Point pStart, IFunction f) {
+            m_bestX = null;
+            m_bestY = double.MaxValue;
             Func<double[], double> del = (x => EvaluateWrapper(x, f));
 
             m_solveMethod.Invoke(null, new object[] { del, pStart.ToArray() });
