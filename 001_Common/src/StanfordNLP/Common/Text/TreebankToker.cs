@@ -536,7 +536,7 @@ namespace Common.Text
             foreach (var token in rtn)
             {
                 Range<int> r = new Range<int>();
-                for (int i = token.StartingPosition; i <= token.StartingPosition+token.SentenceLength; i++)
+                for (int i = token.StartingPosition; i < token.StartingPosition+token.SentenceLength; i++)
                 {
                     if (mapping[i] != -1)
                     {
