@@ -72,7 +72,8 @@
 
       foreach (var onefile in files)
       {
-        string ver = Path.GetFileName(onefile).ToLowerInvariant().Replace(strPrefix, "").Replace(strPostfix, "");
+        string ver = Path.GetFileName(onefile).ToLowerInvariant().Replace(strPrefix, "");
+        ver = strPostfix.Length > 0 ? ver.Replace(strPostfix, "") : ver + ".";
         int nVersion = -1;
         if (ver.Length > 1)
         {
