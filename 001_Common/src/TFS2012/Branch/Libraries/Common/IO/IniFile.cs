@@ -19,7 +19,8 @@
         /// <param name="strFileName">ini file to parse</param>
         public bool Parse(string strFileName)
         {
-            StreamReader sr = new StreamReader(strFileName);
+            using (StreamReader sr = new StreamReader(strFileName))
+            {
 
             String strLine = null;
             String strSection = null;
@@ -31,7 +32,7 @@
                 {
                     // Nothing to do here, this is a comment 
                 }
-                else if (strLine.Length == 0)
+                else if (strLine.Trim().Length == 0)
                 {
                     // Nothing here, just white space, move on
                     continue;
@@ -81,6 +82,7 @@
 
             // Last section as well
             if (dictSetting != null) { m_Settings[strSection] = dictSetting; }
+            }
 
             return true;
         }
