@@ -232,8 +232,8 @@ namespace Common.Tagging
                 {
                     if (i+iPos < ts.Count)
                         lsFeatures.Add("near|" + ts[i+iPos]);
-                    if (i-iPos >= 0)
-                        lsFeatures.Add("near|" + ts[i-iPos]);
+                    if (iPos-i >= 0)
+                        lsFeatures.Add("near|" + ts[iPos-i]);
                 }
             }
             if (PositionalFeatures)
@@ -350,7 +350,7 @@ namespace Common.Tagging
                     }
                 }
             }
-            if (bLetterNumber)
+            if (bLetterNumber && !bUpperCase && !bLowerCase)
             {
                 lsSignatures.Add(sPrefix + "L");
                 return lsSignatures;
