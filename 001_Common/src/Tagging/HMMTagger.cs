@@ -56,10 +56,10 @@ namespace Common.Tagging
                         Console.WriteLine("P(x,y) / P(x)   = {0:0.000000}", Math.Exp(dLogprob - dDataLP));
                         break;
                     case TagType.GibbsFinal:
-                        lsTagPred = tagger.LastGibbs(lsTagTrue, rand, 100);
+                        lsTagPred = tagger.LastGibbs(lsTok, rand, 100);
                         break;
                     case TagType.GibbsMPM:
-                        lsTagPred = tagger.GibbsMPM(lsTagTrue, rand, 100, 100);
+                        lsTagPred = tagger.GibbsMPM(lsTok, rand, 100, 100);
                         break;
                     default:
                         throw new Exception("Unknown tagger type!");
