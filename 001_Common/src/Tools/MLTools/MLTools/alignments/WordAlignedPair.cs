@@ -1049,7 +1049,7 @@ namespace Common.MT.WordAlignment
             {
                 if (iPos + i < iSearchMax && (fSrc ? this.Source(iPos + i) : this.Target(iPos + i)) == str)
                     return iPos + i;
-                if (i > iDiff && iPos - (i - iDiff) >= 0 && (fSrc ? this.Source(iPos - (i - iDiff)) : this.Target(iPos - (i - iDiff))) == str)
+                if (i > iDiff && iPos - (i - iDiff) >= 0 && iPos - (i - iDiff) < iSearchMax && (fSrc ? this.Source(iPos - (i - iDiff)) : this.Target(iPos - (i - iDiff))) == str)
                     return iPos - (i - iDiff);
 
                 if (iPos + i >= iSearchMax && iPos - (i - iDiff) < 0)
@@ -1099,6 +1099,8 @@ namespace Common.MT.WordAlignment
             {
                 iSrcPos = asn.Source;
                 iTgtPos = asn.Target;
+                if (asn.Source == -1 || asn.Target == -1)
+                    continue;
                 string strSrc = aFrom.Source(asn.Source);
                 string strTgt = aFrom.Target(asn.Target);
                 int iNewSrcNdx = this.FindFuzzyMatchingToken(iSrcPos, strSrc, strTgt, true);
@@ -1178,7 +1180,8 @@ namespace Common.MT.WordAlignment
             bool[] rgbAligned = new bool[(fSrc ? this.SourceTokens : this.TargetTokens)];
             foreach (Association asn in this.Associations)
             {
-                rgbAligned[(fSrc ? asn.Source : asn.Target)] = true;
+                if ((fSrc ? asn.Source : asn.Target) != -1)
+                    rgbAligned[(fSrc ? asn.Source : asn.Target)] = true;
             }
             foreach (bool tok in rgbAligned)
             {
