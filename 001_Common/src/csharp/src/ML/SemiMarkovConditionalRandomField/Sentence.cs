@@ -168,6 +168,15 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
                     }
                 }
             }
+            if (currentBegin > -1 && currentEntityTag != "")
+            {
+                string thisOne = currentBegin + "";
+                for (int j = currentBegin + 1; j < tagged.Length; j++)
+                {
+                    thisOne += " " + j;
+                }
+                entitynamesandtags.Add(new String[] {thisOne, currentEntityTag});
+            }
             return entitynamesandtags;
         }
 
