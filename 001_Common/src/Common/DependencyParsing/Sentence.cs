@@ -19,7 +19,7 @@ namespace Common.DependencyParsing
             s.AddRange(depTree.Nodes.Select(n =>
                 new Token()
                 {
-                    Index = n.Index,
+                    Index = n.Index + 1,
                     Word = n.token,
                     PartOfSpeech = n.POS
                 }));

@@ -51,7 +51,10 @@ namespace Common.Parsing
 
             internal void AttachTo(Node parent)
             {
-                parent.children.Add(this);
+                int pos = parent.children.Count;
+                while (pos > 0 && parent.children[pos - 1]._Index > _Index)
+                    pos--;
+                parent.children.Insert(pos, this);
                 if (_Index < parent._Index)
                     parent.numLeftChilds++;
                 this.parent = parent;
@@ -185,7 +188,7 @@ namespace Common.Parsing
         /// </summary>
         public DepTree(ParseTree pt)
         {
-            int index = 1;
+            int index = 0;
             _GatherNodes(pt.Root, ref index);
 
             //put the nodes in the deptree in the right order
