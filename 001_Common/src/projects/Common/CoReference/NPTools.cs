@@ -645,7 +645,7 @@ namespace Common.CoReference
         {
             if (np.Children.Count <= 1)
                 return false;
-            foreach (ParseTree.Nonterminal child in np.Children)
+            foreach (ParseTree.Node child in np.Children)
             {
                 if (child.Label == "CC")
                     return true;
