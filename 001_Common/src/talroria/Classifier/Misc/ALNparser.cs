@@ -427,7 +427,6 @@ namespace Common.MT.TreeletExtraction
             {
                 t.treelet1 = new Treelet(sToks[0].Trim(), sToks[1].Trim());
                 t.treelet2 = new Treelet(sToks[2].Trim(), sToks[3].Trim());
-                t.FromList.Add(sToks[4]);
             }
             else
             {
