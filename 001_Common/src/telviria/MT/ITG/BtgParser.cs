@@ -94,6 +94,10 @@ namespace Common.MT.ITG
             m_dInsideScore = s_lat.LogAdd(m_dInsideScore, m_chart[0, m_iSrcLen, 0, m_iTgtLen, NT_INS_B]);
             m_dInsideScore = s_lat.LogAdd(m_dInsideScore, m_chart[0, m_iSrcLen, 0, m_iTgtLen, NT_INS_C]);
 
+            m_chart[0, m_iSrcLen, 0, m_iTgtLen, NT_OUT_A] = 0.0;
+            m_chart[0, m_iSrcLen, 0, m_iTgtLen, NT_OUT_B] = 0.0;
+            m_chart[0, m_iSrcLen, 0, m_iTgtLen, NT_OUT_C] = 0.0;
+
             for (int iSrcSpan = m_iSrcLen; iSrcSpan >= 0; iSrcSpan--)
             {
                 for (int iTgtSpan = m_iTgtLen; iTgtSpan >= 0; iTgtSpan--)
