@@ -45,7 +45,7 @@ namespace Common.MT.ITG
                             }
                             
                             double thisCost = Math.Log(c[k, i, l, j, 0]) + dLogEmit;
-                            if (k > 0 || i > 0)
+                            if (k > 0 || l > 0)
                             {
                                 thisCost += dLogConcat;
                             }
