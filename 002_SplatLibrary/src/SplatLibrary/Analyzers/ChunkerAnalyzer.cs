@@ -56,6 +56,7 @@ namespace Microsoft.Research.Nlp.Analyzers
                     else
                     {
                         Common.Utils.Logger.WriteLine("Error occurred when getting chunks for sentence: " + senStr);
+                        ret.Add(string.Empty);
                     }
                 }
                 catch (Exception e)
