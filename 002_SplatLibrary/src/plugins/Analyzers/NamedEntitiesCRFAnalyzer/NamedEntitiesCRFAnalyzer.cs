@@ -68,7 +68,7 @@ namespace Microsoft.Research.Nlp.Analyzers
                         current = null;
                         continue;
                     }
-                    if(current == null)
+                    if(current == null || !current.NormalizedToken.Equals(tag.ToString()))
                     {
                         current = new Tokenization.TokenInfo();
                         current.NormalizedToken = tag.ToString();
