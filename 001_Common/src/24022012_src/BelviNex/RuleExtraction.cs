@@ -501,8 +501,8 @@ namespace ElnoRo
             if (gv.NumThread == 1)
             {
                 ExtractHierachialRules(true, srcFile, trgFile, aliFile, gv.PhraseC2EFile, gv.PhraseE2CFile);
-                sort.sort(gv.PhraseC2EFile, gv.PhraseC2EFile + ".sorted");
-                sort.sort(gv.PhraseE2CFile, gv.PhraseE2CFile + ".sorted");
+                sort.sort(gv.PhraseC2EFile, Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".sorted");
+                sort.sort(gv.PhraseE2CFile, Path.Combine(gv.SysPath, gv.PhraseE2CFile) + ".sorted");
 
                 if (!gv.isKeepTmpFiles)
                 {
@@ -546,8 +546,8 @@ namespace ElnoRo
                 phrC2EFiles.Add( gv.PhraseC2EFile + i + ".sorted" );
                 phrE2CFiles.Add( gv.PhraseE2CFile + i + ".sorted");
             }
-            sort.MergeSortedFiles(phrC2EFiles, gv.PhraseC2EFile + ".sorted");
-            sort.MergeSortedFiles(phrE2CFiles, gv.PhraseE2CFile + ".sorted");
+            sort.MergeSortedFiles(phrC2EFiles, Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".sorted");
+            sort.MergeSortedFiles(phrE2CFiles, Path.Combine(gv.SysPath, gv.PhraseE2CFile) + ".sorted");
 
             //Remove all the temp train parts and rule encoding parts of source and target
             if (!gv.isKeepTmpFiles)

@@ -58,8 +58,8 @@ namespace BelviNex
             if (!GV.isKeepTmpFiles)
             {
                 System.IO.File.Delete(GV.PhraseE2CFile + ".Score");
-                System.IO.File.Delete(GV.wordTransTableC2E);
-                System.IO.File.Delete(GV.wordTransTableE2C);
+                System.IO.File.Delete(GV.SysPath + GV.wordTransTableC2E);
+                System.IO.File.Delete(GV.SysPath + GV.wordTransTableE2C);
                 System.IO.File.Delete(GV.PhraseC2EFile);
                 System.IO.File.Delete(GV.PhraseE2CFile);
             }
@@ -67,7 +67,7 @@ namespace BelviNex
 
             if (System.IO.File.Exists(GV.finalHieroRuleFile)) { System.IO.File.Delete(GV.finalHieroRuleFile); }
 
-            System.IO.File.Move(GV.PhraseC2EFile + ".Score", GV.finalHieroRuleFile);
+            System.IO.File.Move(System.IO.Path.Combine(GV.SysPath, GV.PhraseC2EFile) + ".Score", GV.finalHieroRuleFile);
 
             if (!GV.isKeepTmpFiles && GV.HieroExtractionRatio != 1.0f )
             {
@@ -75,7 +75,7 @@ namespace BelviNex
                 System.IO.File.Delete(subTarFileName);
                 System.IO.File.Delete(subAlignFileName);
             }
-            System.IO.File.Delete(GV.PhraseC2EFile + ".Score");
+            System.IO.File.Delete(System.IO.Path.Combine(GV.SysPath, GV.PhraseC2EFile) + ".Score");
         }
 
         private void ReduceFileSize(List<string> inputFile, List<string> outFile)

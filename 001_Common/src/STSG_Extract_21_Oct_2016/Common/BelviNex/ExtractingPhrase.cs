@@ -710,10 +710,10 @@ namespace BelviNex
             if (gv.NumThread == 1)
             { 
                 ExtractFromCorpus(gv.SrcText, gv.TarText, gv.AlignTableFile, gv.PhraseC2EFile, gv.PhraseE2CFile);
-                File.Delete(gv.PhraseC2EFile + ".sorted");
-                File.Move(gv.PhraseC2EFile, gv.PhraseC2EFile + ".sorted");
-                File.Delete(gv.PhraseE2CFile + ".sorted");
-                File.Move(gv.PhraseE2CFile, gv.PhraseE2CFile + ".sorted");
+                File.Delete(Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".sorted");
+                File.Move(gv.PhraseC2EFile, Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".sorted");
+                File.Delete(Path.Combine(gv.SysPath, gv.PhraseE2CFile) + ".sorted");
+                File.Move(gv.PhraseE2CFile, Path.Combine(gv.SysPath, gv.PhraseE2CFile) + ".sorted");
                 DateTime tSingle = DateTime.Now;
                 Console.Error.WriteLine("\tSingle-thread phrase extraction time cost is {0}", (tSingle - prepareTimer).ToString());
                 return;
@@ -747,8 +747,8 @@ namespace BelviNex
             }
 
             DateTime t = DateTime.Now;
-            mySort.MergeSortedFiles(sortedC2EFiles, gv.PhraseC2EFile + ".sorted");
-            mySort.MergeSortedFiles(sortedE2CFiles, gv.PhraseE2CFile + ".sorted");
+            mySort.MergeSortedFiles(sortedC2EFiles, Path.Combine(gv.SysPath, gv.PhraseC2EFile) + ".sorted");
+            mySort.MergeSortedFiles(sortedE2CFiles, Path.Combine(gv.SysPath, gv.PhraseE2CFile) + ".sorted");
             DateTime t2 = DateTime.Now;
             Console.Error.WriteLine("\tTime cost of merging sub-sorted phrase pairs is {0}", (t2 - t).ToString());
 
