@@ -799,7 +799,7 @@ namespace Common.LanguageModeling
 				{
 					p = ZeroProb;
 				}
-				s = string.Format("{0:0.00000000}", p);
+				s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.00000000}", p);
 			}
 			else if (f == ArpaFormat.log10)
 			{
@@ -809,12 +809,12 @@ namespace Common.LanguageModeling
 				}
 				else
 				{
-					s = string.Format("{0:0.00000000}", System.Math.Log10(p));
+					s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.00000000}", System.Math.Log10(p));
 				}
 			}
 			else
 			{
-				s = string.Format("{0}", p);
+				s = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", p);
 			}
 			return s;
 		}
