@@ -212,7 +212,7 @@ namespace Common.LanguageModeling
             int[] rgi = new int[ngram.Count];
             int iOffset = 0;
             foreach (string s in ngram)
-                rgi[iOffset++] = m_LMVocab.Lookup(s);
+                rgi[iOffset++] = m_Vocab.IsInVocab(s) ? m_Vocab[s] : -1;
 
             int[] rgiWindow = new int[NGramOrder];
             double dSum = 0;
