@@ -85,7 +85,7 @@ namespace Common.MachineLearning.SemiMarkovConditionalRandomField
 
         public void SaveModel(string modelFile)
         {
-            using (StreamWriter writer = new StreamWriter(File.OpenWrite(modelFile)))
+            using (StreamWriter writer = new StreamWriter(File.Create(modelFile)))
             {
                 writer.WriteLine(_boolFeatures.Count);
                 for (int i = 0; i < _boolFeatures.Count; i++)
