@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Common.Collections
 {
@@ -20,11 +21,11 @@ namespace Common.Collections
       if (!(obj is Quadruple<T, U, V, W>))
         return false;
       var that = (Quadruple<T, U, V, W>)obj;
-      return First.Equals(that.First) && Second.Equals(that.Second) && Third.Equals(that.Third) && Fourth.Equals(that.Fourth);
+      return EqualityComparer<T>.Default.Equals(First, that.First) && EqualityComparer<U>.Default.Equals(Second, that.Second) && EqualityComparer<V>.Default.Equals(Third, that.Third) && EqualityComparer<W>.Default.Equals(Fourth, that.Fourth);
     }
     public override int GetHashCode()
     {
-      return ((First.GetHashCode() * 37 + Second.GetHashCode()) * 37 + Third.GetHashCode()) * 37 + Fourth.GetHashCode();
+      return ((EqualityComparer<T>.Default.GetHashCode(First) * 37 + EqualityComparer<U>.Default.GetHashCode(Second)) * 37 + EqualityComparer<V>.Default.GetHashCode(Third)) * 37 + EqualityComparer<W>.Default.GetHashCode(Fourth);
     }
     public override string ToString()
     {
