@@ -225,15 +225,15 @@ namespace Common.NamedEntityRecognition
                 NamedEntityType ner = tags[wordIdx];
                 bool inPrev = !prevNER.Equals(NamedEntityType.NONE);
                 bool inCur = !ner.Equals(NamedEntityType.NONE);
-                if (inCur)
-                {
-                    chunk.Add(word);
-                }
-                if (!inCur && inPrev)
+                if (inPrev && !ner.Equals(prevNER))
                 {
                     string chunkStr = String.Join(" ", chunk.ToArray());
                     chunks.Add(new Pair<string, NamedEntityType>(chunkStr, prevNER));
                     chunk = new List<string>();
+                }
+                if (inCur)
+                {
+                    chunk.Add(word);
                 }
                 prevNER = ner;
             }
