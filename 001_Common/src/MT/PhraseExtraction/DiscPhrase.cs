@@ -45,7 +45,7 @@ namespace Common.MT.DiscPhrases
 
       for (int i = 0; i < probs.Length; i++)
       {
-        Probs[i] = float.Parse(probs[i]);
+        Probs[i] = float.Parse(probs[i], System.Globalization.CultureInfo.InvariantCulture);
       }
 
       ExactScore = 0;
