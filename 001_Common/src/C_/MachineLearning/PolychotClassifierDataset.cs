@@ -334,7 +334,7 @@ namespace Common.MachineLearning
                 primer = addend;
                 replaceValue = primer + incrementValue;
             }
-            while (primer != Interlocked.CompareExchange(ref addend, replaceValue, primer));
+            while (BitConverter.DoubleToInt64Bits(primer) != BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref addend, replaceValue, primer)));
         }
 
         public int ThreadCount = 1;

@@ -148,7 +148,7 @@ namespace Common.DependencyParsing
                     old = Gradient[featureId];
                     @new = old + Multiplier;
                 }
-                while (old != Interlocked.CompareExchange(ref Gradient[featureId], @new, old));
+                while (BitConverter.DoubleToInt64Bits(old) != BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref Gradient[featureId], @new, old)));
             }
 
             public void AddRealFeature(int featureId, double value)
@@ -159,7 +159,7 @@ namespace Common.DependencyParsing
                     old = Gradient[featureId];
                     @new = old + Multiplier * value;
                 }
-                while (old != Interlocked.CompareExchange(ref Gradient[featureId], @new, old));
+                while (BitConverter.DoubleToInt64Bits(old) != BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref Gradient[featureId], @new, old)));
             }
         }
 
