@@ -80,6 +80,13 @@ namespace Tests.MT
             // the same forward links in the Europarl "i-j" format
             File.WriteAllLines(m_c.F("fore.align"), new[] { "0-0 1-1 2-3 3-3" });
             Assert.Equal(Links(fore), Links(WordAlignedPair.AlignmentsFromEuroparlFormat(m_c.F("src.txt"), m_c.F("tgt.txt"), m_c.F("fore.align")).Single()));
+
+            // a link to NULL (w) is neither counted as aligned nor imported
+            var withNull = Read("# Sentence pair (1) source length 4 target length 4  alignment score : 0.25\na b c d \nNULL ({ 3 }) w ({ 1 }) x ({ 2 }) y ({ }) z ({ 4 }) \n");
+            Assert.Equal(1, withNull.CountUnaligned(false));
+            var to = new WordAlignedPair("a b c d", "w x y z");
+            Assert.True(to.ImportAlignment(withNull, TextWriter.Null));
+            Assert.Equal(3, to.Associations.Count);
         }
 
         [Fact]
@@ -108,6 +115,8 @@ namespace Tests.MT
             Assert.Equal(2, e.CandidateNumbers.Subsumed);
             Assert.Equal(0.5, e.Precision);
             Assert.Equal(2.0 / 3, e.Recall, 12);
+            var inter = new PhraseAlignment(WordAlignedPair.Intersection(Read(Fore), Read(Back)));
+            Assert.Equal(1.0, inter.Compare(inter).Precision);   // its target-only bracket agrees with itself
 
             // AlignRanges: the span of targets linked to each source word and back
             var ar = new AlignRanges(union);

@@ -46,6 +46,8 @@ namespace Tests.MT
             Assert.Equal(Math.Exp(1 - 3.0 / 2), shortOut.BleuScore(), 12);
             var average = new BleuFeatures(2, "the cat", new[] { "the cat sat", "the cat sat down" }, BleuFeatures.ReferenceLength.Average);
             Assert.Equal(3.5, average.RefLen);
+            Assert.Equal(2.0 / 3, new BleuFeatures(2, "a b c", "a b d", BleuFeatures.ReferenceLength.MinWordErrors).BleuScore(), 12);   // 1 - WER
+            Assert.Equal(0.0, new BleuFeatures(2, "", "the cat", BleuFeatures.ReferenceLength.Shortest).BleuScore());   // empty output
 
             // the comparers rank the better candidate first
             var list = new List<BleuFeatures> { clipped, shortOut };
@@ -75,6 +77,9 @@ namespace Tests.MT
             BleuFeatures fsa = machine.ComputeFeats(hyp);
             Assert.Equal(whole.MatchedNGrams, fsa.MatchedNGrams);
             Assert.Equal(whole.BleuScore(3), fsa.BleuScore(3), 12);
+            var whole2 = new BleuFeatures(2);
+            whole2.ComputeFeats(hyp, new List<List<int>> { reference }, BleuFeatures.ReferenceLength.Shortest);
+            Assert.Equal(whole2.MatchedNGrams, new BleuMachine(new[] { reference }, 2, v).ComputeFeats(hyp).MatchedNGrams);
 
             // WER: "old" deleted and inserted again: two edits against six words
             var wer = new IncrementalWER(reference, false).Append(hyp);

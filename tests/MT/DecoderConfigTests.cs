@@ -53,6 +53,8 @@ namespace Tests.MT
             Assert.Equal("0.5 0.25", w["ChannelModelWeights"]);
             Assert.Equal("0.125", w["LanguageModelWeights"]);
             Assert.Equal("-0.125", w["WordPenaltyWeight"]);
+            File.WriteAllLines(lambdas, new[] { "s v LanguageModelOOVCount1 0.2", "s v LanguageModelOOVCount0 0.1" });
+            Assert.Equal("0.1 0.2", DecoderArgs.ReadPDWeights(lambdas, false)["LanguageModelOOVCountWeights"]);
 
             string treelet = m_c.F("enu.deu.general.noninteractive.cmn");
             File.WriteAllLines(treelet, new[]
@@ -134,6 +136,10 @@ namespace Tests.MT
             // reversed (target first), with c(source) and c(source, target)
             string[] lines = File.ReadAllLines(pass1);
             Assert.Equal(new[] { "{1 haus N} | {1 house N} | 3 2 | f.1", "{1 heim N} | {1 house N} | 3 1 | f.3", "{1 alt A} | {1 old A} | 1 1 | f.4" }, lines);
+            // with the words: the sentence file is kept once, trimmed
+            File.WriteAllLines(m_c.F("worded"), new[] { "house | {1 house N} | Haus | {1 haus N} | f.1" }, Encoding.Unicode);
+            ALNparser.CollateTreeletTable_Pass1(m_c.F("worded"), m_c.F("worded1"), true, false, false);
+            Assert.Equal(new[] { "Haus | {1 haus N} | house | {1 house N} | 1 1 | f.1" }, File.ReadAllLines(m_c.F("worded1")));
 
             // pass 2 reads them sorted by target and writes c(target) | target | source | c(source) c(source, target)
             string sorted = m_c.F("sorted");

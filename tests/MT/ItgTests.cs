@@ -52,6 +52,9 @@ namespace Tests.MT
             tree = ItgTree.ViterbiParseMonotone(c, 1.0, 1.0, out cost);
             Assert.Equal(ItgTree.NodeType.Terminal, tree.Type);
             Assert.Equal(Math.Log(0.01), cost, 9);
+            tree = ItgTree.ViterbiParseMonotone(c, 0.5, 1.0, out cost);   // the first segment pays no concatenation
+            Assert.Equal(ItgTree.NodeType.Terminal, tree.Type);
+            Assert.Equal(Math.Log(0.01), cost, 9);
         }
     }
 }

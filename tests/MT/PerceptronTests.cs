@@ -68,6 +68,10 @@ namespace Tests.MT
             Assert.Equal(2.0 / 3, avg.FWeight(1), 12);
             var copy = new StaticWeightVector(dyn);
             Assert.Equal(2.0, copy.FWeight(1));
+            var noAvg = new DynamicWeightVector();   // without averaging there are no totals to reset
+            noAvg.Update(f1, false);
+            Assert.True(noAvg.Truncate(1, 1, 5.0));
+            Assert.Equal(0.0, noAvg.FWeight(1));
 
             // Pegasos projects onto the ball of radius 1 / sqrt(lambda)
             var voc = new FeatVoc();

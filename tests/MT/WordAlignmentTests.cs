@@ -89,6 +89,9 @@ namespace Tests.MT
             aligner.SaveBinary(hmm + ".bin");
             new HMMAligner(hmm + ".bin").AlignFile(m_c.F("en"), m_c.F("de"), hmm + ".again", 1e-4, 1e-4f);
             Assert.Equal(File.ReadAllText(hmm + ".hmm_alignment"), File.ReadAllText(hmm + ".again"));
+            // a reloaded model trains on and writes its alignments
+            new HMMAligner(hmm + ".bin").Iterate(m_c.F("en"), m_c.F("de"), hmm + ".iter", 1e-4, 1e-4f, true, null, 0);
+            Assert.Equal(MTCorpus.English.Length, WordAlignedPair.Alignments(hmm + ".iter").Count());
         }
 
         [Fact]
@@ -124,6 +127,10 @@ namespace Tests.MT
             aligner.SaveBinary(hmm + ".bin");
             new HMMAligner(hmm + ".bin").AlignFile(m_c.F("en"), m_c.F("de"), hmm + ".again", 1e-4, 1e-4f);
             Assert.Equal(File.ReadAllText(hmm + ".fhmm_alignment"), File.ReadAllText(hmm + ".again"));
+            var reloaded = new HMMAligner(hmm + ".bin");
+            int haus = aligner.StateVocab["haus"];
+            for (int n = 0; n < 3; n++)
+                Assert.Equal(aligner.FertilityModel.FertilityProb(haus, n), reloaded.FertilityModel.FertilityProb(haus, n), 12);
 
             // the plain fertility model: counts smoothed by its Poisson prior, kept by SaveBinary
             var fm = new FertilityModel();
