@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Common.Collections;
 using Common.MachineLearning;
+using Common.MachineLearning.ConditionalMarkovModel;
 using Common.Tagging;
 using DataExtraction;
 using Microsoft.Research.Nlp;
@@ -55,6 +56,10 @@ namespace Tests.MaxEnt
             const string tagged = "The|DT cats|NNS were|VBD sleeping|VBG quietly|RB .|.";
             Assert.Equal(tagged, tagger.TagSentence("The cats were sleeping quietly .", "|"));
             Assert.Equal(tagged, new CmmPosTagger(Path.Combine(TaggerDir, "tagger_model.gz"), true).TagSentence("The cats were sleeping quietly .", "|"));
+            var loaded = new SequenceModelData(Path.Combine(TaggerDir, "tagger_model.gz"), true);
+            string copy = Path.Combine(m_dir, "copy.gz");
+            loaded.WriteModel(copy, true);
+            Assert.Equal(new[] { 16, 16 }, new[] { loaded.Outcomes, new SequenceModelData(copy, true).Outcomes });
         }
 
         [Fact]

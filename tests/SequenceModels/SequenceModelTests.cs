@@ -50,6 +50,8 @@ namespace Tests.SequenceModels
             Assert.Equal(new[] { "PERS", "PERS", "NONE", "ORG", "NONE", "LOC", "NONE" }, loaded.GetNamedEntityTags(words).Select(t => t.ToString()));
             Assert.Equal(new[] { "Mary Jones/PERS", "Intel/ORG", "Paris/LOC" },
                 loaded.ExtractNamedEntityChunks(words).Select(c => c.First + "/" + c.Second));
+            Assert.Equal(new[] { "Sony/ORG", "Tokyo/LOC" }, loaded.ExtractNamedEntityChunks("Sony Tokyo .".Split(' ').ToList(),
+                new List<NamedEntityType> { NamedEntityType.ORG, NamedEntityType.LOC, NamedEntityType.NONE }).Select(c => c.First + "/" + c.Second));
         }
 
         [Fact]
@@ -98,10 +100,12 @@ namespace Tests.SequenceModels
             crfType.GetMethod("SaveModel").Invoke(crf, new object[] { model });
             object read = newCrf();
             crfType.GetMethod("ReadModel").Invoke(read, new object[] { model });
+            File.WriteAllText(Path.Combine(m_dir, "tagged.txt"), new string('x', 5000));   // an older, longer output is replaced
             var args = new object[] { data, 0.0, 0.0, 0.0, Path.Combine(m_dir, "tagged.txt") };
             crfType.GetMethod("Test").Invoke(read, args);
             Assert.Equal(new object[] { 22.0, 22.0, 22.0 }, args.Skip(1).Take(3));
             Assert.Equal(lines.Select(l => l.Replace(' ', '\t')), File.ReadAllLines(Path.Combine(m_dir, "tagged.txt")));
+            Assert.Equal(0.5, new Segment<string>(2, 3, "PER").PartiallyMatched(new Segment<string>(1, 4, "PER")));   // inside a longer gold entity
         }
 
         [Fact]
@@ -133,6 +137,16 @@ namespace Tests.SequenceModels
             }
         }
 
+        // predicates at every position, the stop position too
+        class AllPositionPredicates : IPredicateExtractor<string>
+        {
+            public void ExtractPredicates(List<string> input, out List<string>[] nodePredicates, out List<string>[] edgePredicates)
+            {
+                nodePredicates = input.Select(w => new List<string> { "w=" + w.ToLower(), "NBIAS" }).ToArray();
+                edgePredicates = input.Select(w => new List<string> { "BIAS" }).ToArray();
+            }
+        }
+
         // a "word|TAG" training file
         string PosFile()
         {
@@ -151,6 +165,10 @@ namespace Tests.SequenceModels
             // "run" is a noun after a determiner and a verb after a plural noun
             Assert.Equal(new[] { "DT", "NN", "VBD", "." }, tagger.TagSequence("a run ended .".Split(' ')));
             Assert.Equal(new[] { "NNS", "VBP", "." }, tagger.TagSequence("cats run .".Split(' ')));
+            Assert.Equal("", tagger.TagSentence(" ", "/"));
+            var all = new CRFPosTagger();
+            all.Train(PosFile(), 2, new AllPositionPredicates());
+            Assert.Equal(new[] { "DT", "NN", "VBZ", "." }, all.TagSequence("a dog sleeps .".Split(' ')));
         }
 
         [Fact]
@@ -171,6 +189,8 @@ namespace Tests.SequenceModels
             Assert.Equal(new[] { "N", "V", "V", "V" }, hmm.MPMTags(words, out joint, out data, out posterior));
             Assert.Equal(-1.357954, posterior, 5);
             Assert.Equal(new[] { "N", "V" }, hmm.ViterbiTags(new List<string> { "cats", "swim" }, out joint, out data));
+            hmm.ViterbiTags(Enumerable.Repeat("fish", 600).ToList(), out joint, out data);
+            Assert.True(data >= joint && data < 0, data + " " + joint);   // summed in the log domain, no underflow
         }
 
         [Fact]
@@ -201,6 +221,7 @@ namespace Tests.SequenceModels
             classifier.ComputeDistribution(new[] { "w+0|ended", "w-1|run", "t-1|NN" }, probs);
             Assert.Equal("VBD", classifier.TargetVocab[probs.IndexOf(probs.Max())]);
             Assert.True(probs.Max() > 0.9);
+            Assert.Equal(new[] { "s|w", "s|A", "s|a", "s|L", "s|wAaL" }, fe.Signature("John", "s|"));
         }
 
         // central differences against the objective's gradient
@@ -275,6 +296,14 @@ namespace Tests.SequenceModels
             var readChunk = new ChunkVQ();
             Assert.Equal(3, read0.ReadCodebook(file0));
             Assert.Equal(3, readChunk.ReadCodebook(fileChunk));
+            Assert.True(readChunk.WriteCodebook(fileChunk, true));   // a read codebook has no clusters to write verbosely
+            Assert.Equal(3, new ChunkVQ().ReadCodebook(fileChunk));
+            var heavy = new ChunkedList<double>(4);
+            foreach (double v in new[] { 1.0 }.Concat(Enumerable.Repeat(2.0, 10)).Concat(new[] { 3.0 }))
+                heavy.Add(v);
+            var uniform = new ChunkVQ(heavy, false);
+            uniform.UniformlyFilledCodebook(3);
+            Assert.DoesNotContain(uniform.CODEBOOK, double.IsNaN);
             foreach (Func<double, int> vq in new Func<double, int>[] { read0.ComputeVQ, readChunk.ComputeVQ, new VQ1(vq1).ComputeVQ })
                 Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { -3, 2.9, 3.1, 7.4, 7.6, 100 }.Select(vq));
         }
