@@ -56,6 +56,20 @@ namespace Tests.BelviNex
             // two extraction threads, each writing a sorted part per 64 bytes of phrases, merged
             Assert.Equal(0, Run("-finalPhraseTable", "pt2.txt", "-NumThread", "2", "-WinSortMemoryBufferSize", "64"));
             Assert.Equal(table, File.ReadAllLines("pt2.txt"));
+
+            // the work files in a folder of their own
+            Directory.CreateDirectory("work");
+            Assert.Equal(0, Run("-finalPhraseTable", "pt3.txt", "-SysPath", "work/"));
+            Assert.Equal(table, File.ReadAllLines("pt3.txt"));
+
+            // with the frequency column, and with pairs whose punctuation agrees
+            Assert.Equal(0, Run("-finalPhraseTable", "pt4.txt", "-WithFreq", "true"));
+            Assert.Contains("das ||| the ||| 0.66666669 0.66666669 0.66666669 0.66666669 ||| 2", File.ReadAllLines("pt4.txt"));
+            File.WriteAllLines("p.src", new[] { "das Haus ist klein ." });
+            File.WriteAllLines("p.tgt", new[] { "the house is small ." });
+            File.WriteAllLines("p.ali", new[] { "0-0 1-1 2-2 3-3 4-4" });
+            Assert.Equal(0, Program.Main(new[] { "-SrcText", "p.src", "-TarText", "p.tgt", "-AlignTableFile", "p.ali", "-To_Filter_By_Punc", "1", "-finalPhraseTable", "pt5.txt" }));
+            Assert.Contains("klein . ||| small . ||| 1.00000000 1.00000000 1.00000000 1.00000000", File.ReadAllLines("pt5.txt"));
         }
 
         [Fact]
@@ -95,6 +109,9 @@ namespace Tests.BelviNex
             Assert.Equal(new[] { "das Haus ist klein", "ein Haus" }, File.ReadAllLines("wa.src"));
             Assert.Equal(new[] { "the house is small", "a small house" }, File.ReadAllLines("wa.tgt"));
             Assert.Equal(new[] { "0-0 1-1 2-2 3-3", "0-0 1-2" }, File.ReadAllLines("wa.ali"));
+            File.AppendAllText("sample.wa", "\n");   // a blank line at the end
+            new ParseRedmondWA(new GV()).Redmond2BeltatecWA("sample.wa", "b.src", "b.tgt", "b.ali");
+            Assert.Equal(new[] { "das Haus ist klein", "ein Haus" }, File.ReadAllLines("b.src"));
             // "Haus" is "house" twice and "small house" once: only the best stays
             string[] table = File.ReadAllLines("PhraseTable.txt");
             Assert.Contains("Haus ||| house ||| 0.66666669 1.00000000 1.00000000 1.00000000", table);

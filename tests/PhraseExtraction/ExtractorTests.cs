@@ -57,6 +57,10 @@ namespace Tests.PhraseExtraction
             Assert.Equal(Orientation.MonotoneGlobal, o["maison bleue"]);      // follows "la ||| the", which starts at the start
             Assert.Equal(Orientation.Swap, o["maison"]);                      // "bleue ||| blue" ends just before it, on its right
             Assert.Equal(Orientation.DiscontinuousForward, o["bleue"]);       // "la ||| the" ends before it, further left
+            Dictionary<string, Orientation> b = m_c.Builder().ExtractPhrases(new OptimizedPhraseExtractor(), new WordSizeChecker(7),
+                WordAlignedPair.ReadAlignment(new StringReader("# Sentence pair (1)\na b c d\nNULL ({ }) x ({ 4 }) y ({ 1 }) z ({ 2 })\n")), 1)
+                .ToDictionary(p => p.sSrc + " ||| " + p.sTgt, p => p.sOrient.Keys.Single());
+            Assert.Equal(Orientation.BackwardAdjacent, b["a b ||| y z"]);   // only the unaligned "c" lies between the spans
         }
 
         [Fact]
@@ -166,6 +170,9 @@ namespace Tests.PhraseExtraction
             Assert.False(new PhrasalDecoderHooks("RUS", "ENU").DontTranslate("hello"));   // Russian is exempt
             Assert.Equal("I think I am in", h.UpperCaseI("i think i am in"));
             Assert.Equal("i think", new PhrasalDecoderHooks("ENU", "FRA").UpperCaseI("i think"));
+            var que = new List<OnePhrasePair> { new OnePhrasePair("que", "that") };
+            Assert.True(new PhrasalDecoderHooks("SPA", "ENU").NonKoreanGoodEntry(que));   // no tag dictionary loaded
+            Assert.False(que[0].fPruned);
         }
     }
 }

@@ -138,6 +138,7 @@ namespace Tests.PhraseExtraction
             var gt = new CountDiscounting(counts, param);
             Assert.Equal(2 * 2 / 4.0, gt.ComputeDiscountedCount(1, 1), 12);   // (c + 1) n[c+1] / n[c]
             Assert.Equal(3 * 1 / 2.0, gt.ComputeDiscountedCount(2, 1), 12);
+            Assert.Equal(20, gt.ComputeDiscountedCount(20, 1), 12);          // above the limit (10) the count is kept
             param.DiscountType = PhraseDiscountingType.ModifiedGTDiscount;
             var mgt = new CountDiscounting(counts, param);
             Assert.Equal(0.5, mgt.MidifiedDiscountValue, 12);                 // D = n1 / (n1 + 2 n2)
