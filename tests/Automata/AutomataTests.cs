@@ -48,6 +48,9 @@ namespace Tests.Automata
                 Assert.Equal("c", Apply(again, "c"));
                 Assert.Null(Apply(again, "cc"));
 
+                File.WriteAllLines(file, new[] { "0 0 a x", "0 1 b y", "1 0" });   // a loop on the start state
+                Assert.Equal("y", new TextAutomaton(file).PrintSinglePath());
+
                 File.WriteAllLines(file, new[] { "0 1 a a", "1 0", "1 0" });
                 Assert.Throws<InvalidTransducerFileFormatException>(() => new TextAutomaton(file));
             }

@@ -179,6 +179,15 @@ namespace Tests.Foundation2
             Assert.Equal(new[] { new Pair<int, double>(1, 0.0), new Pair<int, double>(4, 2.5) }, sv.KeyValuePairs);
             Assert.Equal(2, sv.Count);
 
+            var t = new Triple<string, int, int>(null, 1, 2);
+            Assert.Equal(t, new Triple<string, int, int>(null, 1, 2));
+            Assert.Equal(t.GetHashCode(), new Triple<string, int, int>(null, 1, 2).GetHashCode());
+
+            // strings equal to a node's head stay in its tree
+            var words = new List<string> { "abc", "abc" };
+            words.AddRange(Enumerable.Range(0, 23).Select(i => "x" + i));
+            Assert.Equal(new[] { "x5" }, new ApproxStringIndex(words).FindApproxMatches("x5", 1)[0]);
+
             var r = new TwoEndedRange<int>();
             Assert.True(r.IsInsideRange(int.MinValue));
             var r2 = r.UpdateLow(3).UpdateHigh(9);

@@ -97,12 +97,15 @@ namespace Tests.Foundation2
             File.WriteAllText(F("ENG.DEU.lm.1.bin"), "");
             File.WriteAllText(F("ENG.DEU.lm.4.bin"), "");
             Assert.Equal(F("ENG.DEU.lm.4.bin"), FileMisc.FindLatestVersion(m_dir, "ENG.DEU.lm.1.bin", "deu"));
+            File.WriteAllText(F("ENG.DEU.tm.2"), "");   // no suffix after the version
+            File.WriteAllText(F("ENG.DEU.tm.7"), "");
+            Assert.Equal(F("ENG.DEU.tm.7"), FileMisc.FindLatestVersion(m_dir, "ENG.DEU.tm.2", "deu"));
         }
 
         [Fact]
         public void IniFileReadsSectionsAndTrimmedSettings()
         {
-            File.WriteAllLines(F("m.ini"), new[] { "; a comment", "[Models]", "lm = en.lm ", "tm=en.tm", "", "[ Paths ]", "root=/data" });
+            File.WriteAllLines(F("m.ini"), new[] { "; a comment", "[Models]", "lm = en.lm ", "tm=en.tm", "", "[ Paths ]", "  \t", "root=/data" });
             var ini = new IniFile();
             Assert.True(ini.Parse(F("m.ini")));
             Assert.Equal("en.lm", ini.GetSetting("Models", "lm"));
@@ -114,6 +117,7 @@ namespace Tests.Foundation2
 
             File.WriteAllLines(F("bad.ini"), new[] { "orphan=1" });
             Assert.Throws<Exception>(() => new IniFile().Parse(F("bad.ini")));
+            File.Open(F("bad.ini"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();   // closed after the failed parse
         }
 
         class Rec : IReadWriteBinary

@@ -32,6 +32,10 @@ namespace Tests.Foundation2
             Assert.Equal(2.5, all.Mean, 12);
             Assert.Equal(1.25, all.Var, 12);
             Assert.Throws<Exception>(() => all.Max);
+            hi.MergeMe(all);   // merging one whose extremes were removed
+            Assert.Equal(7, hi.Count);
+            Assert.Throws<Exception>(() => hi.Min);
+            Assert.Equal(0.0, new OneVarStats(3, 2.0).ComputeNormDensity(3));   // no variance: no density off the mean
 
             // read once from a stream of lines: the data are right-skewed
             var ds = new DetailedOneVarStats(FileEnum.EnumerateLines(new StringReader("1\n2\n3\n4\n10\n")).Select(double.Parse));
@@ -97,6 +101,7 @@ namespace Tests.Foundation2
             Assert.True(sa.Distinct().Count() > 1490);
             a.InitializeGenerator(42);
             Assert.Equal(sa[0], a.NextRandom());
+            Assert.NotEqual(0u, new MersenneTwister(0).NextRandom());   // the state is twisted before the first output
 
             var r1 = new MersenneTwister(7);
             int[] ints = Enumerable.Range(0, 2000).Select(i => RandomUtils.NextInt(r1, 5, 8)).ToArray();

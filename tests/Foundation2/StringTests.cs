@@ -47,6 +47,8 @@ namespace Tests.Foundation2
         {
             Assert.Equal(new[] { "aaa bbb", "ccc dddd", "dddddd", "e" }, "aaa bbb ccc dddddddddd e".SubstringsLimitLength(5, 8));
             Assert.Equal(new[] { "short" }, "short".SubstringsLimitLength(5, 8));
+            Assert.Equal(new[] { "bbb" }, "aaa bbb ccc dddd".SubstringsLimitLength(5, 8, 4, 3));   // only the range asked for
+            Assert.Equal(new[] { "b" }, "abc".SubstringsLimitLength(5, 8, 1, 1));
         }
 
         enum Color { Red, Green, Blue }

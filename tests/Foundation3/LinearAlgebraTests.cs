@@ -55,6 +55,7 @@ namespace Tests.Foundation3
             Assert.Equal(1, LinearRegression.CorrelationCoefficient(X, y, d), 9);
 
             Assert.Throws<Exception>(() => LUPDecomp.DecompInPlace(new Matrix<double>(2, 3), new int[2]));
+            Assert.Throws<Exception>(() => LUPDecomp.DecompInPlace(M(2, 2, 1, 1, 1, 1), new int[2]));   // singular
         }
 
         [Fact]
@@ -91,6 +92,9 @@ namespace Tests.Foundation3
             BMatrix id = new BMatrix(2, (WritableVector)new double[] { 1, 0, 0, 1 });
             Assert.True(id.AlmostEquals(a * inv));
             Assert.True(id.AlmostEquals(inv * a));
+            BMatrix singular = new BMatrix(2, (WritableVector)new double[] { 1, 2, 2, 4 });
+            Assert.Throws<InvalidOperationException>(() => singular.InvertInPlace());
+            Assert.Equal(4, singular[1][1]);   // left as it was
             Assert.True((2 * a).AlmostEquals(a + a));
             Assert.True(new BMatrix(2, 2).AlmostEquals(a - a));
 

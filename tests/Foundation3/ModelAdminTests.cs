@@ -76,6 +76,7 @@ namespace Tests.Foundation3
                 Touch(Path.Combine(fra, "final", "FRA.DEU.General.noninteractive.cmn"));
                 Touch(Path.Combine(fra, "final", "fra.deu.mapping.bin"));
                 Directory.CreateDirectory(Path.Combine(version, "eng_deu_legal", "2015_01_02_03h_04m_05s"));
+                Directory.CreateDirectory(Path.Combine(version, "spa_deu_general"));   // no dated folder yet: skipped
 
                 List<SystemId> systems = ModelFile.FindAllSystems(true, "V1", ModelFile.pkgSGpath).OrderBy(s => s.Source).ToList();
                 Assert.Equal(new[] { "eng", "fra" }, systems.Select(s => s.Source));

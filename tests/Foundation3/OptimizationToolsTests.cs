@@ -86,6 +86,11 @@ namespace Tests.Foundation3
             pv = new MSFDownhillSimplex().Minimize(new Point(new double[] { 0 }), 1.0, new Parabola());
             Assert.Equal(1, pv.Point[0], 4);
             Assert.Equal(5, pv.Value, 8);
+
+            // a second run of the same minimizer answers for its own function
+            var simplex = new MSFDownhillSimplex();
+            simplex.Minimize(new Point(new double[] { 0, 0 }), 1.0, new Bowl());
+            Assert.Equal(5, simplex.Minimize(new Point(new double[] { 0 }), 1.0, new Parabola()).Value, 8);
         }
 
         // f(x) = (x0 - 1)^2 + 5

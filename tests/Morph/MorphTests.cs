@@ -117,6 +117,14 @@ namespace Tests.Morph
             Assert.Equal(3, counts[new Pair<Phrase, Phrase>(new Phrase("b", voc), new Phrase("y", voc))]);
             Assert.Equal(2, TranslationTable.PruneDerivationList(counts, derivs, 2).Count);
             Assert.Equal(3, TranslationTable.PruneDerivationList(counts, derivs, 1).Count);
+
+            // a deletion (an empty target) reads back as written
+            var deletion = new Derivation();
+            deletion.ReadFromString("3,4\t0,0|7 1,1| ", fh);
+            Assert.True(deletion.ContainsDeletion());
+            var sw = new StringWriter();
+            deletion.WriteToFile(sw);
+            Assert.Equal("3,4\t0,0|7 1,1| ", sw.ToString().TrimEnd('\r', '\n'));
         }
 
         [Fact]

@@ -43,6 +43,14 @@ namespace Tests.Text
             Assert.Throws<ArgumentException>(() => m.FindLanguageByFullName("Klingon"));
             Assert.Throws<ArgumentException>(() => m.FindLanguageByLCID(99999));
             Assert.False(m.AreThereErrors());
+
+            // an override entry in other case takes the place of the built-in one
+            string data = Directory.CreateTempSubdirectory("map").FullName;
+            Directory.CreateDirectory(Path.Combine(data, "languageinfo"));
+            File.WriteAllText(Path.Combine(data, "languageinfo", "langs_override.csv"), "EN-GB\ten\tENG\tEnglish (United Kingdom)\t0\n");
+            Environment.SetEnvironmentVariable("DATADIR", data);
+            try { Assert.Equal("ENG", new Mapper().FindLanguageByExternalAbbreviation("en-gb").InternalName); }
+            finally { Environment.SetEnvironmentVariable("DATADIR", null); Directory.Delete(data, true); }
         }
 
         [Fact]
@@ -72,6 +80,8 @@ namespace Tests.Text
             Assert.Equal(new[] { "dogs", "mixed" }, tfidf.QueryFromString("dog ball", 3).Select(p => p.First));
             Assert.Equal(new[] { "dogs" }, tfidf.QueryFromString("dog ball", 1).Select(p => p.First));
             Assert.Empty(tfidf.QueryFromString("the", 3));
+            var one = new IndexedDocSet<string>(new[] { new Pair<string, string>("only", "cat sat") }, stop, null, IndexedDocSet<string>.RankingFunction.TF_IDF);
+            Assert.Empty(one.QueryFromString("cat", 3));   // a term in every document weighs nothing
 
             var bm25 = new IndexedDocSet<string>(docs, stop);
             var birds = bm25.QueryFromString("sky bird zebra", 3);

@@ -102,6 +102,7 @@ namespace Tests.Text
             var bad = Assert.Throws<Exception>(() => WBInfo.ReadFromString("XXX NLG.XXX", out bool isDefault));
             Assert.IsType<ArgumentException>(bad.InnerException);
             Assert.Null(WBInfo.ReadFromString("ENU", out bool alone));
+            Assert.Equal("FRC", WBInfo.ReadFromString("FRA EuroParl.FRC", out bool fr).FallbackInternalName);   // the configured fallback
         }
 
         [Fact]
@@ -182,6 +183,9 @@ namespace Tests.Text
             Assert.Equal(new[] { false, true }, normalizer.Apply(lines, "en-gb"));
             Assert.Equal(new[] { "a b", "\"q\"" }, lines);
             Assert.Throws<InvalidDataException>(() => normalizer.Apply("x", "klingon", out o));
+            // alignment is judged on what each match is replaced by
+            Assert.True(new TextNormalizer.ReplaceRule(@"(\w)_(\w)", "$1-$2", true).Apply("a_b", out o));
+            Assert.False(new TextNormalizer.ReplaceRule("x+", "y", true).Apply("x xx", out o));
         }
 
         [Fact]
