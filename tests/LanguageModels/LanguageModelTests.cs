@@ -112,10 +112,22 @@ namespace Tests.LanguageModels
             Assert.True(arpa.IsTokenOOV("zebra"));
             Assert.Equal(Math.Log(1e-99), arpa.NGramLogprob(Ids(arpa, "the zebra")), 9);
 
-            arpa.WriteModel(F("written.arpa"));
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // the numbers are written the same in every culture
+            try
+            {
+                arpa.WriteModel(F("written.arpa"));
+                m_lm.ToArpa(F("de.arpa"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
             var back = new ArpaLM(F("written.arpa"));
             foreach (string q in new[] { "the dog ran", "a cat ran", "ran" })
                 Assert.Equal(arpa.NGramLogprob(Ids(arpa, q)), back.NGramLogprob(Ids(back, q)), 6);
+            var de = new ArpaLM(F("de.arpa"));
+            Assert.Equal(arpa.NGramLogprob(Ids(arpa, "the dog ran")), de.NGramLogprob(Ids(de, "the dog ran")), 6);
 
             var grams = ArpaLM.ReadArpaTxt(F("written.arpa")).ToList();
             Assert.Equal(new[] { 9, 13, 14 }, grams[0].ngramItems);
@@ -145,6 +157,7 @@ namespace Tests.LanguageModels
             double p = exact.NGramLogprob(Ids(exact, "the dog ran"));
             Assert.Equal(vq.CODEBOOK[vq.ComputeVQ(p)], quantized.NGramLogprob(Ids(quantized, "the dog ran")), 6);
             Assert.InRange(quantized.NGramLogprob(Ids(quantized, "a cat ran")), exact.NGramLogprob(Ids(exact, "a cat ran")) - 0.5, exact.NGramLogprob(Ids(exact, "a cat ran")) + 0.5);
+            Assert.Equal(2, quantized.LongestKnownContextSuffix(Ids(quantized, "the dog")));
         }
 
         [Fact]
@@ -155,6 +168,17 @@ namespace Tests.LanguageModels
             var sentences = Enumerable.Range(0, 20).Select(i => VocabUtils.Untokenize(sampler.GenerateSentence(), sampler.Vocab)).ToList();
             Assert.All(sentences, s => Assert.Subset(words, new HashSet<string>(s.Split(' '))));
             Assert.Contains(sentences, s => Corpus.Contains(s));
+
+            // childless nodes after the last one with children, and a lower-order line without a back-off
+            File.WriteAllLines(F("tail.arpa"), new[] { "\\data\\", "ngram 1=4", "ngram 2=2", "", "\\1-grams:",
+                "-1\t</s>\t0", "-1\t<s>\t0", "-0.5\ta\t0", "-0.5\tb\t0", "", "\\2-grams:", "-0.1\t<s> a", "-0.1\ta </s>", "", "\\end\\" });
+            var tail = new ArpaLMSampler(F("tail.arpa"), 7);
+            Assert.InRange(tail.GenerateRandom(new[] { tail.Vocab["b"] }), 1, 4);
+            File.WriteAllLines(F("nobo.arpa"), new[] { "\\data\\", "ngram 1=4", "ngram 2=2", "", "\\1-grams:",
+                "-1\t</s>\t0", "-1\t<s>\t0", "-0.5\ta", "-0.5\tb\t0", "", "\\2-grams:", "-0.1\t<s> a", "-0.1\tb </s>", "", "\\end\\" });
+            var nobo = new ArpaLMSampler(F("nobo.arpa"), 7);
+            for (int i = 0; i < 20; i++)
+                Assert.InRange(nobo.GenerateRandom(new[] { nobo.Vocab["a"] }), 1, 4);
         }
 
         [Fact]
@@ -261,6 +285,14 @@ namespace Tests.LanguageModels
                 Assert.Equal(cache.NGramLogprob(Ids(arpa, q)), fromBinary.NGramLogprob(Ids(arpa, q)));
             }
             Assert.NotEqual(otherArpa.NGramLogprob(Ids(arpa, "a cat ran")), fromText.NGramLogprob(Ids(arpa, "a cat ran")));
+
+            // a bulk load with packed ids answers from the slot of its own n-gram
+            var packed = new LanguageModelCache(new ArpaLM(F("corpus.arpa")), false) { UsePackedID = true };
+            foreach (string q in new[] { "the dog", "a cat ran", "the" })
+                packed.NGramLogprob(Ids(packed, q));
+            double[] probs;
+            packed.bulkLoad(new List<int[]> { Ids(packed, "a cat ran") }, out probs);
+            Assert.Equal(arpa.NGramLogprob(Ids(arpa, "a cat ran")), probs[0]);
 
             // the prefetch thread of the asynchronous mode answers, and Dispose stops it
             var asyncCache = new LanguageModelCache(new ArpaLM(F("corpus.arpa")), true);

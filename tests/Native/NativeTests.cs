@@ -72,6 +72,17 @@ namespace Tests.Native
                         Assert.Equal(arpa.NGramLogprob(VocabUtils.TokenizeToArray(q, arpa.Vocab)), binary.NGramLogprob(q.Split(' ')), 5);
                     Assert.Equal(binary.NGramLogprob(new[] { "the", "dog", "sat" }) + binary.NGramLogprob(new[] { "dog", "sat", "down" }),
                         binary.GetNGramLogprob(new[] { "the", "dog", "sat", "down" }), 9);
+                    Assert.False(binary.IsTokenOOV("dog"));
+                    Assert.Equal(binary.Vocab["<s>"], binary.BeginBoundaryMarkerID);
+                    // with the caller's own vocabulary, whose ids differ from the model's
+                    var caller = new Vocab();
+                    foreach (string w in new[] { "ran", "the", "dog", "cat", "sat", "a", "down", "<s>", "</s>" })
+                        caller.Encode(w);
+                    using (var mapped = new BinaryLM(arpaFile, 3, vocabFile, caller))
+                    {
+                        Assert.Equal(binary.NGramLogprob(new[] { "the", "dog", "ran" }), mapped.NGramLogprob(new[] { "the", "dog", "ran" }), 9);
+                        Assert.Equal(binary.GetNGramLogprob(new[] { "the", "dog", "sat", "down" }), mapped.GetNGramLogprob(new[] { "the", "dog", "sat", "down" }), 9);
+                    }
                 }
             }
             finally
