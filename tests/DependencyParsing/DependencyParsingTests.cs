@@ -136,6 +136,10 @@ namespace Tests.DependencyParsing
             Assert.Equal(new[] { 9, 8, 53, 51 }, new[] { accuracy.Sentences, accuracy.ExactMatch, accuracy.Tokens, accuracy.TokenMatch });
             Assert.Contains((51.0 / 53).ToString("p"), accuracy.ToString());
             Assert.Throws<ArgumentException>(() => accuracy.Add(new[] { -1, 0 }, new[] { -1, 0, 1 }, (a, b) => a == b));
+
+            // blank lines before a sentence and between two are skipped
+            var spaced = ConllSerializer.SentencesFromConllStream(new[] { "", "1\tA\t_\tDT\tDT\t_\t0\troot\t_\t_", "", "", "1\tB\t_\tNN\tNN\t_\t0\troot\t_\t_", "" });
+            Assert.Equal(new[] { "A", "B" }, spaced.Select(s => s.Item1.Single().Word));
         }
     }
 }

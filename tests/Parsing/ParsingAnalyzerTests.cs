@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Common.CoReference;
+using Common.Parsing;
 using Microsoft.Research.Nlp;
 using Xunit;
 
@@ -55,6 +57,21 @@ namespace Tests.Parsing
             var chains = Demand<List<CoReferenceChain>>(bag, "CoRef");
             var chain = Assert.Single(chains);
             Assert.Equal(new[] { "0 0 2", "1 0 1" }, chain.Select(n => n.Sentence + " " + n.StartTokenOffset + " " + n.LengthInTokens));
+
+            // an apposition and a predicate nominative of the same mention make one chain
+            var nps = new List<NP> { new NP { id = 0, appositionTo = 1, PrednomTo = 2 }, new NP { id = 1 }, new NP { id = 2 } };
+            var sets = new List<List<NP>>();
+            var map = new Dictionary<int, List<NP>>();
+            var assigned = new HashSet<int>();
+            var id2NP = nps.ToDictionary(n => n.id);
+            var resolver = new Resolver();
+            resolver.AssignAppositionCoref(nps, assigned, sets, map, id2NP);
+            resolver.AssignPredNomCoref(nps, assigned, sets, map, id2NP);
+            Assert.Equal(new[] { 0, 1, 2 }, Assert.Single(sets).Select(n => n.id).OrderBy(i => i));
+
+            var coordinated = new ParseTree("(TOP (NP (NNP John) (CC and) (NNP Mary)))");
+            coordinated.CollapsePreTerminals();
+            Assert.True(tools.IsCoord((ParseTree.Nonterminal)coordinated.Root.Children[0]));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Common.IO;
@@ -70,6 +71,23 @@ namespace Tests.Parsing
             Assert.Equal("(TOP (S (NP (DT The) (NN dog)) (VP (VBD saw) (NP (DT a) (NN cat))) (. .)))", cky.ToString());
             Assert.Equal(cky.ToString(), astar.ToString());
             Assert.True(score < 0);
+
+            // the same rules written in binary beside the grammar's name load into the same parser
+            string binary = Path.Combine(m_dir, "coarse.grammar");
+            var rules = new List<WeightedRule>();
+            var singles = new Dictionary<int, double>();
+            var voc = new Common.Text.Vocab();
+            WeightedRule.LoadRules(CoarseGrammar, rules, singles, voc);
+            WeightedRule.WriteRulesBinary(binary + ".dat", rules, singles, voc);
+            var fromBinary = new MLEGrammar(binary);
+            Assert.Equal("(G_TOP (G_S (G_S^ (G_NP (G_DT The) (G_NN dog)) (G_VP (G_VBD saw) (G_NP (G_DT a) (G_NN cat)))) (G_. .)))",
+                new CKY(fromBinary).Parse(Ids(fromBinary, "The dog saw a cat .")).ToString());
+
+            // an unknown word whose class has no preterminals gets none
+            string tiny = Path.Combine(m_dir, "tiny.grammar");
+            File.WriteAllLines(tiny, new[] { "G_TOP G_NN 0", "G_NN *PRETERM* dog 0" });
+            var t = new MLEGrammar(tiny);
+            Assert.Empty(t.PreterminalProductions(t.Vocab.Encode("cat"), 0, 1, null));
         }
 
         [Fact]
@@ -93,6 +111,8 @@ namespace Tests.Parsing
             // 1-based parents, 0 the root: NP heads on the noun, S and VP on the verb
             Assert.Equal(new[] { "A 3", "tall 3", "man 4", "found 0", "the 6", "book 4", ". 4" }, deps.Nodes.Select(n => n.token + " " + n.parentIndex));
             Assert.Equal("DT", deps[0].POS);
+            Assert.Equal(0, deps[0].Index);   // word positions from 0; the subtree of "found" spans the sentence
+            Assert.Equal(new[] { 0, 6 }, new[] { deps.Root.children[0].left, deps.Root.children[0].right });
         }
 
         [Fact]
@@ -112,7 +132,8 @@ namespace Tests.Parsing
         {
             var g = new MLEGrammar(CoarseGrammar);
             string featureFile = Path.Combine(m_dir, "features.txt");
-            new ProductionFeatures(g).Write(featureFile);
+            var direct = new ProductionFeatures(g);
+            direct.Write(featureFile);
             var features = new ProductionFeatures(g.Vocab);
             features.Read(featureFile);
 
@@ -125,6 +146,7 @@ namespace Tests.Parsing
             double score;
             new CKY(g).Parse(Ids(g, "The dog saw a cat ."), out score);
             Assert.Equal(score, features.Score(tree), 9);
+            Assert.Equal(score, direct.Score(tree), 9);
 
             // a feature grammar weighs each production with the same features
             var fg = new FeatureGrammar(CoarseGrammar, featureFile);
