@@ -164,8 +164,7 @@ namespace Common.MT
                     else if (mfile.Basename.ToLower().Contains("rules"))
                         engine = AModel.EngineType.hiero;
                 }
-                Tuple<AModel.EngineType, ModelFile> engineurma = new Tuple<AModel.EngineType, ModelFile>(engine, iniFile);
-                L.Add(engineurma);
+                L.Add(new Tuple<AModel.EngineType, ModelFile>(engine, iniFile));
             }
             return L;
         }
