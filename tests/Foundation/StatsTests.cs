@@ -7,7 +7,7 @@ using Common.MT.PhraseExtraction;
 using Common.Numeric;
 using Xunit;
 
-namespace Tests.Foundation2
+namespace Tests.Foundation
 {
     public class StatsTests
     {

@@ -6,9 +6,9 @@ using Common.Collections;
 using Common.Parsing.SplitMerge;
 using Xunit;
 
-namespace Tests.Foundation2
+namespace Tests.Foundation
 {
-    public class CollectionsTests
+    public class CollectionAlgorithmsTests
     {
         [Serializable]
         public class WordCount : IComparable<WordCount>

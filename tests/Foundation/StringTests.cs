@@ -5,7 +5,7 @@ using Common.Text;
 using Microsoft.MT;
 using Xunit;
 
-namespace Tests.Foundation2
+namespace Tests.Foundation
 {
     public class StringTests
     {

@@ -7,7 +7,7 @@ using Common.Compression;
 using Common.IO;
 using Xunit;
 
-namespace Tests.Foundation2
+namespace Tests.Foundation
 {
     public class CompressionTests : IDisposable
     {

@@ -9,22 +9,22 @@ using Xunit;
 
 /// <summary>
 /// Runs a DORROVIK work driver as a program of its own, as a worker would: DriverTests starts this test assembly
-/// with DOTNET_STARTUP_HOOKS naming it, and FOUNDATION2_DRIVER says which driver to run with the test's controller or leaf.
+/// with DOTNET_STARTUP_HOOKS naming it, and FOUNDATION_DRIVER says which driver to run with the test's controller or leaf.
 /// The driver ends the process when its protocol ends.
 /// </summary>
 internal class StartupHook
 {
     public static void Initialize()
     {
-        switch (Environment.GetEnvironmentVariable("FOUNDATION2_DRIVER"))
+        switch (Environment.GetEnvironmentVariable("FOUNDATION_DRIVER"))
         {
-            case "controller": new ControllerDriver(new Tests.Foundation2.DriverTests.ListController()); break;
-            case "leaf": new LeafDriver(new Tests.Foundation2.DriverTests.UpperLeaf()); break;
+            case "controller": new ControllerDriver(new Tests.Foundation.DriverTests.ListController()); break;
+            case "leaf": new LeafDriver(new Tests.Foundation.DriverTests.UpperLeaf()); break;
         }
     }
 }
 
-namespace Tests.Foundation2
+namespace Tests.Foundation
 {
     public class DriverTests
     {
@@ -61,7 +61,7 @@ namespace Tests.Foundation2
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(typeof(DriverTests).Assembly.Location);
             psi.Environment["DOTNET_STARTUP_HOOKS"] = typeof(DriverTests).Assembly.Location;
-            psi.Environment["FOUNDATION2_DRIVER"] = driver;
+            psi.Environment["FOUNDATION_DRIVER"] = driver;
             return Process.Start(psi);
         }
 

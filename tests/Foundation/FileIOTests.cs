@@ -6,7 +6,7 @@ using System.Text;
 using Common.IO;
 using Xunit;
 
-namespace Tests.Foundation2
+namespace Tests.Foundation
 {
     public class FileIOTests : IDisposable
     {

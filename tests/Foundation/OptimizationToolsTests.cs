@@ -10,7 +10,7 @@ using Xunit;
 using Point = Common.Optimization.Point;
 using PointValue = Common.Optimization.PointValue;
 
-namespace Tests.Foundation3
+namespace Tests.Foundation
 {
     public class OptimizationToolsTests
     {

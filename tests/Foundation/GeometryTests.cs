@@ -4,7 +4,7 @@ using Common.Geometry;
 using Common.LinearAlgebra;
 using Xunit;
 
-namespace Tests.Foundation3
+namespace Tests.Foundation
 {
     public class GeometryTests
     {

@@ -5,7 +5,7 @@ using Common.LinearAlgebra;
 using Xunit;
 using BMatrix = Common.BRARATIA.Numeric.Matrix;
 
-namespace Tests.Foundation3
+namespace Tests.Foundation
 {
     public class LinearAlgebraTests
     {

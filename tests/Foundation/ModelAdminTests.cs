@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using Common.MT;
 using Xunit;
 
-namespace Tests.Foundation3
+namespace Tests.Foundation
 {
     public class ModelAdminTests : IDisposable
     {
