@@ -223,7 +223,7 @@ namespace Common.MachineLearning
 					Double temp = Double.NegativeInfinity;
 					for (int j = 0; j < HiddenStates; j++)
 					{
-						temp = LogAdd(temp, dAlpha[v - 1, j] + Math.Log(TransitionProbs[j, h]));
+						temp = s_logAdd.LogAdd(temp, dAlpha[v - 1, j] + Math.Log(TransitionProbs[j, h]));
 					}
 
 					// set value for this stage
@@ -235,21 +235,13 @@ namespace Common.MachineLearning
 			Double dLastMax = Double.NegativeInfinity;
 			for (int h = 0; h < HiddenStates; h++)
 			{
-				dLastMax = LogAdd(dLastMax, dAlpha[liVisible.Count - 1, h] + Math.Log(FinalProbs[h]));
+				dLastMax = s_logAdd.LogAdd(dLastMax, dAlpha[liVisible.Count - 1, h] + Math.Log(FinalProbs[h]));
 			}
 
 			return dLastMax;
 		}
 
-		private static double LogAdd(double a, double b)
-		{
-			if (Double.IsNegativeInfinity(a))
-				return b;
-			if (Double.IsNegativeInfinity(b))
-				return a;
-			double m = Math.Max(a, b);
-			return m + Math.Log(Math.Exp(a - m) + Math.Exp(b - m));
-		}
+		private static readonly Common.FiniteStateAutomata.ILogAdd s_logAdd = new Common.FiniteStateAutomata.ExactLogAdd();
 
 		public double JointDataSeqLogprob(List<int> liVisible, List<int> liHidden)
 		{
