@@ -2,7 +2,7 @@
    NewLM(order), OpenLM(lm, file, vocab), GetProb(lm, ids, n), GetOrder(lm), DeleteLM(lm). The model file is a plain
    ARPA file (\data\, "ngram k=count" lines, \k-grams: sections of "log10p w1 .. wk [log10backoff]" lines, \end\).
    BinaryLM passes no vocabulary file and maps a word it doesn't know to id 0: id 0 is the unknown word (the file's
-   <unk> 1-gram where it has one, else it gets the floor, 1e-99, with no back-off), and the other words' ids are their
+   <unk> 1-gram where it has one, else the floor 1e-99 times the back-offs), and the other words' ids are their
    places in the \1-grams: section from 1. So the vocabulary file BinaryLM reads (Vocab.Read: one word a line, the
    line number its id) holds <unk> first, then the other 1-grams in the ARPA file's order. GetProb answers the back-off
    probability (not its log) of the last id given the ids before it. */
@@ -138,7 +138,7 @@ static double logprob(LM *lm, const int *ids, int n)
     NGram *g = find_gram(lm, ids, n), *context;
     if (g)
         return g->logp;
-    if (n == 1 || (ids[n - 1] == 0 && !find_gram(lm, ids + n - 1, 1)))
+    if (n == 1)
         return -99;
     context = find_gram(lm, ids, n - 1);
     return (context ? context->backoff : 0) + logprob(lm, ids + 1, n - 1);

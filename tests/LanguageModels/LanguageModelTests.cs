@@ -110,7 +110,12 @@ namespace Tests.LanguageModels
                 Assert.Equal(m_lm.NGramLogprob(q.Split(' ')), arpa.NGramLogprob(Ids(arpa, q)), 5);
             Assert.Equal(arpa.NGramLogprob(Ids(arpa, "<s> the dog")), arpa.NGramLogprob(Ids(arpa, "<s> <s> the dog")));
             Assert.True(arpa.IsTokenOOV("zebra"));
-            Assert.Equal(Math.Log(1e-99), arpa.NGramLogprob(Ids(arpa, "the zebra")), 9);
+            // an unknown word gets the floor and the OOV penalty, after its context's back-off weight as an unseen known word
+            arpa.OOVPenalty = 0.5;
+            Assert.Equal(Math.Log(1e-99) + Math.Log(0.5), arpa.NGramLogprob(Ids(arpa, "zebra")), 9);
+            Assert.Equal(arpa.NGramLogprob(Ids(arpa, "the ran")) - arpa.NGramLogprob(Ids(arpa, "ran")),
+                arpa.NGramLogprob(Ids(arpa, "the zebra")) - arpa.NGramLogprob(Ids(arpa, "zebra")), 9);
+            arpa.OOVPenalty = 1;
 
             CultureInfo saved = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // the numbers are written the same in every culture

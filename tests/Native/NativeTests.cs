@@ -67,7 +67,7 @@ namespace Tests.Native
                 using (var binary = new BinaryLM(arpaFile, 3, vocabFile))
                 {
                     Assert.Equal(3, binary.NGramOrder);
-                    // known trigram, backed-off trigram, unigram, a query longer than the order, an unknown word (the floor)
+                    // known trigram, backed-off trigram, unigram, a query longer than the order, an unknown word (the floor, after the back-off)
                     foreach (string q in new[] { "the dog ran", "a cat ran", "down", "<s> the dog sat", "the zebra" })
                         Assert.Equal(arpa.NGramLogprob(VocabUtils.TokenizeToArray(q, arpa.Vocab)), binary.NGramLogprob(q.Split(' ')), 5);
                     Assert.Equal(binary.NGramLogprob(new[] { "the", "dog", "sat" }) + binary.NGramLogprob(new[] { "dog", "sat", "down" }),

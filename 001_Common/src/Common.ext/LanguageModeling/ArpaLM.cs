@@ -412,7 +412,7 @@ namespace Common.LanguageModeling {
         }
 
         /// <summary>
-        /// Note: OOV case does not have any backoff
+        /// Note: OOV case has no n-gram of its own: it gets the last-resort logprob, the OOV penalty and its context's backoffs
         /// </summary>
         /// <param name="ngram"></param>
         /// <param name="iOffset"></param>
@@ -447,7 +447,7 @@ namespace Common.LanguageModeling {
                 }
             }
 
-            return LastResortLogprob;
+            return LastResortLogprob + logprob;
         }
 
         private void DebugWriteLine(string s) {
