@@ -105,6 +105,8 @@ namespace Tests.Text
             Assert.Equal(new[] { 3, 3, 2 }, new[] { src, tgt, content });
             qt.VocabOverlap(new[] { 1, 1, 2 }, new[] { 2, 4 }, out src, out tgt, out content, false);
             Assert.Equal(new[] { 2, 1, 1 }, new[] { src, tgt, content });
+            qt.VocabOverlap(new[] { 1, 4, 4 }, new[] { 1 }, out src, out tgt, out content, false);   // 4 has no translations
+            Assert.Equal(new[] { 1, 1, 1 }, new[] { src, tgt, content });
         }
 
         [Fact]

@@ -196,8 +196,8 @@ namespace Common.Indexing
 						{
 							iSrcMatches++;
 						}
-						fSrcLastTranslatable = fSrcCurTranslatable;
 					}
+					fSrcLastTranslatable = fSrcCurTranslatable;
 				}
 			}
 		}
