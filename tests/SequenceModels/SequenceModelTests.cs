@@ -284,6 +284,7 @@ namespace Tests.SequenceModels
                 chunked.Add(v);
             var chunkVq = new ChunkVQ(chunked, false);
             Assert.Equal(Math.Sqrt(0.34 / 9), chunkVq.BuildCodebook(3), 9);
+            Assert.Equal(Math.Sqrt(0.34 / 9), chunkVq.BuildCodebook(3), 9);   // a second call reads the same data again
             var vq1 = new VQ1(Values.ToList());
             vq1.BuildCodebook(3);
             foreach (double[] codebook in new[] { vq0.CODEBOOK, chunkVq.CODEBOOK, new VQ1(vq1).CODEBOOK })
@@ -302,8 +303,11 @@ namespace Tests.SequenceModels
             foreach (double v in new[] { 1.0 }.Concat(Enumerable.Repeat(2.0, 10)).Concat(new[] { 3.0 }))
                 heavy.Add(v);
             var uniform = new ChunkVQ(heavy, false);
-            uniform.UniformlyFilledCodebook(3);
+            double distortion = uniform.UniformlyFilledCodebook(3);
             Assert.DoesNotContain(uniform.CODEBOOK, double.IsNaN);
+            double[] first = uniform.CODEBOOK;
+            Assert.Equal(distortion, uniform.UniformlyFilledCodebook(3));
+            Assert.Equal(first, uniform.CODEBOOK);
             foreach (Func<double, int> vq in new Func<double, int>[] { read0.ComputeVQ, readChunk.ComputeVQ, new VQ1(vq1).ComputeVQ })
                 Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, new[] { -3, 2.9, 3.1, 7.4, 7.6, 100 }.Select(vq));
         }

@@ -495,10 +495,11 @@ namespace Common.Numeric {
                 }
             }
 
-            if (fastVQ)
+            if (fastVQ && m_weight == null)
                 FastVQInitDataGivenEnum(m_SortedEnumerators);
             else
                 InitDataGivenEnum(m_SortedEnumerators);
+            m_SortedEnumerators = null; // used up: a later call reads the sorted m_data (and its weights) again
 
             // search for last defined entry
             for (long i = m_data.LongCount - 1; i >= 0; i--) {
