@@ -270,6 +270,12 @@ namespace Tests.SequenceModels
             Assert.Equal(4, soft.Dimension);
             AssertGradient(soft, new[] { 0.2, -0.1, 0.4, 0.3 });
             Assert.Throws<Exception>(() => { soft.BeginGroup(1.0); soft.BeginExample(0.5); soft.EndGroup(); });
+            var tenths = new FeaturizedEMDataset();   // ten correct examples of 0.1 make the group's 1.0 only up to rounding
+            tenths.BeginTraining();
+            tenths.BeginGroup(1.0);
+            for (int i = 0; i < 10; i++)
+                tenths.BeginExample(0.1);
+            tenths.EndGroup();
         }
 
         static readonly double[] Values = { 1, 1.2, 0.8, 5, 5.3, 4.7, 10, 10.2, 9.8 };

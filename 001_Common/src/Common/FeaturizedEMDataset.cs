@@ -89,7 +89,7 @@ namespace Common.MachineLearning
 
         public void EndGroup()
         {
-            if (m_dCorrect != m_ldGroupWeights[m_ldGroupWeights.Count - 1])
+            if (!BRARATIA.Numeric.MathUtil.AlmostEqual(m_dCorrect, m_ldGroupWeights[m_ldGroupWeights.Count - 1]))
                 throw new Exception("invalid group -- correct answer weight does " +
                                     "not sum to total group weight!" + m_dCorrect.ToString()
                                     + " ... " + m_ldGroupWeights[m_ldGroupWeights.Count-1].ToString());
