@@ -88,6 +88,14 @@ namespace Tests.Parsing
             File.WriteAllLines(tiny, new[] { "G_TOP G_NN 0", "G_NN *PRETERM* dog 0" });
             var t = new MLEGrammar(tiny);
             Assert.Empty(t.PreterminalProductions(t.Vocab.Encode("cat"), 0, 1, null));
+
+            // a label that only a preterminal production names has (no) unary productions too
+            var labels = new Common.Text.Vocab();
+            labels.Encode("__FITTED");
+            var sg = new StandardGrammar(labels, labels.Encode("TOP"));
+            sg.AddPreterminalProduction(new Production(0, labels.Encode("NN"), labels.Encode("dog"), -1, 0, true));
+            sg.FinishGrammar();
+            Assert.Empty(sg.UnaryProductions(labels["NN"]));
         }
 
         [Fact]

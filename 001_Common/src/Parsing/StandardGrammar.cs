@@ -133,8 +133,8 @@ namespace Common.Parsing
       {
         throw (new Exception("bad preterm production!"));
       }
-      AddProduction(p);
       m_iMaxNonterm = Math.Max(m_iMaxNonterm, p.ParentLabel + 1);
+      AddProduction(p);
       while (m_llPreterms.Count <= p.LeftChildLabel)
       {
         m_llPreterms.Add(new List<Production>());
