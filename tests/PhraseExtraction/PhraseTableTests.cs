@@ -221,6 +221,11 @@ namespace Tests.PhraseExtraction
             var io = new BinaryAll<OnePhrasePair>(new OnePhrasePair());
             Assert.Equal(2, io.WriteAll(pairs, m_c.F("pt.bin")));
             Assert.Equal(table, io.ReadAll(m_c.F("pt.bin")).Select(p => p.ToFullString(new DumpParam(), false, null, null)));
+            // with the translation-length probabilities and an additional one
+            string lengths = "maison ||| house ||| 0.15 0.3 0.5 1 0.25 0.75 0.5 ||| 2 1 1 ||| 1:0-0 ||| 1:3 ||| 0/0";
+            var withLengths = new OnePhrasePair(lengths, new ParamPhraseExtraction { UseTranslationLengthFeature = true }) { fDumpProbs = true };
+            io.WriteAll(new[] { withLengths }, m_c.F("lengths.bin"));
+            Assert.Equal(lengths, io.ReadAll(m_c.F("lengths.bin")).Single().ToFullString(new DumpParam { UseTransLength = true }, false, null, null));
 
             // word pairs with their lexical probabilities
             string align = m_c.Write("corpus.align", PhraseCorpus.Corpus);

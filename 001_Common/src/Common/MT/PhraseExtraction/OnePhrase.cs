@@ -830,6 +830,13 @@ namespace Common.MT.PhraseExtraction
                 p.dFwdModel1 = sb.ReadDouble();
                 p.dRevModel1 = sb.ReadDouble();
                 p.totalProb = sb.ReadFloat();
+                p.SrcTransLenProb = sb.ReadFloat();
+                p.TgtTransLenProb = sb.ReadFloat();
+                p.AdditionalProbs = new float[sb.ReadInt()];
+                for (int i = 0; i < p.AdditionalProbs.Length; i++)
+                {
+                    p.AdditionalProbs[i] = sb.ReadFloat();
+                }
             }
 
             return p;
@@ -889,6 +896,13 @@ namespace Common.MT.PhraseExtraction
                 sb.WriteDouble(dFwdModel1);
                 sb.WriteDouble(dRevModel1);
                 sb.WriteFloat(totalProb);
+                sb.WriteFloat(SrcTransLenProb);
+                sb.WriteFloat(TgtTransLenProb);
+                sb.WriteInt(AdditionalProbs.Length);
+                foreach (float f in AdditionalProbs)
+                {
+                    sb.WriteFloat(f);
+                }
             }
         }
     }
