@@ -46,6 +46,8 @@ namespace Tests.MT
             File.WriteAllLines(m_c.F("tgt.txt"), new[] { "w x y z" });
             File.WriteAllLines(m_c.F("gold.txt"), new[] { "1 1 S", "2 2 S", "3 3 S", "4 4 S", "3 4 P", "" });
             WordAlignedPair gold = WordAlignedPair.LoadEvalAlignments(m_c.F("src.txt"), m_c.F("tgt.txt"), m_c.F("gold.txt"), Encoding.UTF8).Single();
+            File.WriteAllLines(m_c.F("gold-last.txt"), new[] { "1 1 S", "2 2 S", "3 3 S", "4 4 S", "3 4 P" });   // no blank line at the end
+            Assert.Equal(Links(gold), Links(WordAlignedPair.LoadEvalAlignments(m_c.F("src.txt"), m_c.F("tgt.txt"), m_c.F("gold-last.txt"), Encoding.UTF8).Single()));
 
             WordAlignedPair inter = WordAlignedPair.Symmetrize(fore, back, WordAlignedPair.SymmetrizationAlgorithm.Intersection);
             WordAlignedPair union = WordAlignedPair.Symmetrize(fore, back, WordAlignedPair.SymmetrizationAlgorithm.Union);

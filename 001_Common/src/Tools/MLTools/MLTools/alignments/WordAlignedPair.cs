@@ -637,6 +637,12 @@ namespace Common.MT.WordAlignment
                             asnCache.Add(asn);
                         }
                     }
+                    if (asnCache.Count > 0)
+                    {
+                        WordAlignedPair waLast = new WordAlignedPair(srSrc.ReadLine(), srTgt.ReadLine());
+                        asnCache.ForEach(waLast.AddAssoc);
+                        rgwa.Add(waLast);
+                    }
                 }
             }
             return rgwa;
